@@ -1,0 +1,89 @@
+using System;
+
+namespace Veldelor.RtuTerminal.Comm.Dos
+{
+    /// <summary>
+    /// Class to change to a certain drive and directory on a RTU file system
+    /// </summary>
+    public class DosDirectoryChange : Comm.OperationFilter
+    {
+        /// <summary>
+        /// Class to change to a certain drive and directory on a RTU file system
+        /// </summary>
+        /// <param name="identifier">Identifier for operation</param>
+        /// <param name="newPath">New path</param>
+        public DosDirectoryChange(string identifier, string newPath)
+            : base(identifier)
+        {
+            NewPath = newPath;
+        }
+
+        /// <summary>
+        /// New path (Directory)
+        /// </summary>
+        public string NewPath { get; set; }
+
+        /// <summary>
+        /// Implements the abstract DoOperation method of the OperationFilter
+        /// </summary>
+        protected override void DoOperation()
+        {
+            Comm.PromptArgumentCommand changePath;
+
+            // Receive state is set for the length of the two commands and reset in
+            // changeDir_Completed.
+            this.ResetReceiveState(GNDN);
+
+            // First command switches drive; GetPathRoot gives the root, for example "C:\" becomes
+            // "C:" after trimming.
+            changePath = new PromptArgumentCommand("changeDrive", false, System.IO.Path.GetPathRoot(NewPath).TrimEnd('\\'));
+
+            changePath.Completed += new EventHandler(changeDrive_Completed);
+
+            // Each command sits between this operation and the filter below it, so its traffic
+            // goes down the chain.
+            changePath.DownwardsFilter = this.OriginalFilter;
+            this.DownwardsFilter = changePath;
+
+            changePath.Cancelled += new EventHandler<Technology.ValueEventArgs<Veldelor.RtuTerminal.Comm.OperationCancelledReason>>(op_Cancelled);
+
+            changePath.Run();
+        }
+
+        void op_Cancelled(object sender, Technology.ValueEventArgs<OperationCancelledReason> e)
+        {
+            // A cancelled drive change cancels the whole operation with the same reason.
+            this.Cancel(new OperationCancelledReason(e.Value));
+        }
+
+        void changeDrive_Completed(object sender, EventArgs e)
+        {
+            PromptArgumentCommand changePath;
+
+            // Second step runs only after the drive change completed; no cancel handler is
+            // attached to it.
+            changePath = new PromptArgumentCommand("cd", false, "cd", NewPath);
+
+            changePath.Completed += new EventHandler(changeDir_Completed);
+
+            changePath.DownwardsFilter = this.OriginalFilter;
+            this.DownwardsFilter = changePath;
+
+            changePath.Run();
+        }
+
+        void changeDir_Completed(object sender, EventArgs e)
+        {
+            // Takes the commands out of the chain and resets receive state; nothing here raises
+            // completion of this operation.
+            this.DownwardsFilter = OriginalFilter;
+
+            ResetReceiveState(null);
+        }
+
+        public override string ToString()
+        {
+            return "Changing to " + NewPath;
+        }
+    }
+}
