@@ -228,7 +228,7 @@ namespace Veldelor.Technology.UI
                     {
                         newTargetIndex = Buttons.Count;
                     }
-                    if (newTargetIndex >= -1)
+                    if (newTargetIndex >= 0)
                     {
                         Buttons.Insert(newTargetIndex, mMouseDownButton);
                     }

@@ -96,6 +96,7 @@ namespace Veldelor.Technology.UI
             this.lblMove.Size = new System.Drawing.Size(13, 13);
             this.lblMove.TabIndex = 4;
             this.lblMove.Text = ">";
+            this.lblMove.Click += new System.EventHandler(this.btnMove_Click);
             // 
             // lblClose
             // 
