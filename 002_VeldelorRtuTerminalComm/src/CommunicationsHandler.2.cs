@@ -603,7 +603,7 @@ namespace Veldelor.RtuTerminal.Comm
                 {
                     // Only the current operation gets a cancel event; queued ones are dropped
                     // without one, and nothing is cleared when no operation is running.
-                    CurrentOperation.Cancel(new OperationCancelledReason(CancelReason.UserRequest));
+                    CurrentOperation.Cancel(new OperationCancelledReason(CancelReason.UserRequest, "User request"));
 
                     lock (mOperations)
                     {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
-using Veldelor.Technology.Core;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;

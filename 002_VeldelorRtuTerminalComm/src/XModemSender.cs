@@ -73,7 +73,7 @@ namespace Veldelor.RtuTerminal.Comm
         {
           /* Send complete block. */
           List<byte> newData = new List<byte>();
-          newData.Add(COMD_SOH);
+          newData.Add(SOH);
 
           // Package header
           mLastSectorNumber = (mLastSectorNumber + 1) % 256;
@@ -97,7 +97,7 @@ namespace Veldelor.RtuTerminal.Comm
         else if (mHasBeenFlushed)
         {
           /* Send end of transmission */
-          mDataToSend = new byte[] { COMD_EOT };
+          mDataToSend = new byte[] { EOT };
           mCurrentState = XModemSenderState.WaitingForEOTACK;
           SendDataDown(mDataToSend);
           base.FlushSender();
@@ -138,19 +138,19 @@ namespace Veldelor.RtuTerminal.Comm
           case XModemSenderState.WaitingForInitialNAK:
             // Only the last received byte is checked, so noise before the receiver's NAK is
             // ignored.
-            if (data.Last() == COMD_NAK)
+            if (data.Last() == NAK)
             {
               OnAvailable();
             }
             break;
           case XModemSenderState.WaitingForACK:
             {
-              if (data.Last() == COMD_ACK)
+              if (data.Last() == ACK)
               {
                 if (!SendNextData())
                   OnAvailable();
               }
-              else if (data.Last() == COMD_NAK)
+              else if (data.Last() == NAK)
               {
                 SendDataDown(mDataToSend);
                 base.FlushSender();
@@ -159,7 +159,7 @@ namespace Veldelor.RtuTerminal.Comm
             break;
           case XModemSenderState.WaitingForEOTACK:
             {
-              if (data.Last() == COMD_ACK)
+              if (data.Last() == ACK)
               {
                 mCurrentState = XModemSenderState.Complete;
                 OnComplete();

@@ -28,7 +28,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos
         /// </summary>
         protected override void DoOperation()
         {
-            Comm.PromptArgumentCommand changePath;
+            PromptArgumentCommand changePath;
 
             // Receive state is set for the length of the two commands and reset in
             // changeDir_Completed.
