@@ -19,9 +19,9 @@ namespace Veldelor.RtuTerminal
             // over /read when both are given. Example: "/cmd ver" becomes "ver", newline, "\quit",
             // newline.
             var command = arguments.Any(str => "/cmd".Equals(str))
-                                         ? string.Format("{0}{1}{2}{1}", arguments.SkipWhile(str => !"/cmd".Equals(str)).ElementAtOrDefault(1), Environment.NewLine, "\\quit")
+                                         ? string.Format("{0}{1}{2}{1}", arguments.SkipWhile(str => !"/cmd".Equals(str)).ElementAtOrDefault(1), "\r\n", "\\quit")
                                          : arguments.Any(str => "/read".Equals(str))
-                                               ? string.Format("\\read {0}{1}", arguments.SkipWhile(str => !"/read".Equals(str)).ElementAtOrDefault(1), Environment.NewLine)
+                                               ? string.Format("\\read {0}{1}", arguments.SkipWhile(str => !"/read".Equals(str)).ElementAtOrDefault(1), "\r\n")
                                                : null;
 
             // Echo stays on unless "/noecho" appears anywhere in the arguments.
@@ -62,6 +62,8 @@ namespace Veldelor.RtuTerminal
                 // A failed load leaves the terminal running with default settings rather than
                 // stopping.
                 configFile.Load();
+                // Load gives a null link section when that section cannot be read.
+                if (configFile.Comm == null) throw new InvalidDataException("No link section");
             }
             catch (Exception)
             {
@@ -186,7 +188,8 @@ namespace Veldelor.RtuTerminal
                 if (Console.KeyAvailable)
                 {
                     var i = Console.ReadKey(true);
-                    outChar = i.KeyChar;
+                    // Enter ends a line with CR, as the command handler expects; Mono gives LF.
+                    outChar = i.Key == ConsoleKey.Enter ? '\r' : i.KeyChar;
                     return true;
                 }
                 else

@@ -794,7 +794,8 @@ namespace Veldelor.RtuTerminal.Comm
                                                 this.ReceiveText("You have no telnet in use." + Environment.NewLine);
                                                 break;
                                             default:
-                                                this.ReceiveText(ErrorMessage(arguments, 2, 2));
+                                                this.ReceiveText("Match no first TELNET argument." + Environment.NewLine);
+                                                this.ReceiveText(Help(arguments));
                                                 break;
                                         }
 

@@ -501,7 +501,6 @@ namespace Veldelor.RtuTerminal.Comm
                 subReader.Read();
 
                 topFilter = filt;
-                subReader.ReadEndElement();
             }
 
             subReader.Close();
