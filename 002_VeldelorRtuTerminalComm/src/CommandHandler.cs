@@ -263,9 +263,8 @@ namespace Veldelor.RtuTerminal.Comm
         /// </param>
         private void CommHandler_OperationCancelled(object sender, ValueEventArgs<OperationFilter> e)
         {
-            // The argument e.Value is passed but never placed by the format, so the message shows
-            // only the newlines around the text.
-            this.ReceiveError(string.Format("{0}An operation has cancelled: {0}", e.Value, Environment.NewLine), new OperationCanceledException());
+            // The message starts on a new line and names the cancelled operation.
+            this.ReceiveError(string.Format("{1}An operation has cancelled: {0}", e.Value, Environment.NewLine), new OperationCanceledException());
             this.ReceiveText(Environment.NewLine);
             // mCommand still holds the last command line, so its help text is shown after a
             // cancel.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 
 using Veldelor.StateMachine;
 
@@ -22,6 +23,8 @@ namespace Veldelor.RtuTerminal.Comm
 
         private OperationState mState;
         private DateTime mDeadline;
+        private bool mReceiving;
+        private bool mCompletePending;
 
         protected OperationFilter(string identifier)
             : this(identifier, TIMEOUT_SECONDS * 1000)
@@ -120,6 +123,33 @@ namespace Veldelor.RtuTerminal.Comm
             mDeadline = DateTime.Now.AddMilliseconds(TimeoutMilliseconds);
         }
 
+        /// <summary>
+        /// When received data completes the operation, the data is passed up before Completed is
+        /// raised, as completion takes the operation out of the stack.
+        /// </summary>
+        public override IEnumerable<byte> HandleReceive(IEnumerable<byte> data)
+        {
+            mReceiving = true;
+            IEnumerable<byte> retData;
+            try
+            {
+                retData = base.HandleReceive(data);
+            }
+            finally
+            {
+                mReceiving = false;
+            }
+            if (mCompletePending)
+            {
+                mCompletePending = false;
+                if (retData != null)
+                    ReceiveDataUp(retData.ToArray());
+                OnCompleted();
+                return null;
+            }
+            return retData;
+        }
+
         protected void OnProgressChanged(long total, long current)
         {
             Progress = total <= 0 ? 0 : (int)Math.Max(0, Math.Min(100, current * 100 / total));
@@ -156,6 +186,14 @@ namespace Veldelor.RtuTerminal.Comm
                 return;
             mState = OperationState.Completed;
             Progress = 100;
+            if (mReceiving)
+                mCompletePending = true;
+            else
+                OnCompleted();
+        }
+
+        private void OnCompleted()
+        {
             EventHandler handler = Completed;
             if (handler != null)
                 handler(this, EventArgs.Empty);

@@ -64,9 +64,9 @@ namespace Veldelor.RtuTerminal.Comm
 
         protected override ConnectionState HandleConnect()
         {
-            // A new socket is made only when no connect is pending and no socket exists; later
-            // calls just report state.
-            if (mAsyncConnect == null && mClient == null)
+            // A new socket is made only when no connect is pending and no socket is connected, so
+            // a socket left by a failed connect is replaced; later calls just report state.
+            if (mAsyncConnect == null && (mClient == null || !mClient.Connected))
             {
                 mClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
