@@ -1,0 +1,97 @@
+namespace Veldelor.Tests.Comm
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Text;
+    using System.Threading;
+    using Veldelor.RtuTerminal.Comm;
+    using Veldelor.RtuTerminal.Comm.Dos;
+    using Xunit;
+
+    public class OperationFilterTests
+    {
+        [Fact]
+        public void AnOperationCompletesOnceAndTheDataThatCompletesItIsShown()
+        {
+            var comm = new CommunicationsHandler();
+            var shown = new StringBuilder();
+            comm.DefaultUpwardsFilter = new DelegateFilter(b => { shown.Append(Encoding.ASCII.GetString(b.ToArray())); return b; }, null, null, null, null);
+            var sender = new CharacterSender("typing");
+            int completed = 0;
+            sender.Completed += (s, e) => completed++;
+            comm.EnqueueOperation(sender);
+            comm.DoOperations();
+
+            sender.SendData(Encoding.ASCII.GetBytes("a"));
+            sender.Finish();
+            Assert.Equal(0, completed);
+            // The echo both ends the letter in transit and finishes the sender, which reaches the
+            // null state twice.
+            comm.TopFilter.ReceiveData(Encoding.ASCII.GetBytes("a"));
+
+            Assert.Equal(1, completed);
+            Assert.Equal("a", shown.ToString());
+            Assert.Null(comm.CurrentOperation);
+        }
+
+        [Fact]
+        public void ATimedOutOperationIsCancelledOnceAndNeverCompletes()
+        {
+            var command = new PromptArgumentCommand("probe", false, "ver", 100);
+            var reasons = new List<CancelReason>();
+            int completed = 0;
+            command.Cancelled += (s, e) => reasons.Add(e.Value.Reason);
+            command.Completed += (s, e) => completed++;
+            command.DownwardsFilter = new Filter();
+            command.Run();
+
+            command.Tick();
+            Assert.Empty(reasons);
+            Thread.Sleep(200);
+            command.Tick();
+            command.Cancel(new OperationCancelledReason(CancelReason.UserRequest, "again"));
+            command.ReceiveData(Encoding.ASCII.GetBytes("\r\nC:\\>"));
+
+            Assert.Equal(CancelReason.TimeOut, Assert.Single(reasons));
+            Assert.Equal(0, completed);
+        }
+
+        [Fact]
+        public void TicksReachTheChildOperationSoItTimesOutUnderAParentThatNeverDoes()
+        {
+            var parent = new Parent();
+            OperationCancelledReason reason = null;
+            parent.Cancelled += (s, e) => reason = e.Value;
+            parent.DownwardsFilter = new Filter();
+            parent.Run();
+
+            Thread.Sleep(200);
+            parent.Tick();
+
+            Assert.Equal(CancelReason.DependantOperationCancelled, reason.Reason);
+            Assert.Equal(CancelReason.TimeOut, reason.InnerReason.Reason);
+        }
+
+        /// <summary>Hangs a child below itself and, like FileHandler, leaves timing out to it.</summary>
+        private class Parent : OperationFilter
+        {
+            public Parent() : base("parent", 100) { }
+
+            protected override void DoOperation()
+            {
+                ResetReceiveState(GNDN);
+                var child = new PromptArgumentCommand("child", false, "ver", 100);
+                child.Cancelled += (s, e) => Cancel(new OperationCancelledReason(e.Value));
+                child.DownwardsFilter = OriginalFilter;
+                DownwardsFilter = child;
+                child.Run();
+            }
+
+            public override void Tick()
+            {
+                ResetTimeout();
+                base.Tick();
+            }
+        }
+    }
+}
