@@ -23,6 +23,7 @@ namespace Veldelor.RtuTerminal.Comm
 
         private OperationState mState;
         private DateTime mDeadline;
+        private int mTimeoutMilliseconds;
         private bool mReceiving;
         private bool mCompletePending;
 
@@ -34,7 +35,7 @@ namespace Veldelor.RtuTerminal.Comm
         protected OperationFilter(string identifier, int timeoutMilliseconds)
         {
             Identifier = identifier;
-            TimeoutMilliseconds = timeoutMilliseconds;
+            mTimeoutMilliseconds = timeoutMilliseconds;
             ReceiveFsm.NullStateAchieved += new EventHandler(ReceiveFsm_NullStateAchieved);
         }
 
@@ -44,11 +45,6 @@ namespace Veldelor.RtuTerminal.Comm
         public static bool CrLf { get; set; }
 
         public string Identifier { get; private set; }
-
-        /// <summary>
-        /// Time without activity, in milliseconds, after which the operation is cancelled.
-        /// </summary>
-        public int TimeoutMilliseconds { get; private set; }
 
         /// <summary>
         /// Progress in percent, 0 to 100.
@@ -120,7 +116,7 @@ namespace Veldelor.RtuTerminal.Comm
         /// </summary>
         protected void ResetTimeout()
         {
-            mDeadline = DateTime.Now.AddMilliseconds(TimeoutMilliseconds);
+            mDeadline = DateTime.Now.AddMilliseconds(mTimeoutMilliseconds);
         }
 
         /// <summary>
