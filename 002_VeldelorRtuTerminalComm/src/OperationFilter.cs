@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 
 using Veldelor.StateMachine;
 
@@ -22,6 +23,9 @@ namespace Veldelor.RtuTerminal.Comm
 
         private OperationState mState;
         private DateTime mDeadline;
+        private int mTimeoutMilliseconds;
+        private bool mReceiving;
+        private bool mCompletePending;
 
         protected OperationFilter(string identifier)
             : this(identifier, TIMEOUT_SECONDS * 1000)
@@ -31,7 +35,7 @@ namespace Veldelor.RtuTerminal.Comm
         protected OperationFilter(string identifier, int timeoutMilliseconds)
         {
             Identifier = identifier;
-            TimeoutMilliseconds = timeoutMilliseconds;
+            mTimeoutMilliseconds = timeoutMilliseconds;
             ReceiveFsm.NullStateAchieved += new EventHandler(ReceiveFsm_NullStateAchieved);
         }
 
@@ -41,11 +45,6 @@ namespace Veldelor.RtuTerminal.Comm
         public static bool CrLf { get; set; }
 
         public string Identifier { get; private set; }
-
-        /// <summary>
-        /// Time without activity, in milliseconds, after which the operation is cancelled.
-        /// </summary>
-        public int TimeoutMilliseconds { get; private set; }
 
         /// <summary>
         /// Progress in percent, 0 to 100.
@@ -117,7 +116,34 @@ namespace Veldelor.RtuTerminal.Comm
         /// </summary>
         protected void ResetTimeout()
         {
-            mDeadline = DateTime.Now.AddMilliseconds(TimeoutMilliseconds);
+            mDeadline = DateTime.Now.AddMilliseconds(mTimeoutMilliseconds);
+        }
+
+        /// <summary>
+        /// When received data completes the operation, the data is passed up before Completed is
+        /// raised, as completion takes the operation out of the stack.
+        /// </summary>
+        public override IEnumerable<byte> HandleReceive(IEnumerable<byte> data)
+        {
+            mReceiving = true;
+            IEnumerable<byte> retData;
+            try
+            {
+                retData = base.HandleReceive(data);
+            }
+            finally
+            {
+                mReceiving = false;
+            }
+            if (mCompletePending)
+            {
+                mCompletePending = false;
+                if (retData != null)
+                    ReceiveDataUp(retData.ToArray());
+                OnCompleted();
+                return null;
+            }
+            return retData;
         }
 
         protected void OnProgressChanged(long total, long current)
@@ -156,6 +182,14 @@ namespace Veldelor.RtuTerminal.Comm
                 return;
             mState = OperationState.Completed;
             Progress = 100;
+            if (mReceiving)
+                mCompletePending = true;
+            else
+                OnCompleted();
+        }
+
+        private void OnCompleted()
+        {
             EventHandler handler = Completed;
             if (handler != null)
                 handler(this, EventArgs.Empty);
