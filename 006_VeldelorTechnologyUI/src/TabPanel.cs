@@ -305,6 +305,19 @@ namespace Veldelor.Technology.UI
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
+        /// <summary>
+        /// WinForms hands only key-down messages to ProcessCmdKey; a key release in a page reaches
+        /// the panel here and is passed on, so releasing Ctrl records the tab.
+        /// </summary>
+        protected override bool ProcessKeyPreview(ref Message m)
+        {
+            if ((m.Msg == 0x101) && ProcessCmdKey(ref m, Keys.None))
+            {
+                return true;
+            }
+            return base.ProcessKeyPreview(ref m);
+        }
+
         private TabPanelPage GetSelectedTabPage()
         {
             return mAllPages.FirstOrDefault(btn => btn.Checked);
