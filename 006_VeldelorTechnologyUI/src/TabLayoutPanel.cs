@@ -138,8 +138,8 @@ namespace Veldelor.Technology.UI
             this.mMouseDownButton = null;
             if (page != null)
             {
-                    // A click on the close box closes the page for any mouse button, even a locked
-                    // page, and starts no drag.
+                    // A click on the close box closes the page for any mouse button and starts no
+                    // drag. A locked page's button has no close box.
                     if(page.CloseRect.Contains(e.Location))
                     {
                         page.ParentPage.Close(true);
@@ -213,22 +213,23 @@ namespace Veldelor.Technology.UI
             if ((mMouseDownButton != null) && (e.Button == System.Windows.Forms.MouseButtons.Left))
             {
                 // Releasing over another tab moves the dragged one to that tab's index; releasing
-                // on empty space moves it to the end.
+                // on empty space, or on a tab removed since the last paint, moves it to the end.
                 var newTarget = FindPage(e.Location);
                 if (newTarget != this.mMouseDownButton)
                 {
                     int newTargetIndex = -1;
-                    // Removed first so the target index is read from the shortened list.
-                    Buttons.Remove(mMouseDownButton);
+                    // Removed first so the target index is read from the shortened list. A tab
+                    // closed during the drag is no longer in the list and is not put back.
+                    var wasInList = Buttons.Remove(mMouseDownButton);
                     if (newTarget != null)
                     {
                         newTargetIndex = Buttons.IndexOf(newTarget);
                     }
-                    else
+                    if (newTargetIndex < 0)
                     {
                         newTargetIndex = Buttons.Count;
                     }
-                    if (newTargetIndex >= 0)
+                    if (wasInList)
                     {
                         Buttons.Insert(newTargetIndex, mMouseDownButton);
                     }
