@@ -1338,9 +1338,10 @@ namespace Veldelor.RtuTerminal.Comm
                                 {
                                     if (arguments.Length == 2)
                                     {
-                                        // Only rooted paths are accepted. A relative name is
-                                        // refused with help instead of going to the DOS delete.
-                                        if (Path.IsPathRooted(arguments[1]))
+                                        // Only rooted DOS paths (a drive or a leading backslash)
+                                        // are accepted. A relative name is refused with help
+                                        // instead of going to the DOS delete.
+                                        if (Regex.IsMatch(arguments[1], @"^([a-zA-Z]:|\\)"))
                                         {
                                             opFilter = new DosPatternDelete(null, arguments[1]);
                                             break;
@@ -1361,7 +1362,7 @@ namespace Veldelor.RtuTerminal.Comm
                                 {
                                     if (arguments.Length == 2)
                                     {
-                                        if (Path.IsPathRooted(arguments[1]))
+                                        if (Regex.IsMatch(arguments[1], @"^([a-zA-Z]:|\\)"))
                                         {
                                             opFilter = new DosDirectoryCreateStructure(null, arguments[1]);
                                             break;
