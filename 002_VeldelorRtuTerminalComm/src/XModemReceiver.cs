@@ -43,10 +43,11 @@ namespace Veldelor.RtuTerminal.Comm
 
 		public override IEnumerable<byte> HandleSend(IEnumerable<byte> data)
 		{
-			// Replies are driven from above. A leading SOH moves the expected block number on (255
-			// wraps to 0) and sends ACK, and 0x02 sends NAK. Any other byte throws and is reported
-			// through ReceiveError. Returning null means nothing passes further down.
-			if (data.Count() > 0 && mCurrentState == XModemReceiverState.WaitingForData)
+			// Replies are driven from above, answering the block just passed up. A leading SOH moves
+			// the expected block number on (255 wraps to 0) and sends ACK, and 0x02 sends NAK. Any
+			// other byte throws and is reported through ReceiveError. Returning null means nothing
+			// passes further down.
+			if (data.Count() > 0 && mCurrentState == XModemReceiverState.WaitingToSendACK)
 			{
 				byte firstSentByte = data.ElementAt(0);
 				switch (firstSentByte)
