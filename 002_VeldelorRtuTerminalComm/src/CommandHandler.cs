@@ -1480,13 +1480,13 @@ namespace Veldelor.RtuTerminal.Comm
                                                 }
 
                                                 break;
+
+                                            case "PATH":
+                                                TftpFileHandler.TFTP_Path = arguments[2];
+                                                this.ReceiveText("The path for tftp has been changed." + Environment.NewLine);
+                                                break;
                                         }
 
-                                        // Whatever the subcommand, the third word is also stored
-                                        // as the TFTP program path. "TFTP IP" and "TFTP PORT"
-                                        // therefore overwrite that path too.
-                                        TftpFileHandler.TFTP_Path = arguments[2];
-                                        this.ReceiveText("The path for tftp has been changed.");
                                         break;
                                     }
 

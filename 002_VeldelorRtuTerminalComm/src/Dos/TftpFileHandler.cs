@@ -5,8 +5,8 @@ namespace Veldelor.RtuTerminal.Comm.Dos
 {
     /// <summary>
     /// Moves one file to or from the RTU by TFTP, running the TFTP client program at TFTP_Path
-    /// against the host and port; completes when the program succeeds and is cancelled when it
-    /// fails.
+    /// against the host and port; completes when the program succeeds and is cancelled with its
+    /// message when it fails.
     /// </summary>
     public class TftpFileHandler : OperationFilter
     {
@@ -68,7 +68,9 @@ namespace Veldelor.RtuTerminal.Comm.Dos
         private void Process_Exited(object sender, EventArgs e)
         {
             string output = mProcess.StandardOutput.ReadToEnd() + mProcess.StandardError.ReadToEnd();
-            if (mProcess.ExitCode == 0)
+            // The client prints nothing when the transfer succeeds; an error the server answers
+            // with ("Error code 1: File not found") is only printed, with exit code 0.
+            if (mProcess.ExitCode == 0 && output.Trim().Length == 0)
             {
                 ResetReceiveState(null);
             }
