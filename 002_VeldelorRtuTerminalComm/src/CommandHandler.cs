@@ -1382,8 +1382,9 @@ namespace Veldelor.RtuTerminal.Comm
                                     if (arguments.Length == 3)
                                     {
                                         // Only the file-name parts are used, so any directory
-                                        // given in either argument is dropped.
-                                        opFilter = PromptArgumentCommand.CreateRenameFileCommand((string)null, this.TextEncoding, Path.GetFileName(arguments[1]), Path.GetFileName(arguments[2]), false);
+                                        // given in either argument (after a DOS backslash) is
+                                        // dropped.
+                                        opFilter = PromptArgumentCommand.CreateRenameFileCommand((string)null, this.TextEncoding, arguments[1].Substring(arguments[1].LastIndexOf('\\') + 1), arguments[2].Substring(arguments[2].LastIndexOf('\\') + 1), false);
                                         break;
                                     }
 

@@ -51,11 +51,12 @@ namespace Veldelor.Tests.Files
                 File.WriteAllBytes(Pc("data.bin"), Bytes(300));
 
                 var terminal = new Terminal(rtu.Port);
-                terminal.Type("\\PUT " + Pc("data.bin") + " C:\\DATA.BIN");
+                terminal.Type("\\PUT " + Pc("data.bin") + " C:\\");
 
-                // The PC pads the last block with LF.
-                Assert.Equal(Padded(Bytes(300), (byte)'\n'), File.ReadAllBytes(Path.Combine(rtu.Folder, "DATA.BIN")));
-                Assert.Contains("*** Operation Sending " + Pc("data.bin") + " to C:\\DATA.BIN complete", terminal.Output);
+                // A target ending in a backslash takes the file's (short) name; the PC pads the last
+                // block with LF.
+                Assert.Equal(Padded(Bytes(300), (byte)'\n'), File.ReadAllBytes(Path.Combine(rtu.Folder, "data.bin")));
+                Assert.Contains("*** Operation Sending " + Pc("data.bin") + " to C:\\data.bin complete", terminal.Output);
             }
         }
 
@@ -84,10 +85,10 @@ namespace Veldelor.Tests.Files
                 File.WriteAllBytes(Path.Combine(rtu.Folder, "DATA.BIN"), Bytes(300));
 
                 var terminal = new Terminal(rtu.Port);
-                terminal.Type("\\GET C:\\DATA.BIN " + Pc("back.bin"));
+                terminal.Type("\\GET C:\\DATA.BIN " + mPc + "/");
 
                 // The stand-in pads with SUB; an unacknowledged block would come again and be written twice.
-                Assert.Equal(Padded(Bytes(300), 0x1A), File.ReadAllBytes(Pc("back.bin")));
+                Assert.Equal(Padded(Bytes(300), 0x1A), File.ReadAllBytes(Pc("DATA.BIN")));
                 Assert.Null(terminal.Reason);
             }
         }

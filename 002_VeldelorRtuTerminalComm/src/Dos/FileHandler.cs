@@ -22,8 +22,9 @@ namespace Veldelor.RtuTerminal.Comm.Dos
                 string pathShortName = PathConversion.GetPathShortName(localFile);
 
                 // A null remoteFile throws here before the empty check below can run, so only an
-                // empty string falls through to it.
-                if(remoteFile.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                // empty string falls through to it. The remote path is the RTU's, with DOS
+                // separators whatever the PC's are.
+                if(remoteFile.EndsWith("\\"))
                 {
                     remoteFile += Path.GetFileName(pathShortName);
                 }
@@ -37,11 +38,11 @@ namespace Veldelor.RtuTerminal.Comm.Dos
                 // Make sure the local file is a filename
                 if(localFile.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    localFile += Path.GetFileName(remoteFile);
+                    localFile += remoteFile.Substring(remoteFile.LastIndexOf('\\') + 1);
                 }
                 else if(string.IsNullOrEmpty(localFile))
                 {
-                    localFile = Path.GetFileName(remoteFile);
+                    localFile = remoteFile.Substring(remoteFile.LastIndexOf('\\') + 1);
                 }
             }
             
