@@ -1337,9 +1337,10 @@ namespace Veldelor.RtuTerminal.Comm
                                 {
                                     if (arguments.Length == 2)
                                     {
-                                        // Only rooted paths are accepted. A relative name is
-                                        // refused with help instead of going to the DOS delete.
-                                        if (Path.IsPathRooted(arguments[1]))
+                                        // Only rooted DOS paths (a drive or a leading backslash)
+                                        // are accepted. A relative name is refused with help
+                                        // instead of going to the DOS delete.
+                                        if (Regex.IsMatch(arguments[1], @"^([a-zA-Z]:|\\)"))
                                         {
                                             opFilter = new DosPatternDelete(null, arguments[1]);
                                             break;
@@ -1360,7 +1361,7 @@ namespace Veldelor.RtuTerminal.Comm
                                 {
                                     if (arguments.Length == 2)
                                     {
-                                        if (Path.IsPathRooted(arguments[1]))
+                                        if (Regex.IsMatch(arguments[1], @"^([a-zA-Z]:|\\)"))
                                         {
                                             opFilter = new DosDirectoryCreateStructure(null, arguments[1]);
                                             break;
@@ -1381,8 +1382,9 @@ namespace Veldelor.RtuTerminal.Comm
                                     if (arguments.Length == 3)
                                     {
                                         // Only the file-name parts are used, so any directory
-                                        // given in either argument is dropped.
-                                        opFilter = PromptArgumentCommand.CreateRenameFileCommand((string)null, this.TextEncoding, Path.GetFileName(arguments[1]), Path.GetFileName(arguments[2]), false);
+                                        // given in either argument (after a DOS backslash) is
+                                        // dropped.
+                                        opFilter = PromptArgumentCommand.CreateRenameFileCommand((string)null, this.TextEncoding, arguments[1].Substring(arguments[1].LastIndexOf('\\') + 1), arguments[2].Substring(arguments[2].LastIndexOf('\\') + 1), false);
                                         break;
                                     }
 
@@ -1478,13 +1480,13 @@ namespace Veldelor.RtuTerminal.Comm
                                                 }
 
                                                 break;
+
+                                            case "PATH":
+                                                TftpFileHandler.TFTP_Path = arguments[2];
+                                                this.ReceiveText("The path for tftp has been changed." + Environment.NewLine);
+                                                break;
                                         }
 
-                                        // Whatever the subcommand, the third word is also stored
-                                        // as the TFTP program path. "TFTP IP" and "TFTP PORT"
-                                        // therefore overwrite that path too.
-                                        TftpFileHandler.TFTP_Path = arguments[2];
-                                        this.ReceiveText("The path for tftp has been changed.");
                                         break;
                                     }
 
