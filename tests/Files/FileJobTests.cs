@@ -125,8 +125,8 @@ namespace Veldelor.Tests.Files
                 terminal.Type("\\TFTP PATH tftp");
                 terminal.Type("\\TFTP IP 127.0.0.1");
                 terminal.Type("\\TFTP PORT " + tftp.Port);
-                terminal.Type("\\PUT " + Pc("data.bin") + " DATA.BIN");
-                terminal.Type("\\GET README.TXT " + Pc("readme.txt"));
+                terminal.Type("\\PUT " + Pc("data.bin") + " C:\\DATA.BIN");
+                terminal.Type("\\GET C:\\README.TXT " + Pc("readme.txt"));
 
                 // TFTP moves the bytes as they are, without padding.
                 Assert.Equal(Bytes(1000), File.ReadAllBytes(Path.Combine(rtu.Folder, "DATA.BIN")));

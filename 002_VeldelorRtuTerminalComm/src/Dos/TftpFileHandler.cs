@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 namespace Veldelor.RtuTerminal.Comm.Dos
 {
@@ -45,8 +46,12 @@ namespace Veldelor.RtuTerminal.Comm.Dos
 
         protected override void DoOperation()
         {
+            // The client reads a "C:" before a name as a host, so the RTU's name goes without its
+            // drive.
+            string source = SendToRTU ? SourceFile : Regex.Replace(SourceFile, "^[a-zA-Z]:", "");
+            string destination = SendToRTU ? Regex.Replace(DestinationFile, "^[a-zA-Z]:", "") : DestinationFile;
             ProcessStartInfo info = new ProcessStartInfo(TFTP_Path,
-                String.Format(ARGUMENTS_PATTERN, Host, Port, SendToRTU ? "put" : "get", SourceFile, DestinationFile));
+                String.Format(ARGUMENTS_PATTERN, Host, Port, SendToRTU ? "put" : "get", source, destination));
             info.UseShellExecute = false;
             info.CreateNoWindow = true;
             info.RedirectStandardOutput = true;
