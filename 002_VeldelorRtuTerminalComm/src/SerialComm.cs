@@ -264,6 +264,9 @@ namespace Veldelor.RtuTerminal.Comm
         {
           // Opening a port that is already open would throw, so an open port is reused.
           Port.Open();
+          // Mono's SerialPort never raises DataReceived; there a thread hands on what arrives.
+          if (Type.GetType("Mono.Runtime") != null)
+            new System.Threading.Thread(ReadWhileOpen) { IsBackground = true }.Start(Port.BaseStream);
         }
       }
       catch (Exception e)
@@ -316,6 +319,21 @@ namespace Veldelor.RtuTerminal.Comm
       ReceiveData(source);
     }
     
+    /// <summary>
+    /// Calls the DataReceived handler while the port stays open on the given stream (for Mono).
+    /// </summary>
+    private void ReadWhileOpen(object stream)
+    {
+      try
+      {
+        while (Port.IsOpen && Port.BaseStream == stream)
+        {
+          if (Port.BytesToRead > 0) Port_DataReceived(Port, null); else System.Threading.Thread.Sleep(10);
+        }
+      }
+      catch (Exception) { /* The port was closed between the checks. */ }
+    }
+
     /// <summary>
     /// Flushes the last part of the receiver, by flushing the stream 
     /// with the actual hardware.
