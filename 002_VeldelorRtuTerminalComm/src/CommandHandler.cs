@@ -1086,12 +1086,14 @@ namespace Veldelor.RtuTerminal.Comm
                                                         }
                                                         else
                                                         {
-                                                            ReceiveText("Your stack is empty.");
+                                                            // An empty stack gets the link directly under the top, as TELNET USE does.
+                                                            SerialFinder.SerialComm = new SerialComm(new System.IO.Ports.SerialPort());
+                                                            CommHandler.TopFilter.DownwardsFilter = SerialFinder.SerialComm;
+                                                            this.TftpHost = null;
+                                                            this.LfWithCR = false;
                                                         }
                                                     }
                                                     
-                                                    // This line prints even when the stack was empty and
-                                                    // no link was made.
                                                     this.ReceiveText("Is now using serial." + Environment.NewLine);
                                                     break;
                                                 }
