@@ -1780,7 +1780,7 @@ namespace Veldelor.RtuTerminal.Controls
                 foreach (ConnectionView cview
                     in this.pnlHardware.Controls.OfType<ConnectionView>())
                 {
-                    if (cview.Connection.Connected == ConnectionState.Connected)
+                    if (cview.Connection.Connected == ConnectionState.Ready)
                     {
                         onlineCount++;
                     }
@@ -1893,7 +1893,7 @@ namespace Veldelor.RtuTerminal.Controls
             // The tracer is reconnected only if it was connected before. Changing TraceTarget
             // while disconnected avoids writing to the old target, and the tracer reopens on the
             // new one.
-            bool connected = this.mTracer.Connected == ConnectionState.Connected;
+            bool connected = this.mTracer.Connected == ConnectionState.Ready;
             this.mTracer.Disconnect();
             this.mTracer.TraceTarget = this.Terminal.TraceTarget;
             if (connected)
@@ -2368,7 +2368,7 @@ namespace Veldelor.RtuTerminal.Controls
                 // A connection is disconnected before it is opened in the property grid, so its
                 // settings are not changed while it is in use. Closing the settings dialog
                 // reconnects it.
-                if (connection.Connected != ConnectionState.Disconnected)
+                if (connection.Connected != ConnectionState.Closed)
                 {
                     connection.Disconnect();
                 }
