@@ -1947,7 +1947,7 @@ namespace Veldelor.RtuTerminal.Controls
             fHandler.Save();
 
             // Save the macros
-            this.SaveMacros(this.Macros, Application.StartupPath + "\\Macros.xml");
+            this.SaveMacros(this.Macros, Path.Combine(Application.StartupPath, "Macros.xml"));
         }
 
         /// <summary>
@@ -2036,7 +2036,7 @@ namespace Veldelor.RtuTerminal.Controls
             this.RefreshConnectionFilters();
 
             this.Macros.Clear();
-            this.Macros.AddRange(this.LoadMacros(Application.StartupPath + "\\Macros.xml"));
+            this.Macros.AddRange(this.LoadMacros(Path.Combine(Application.StartupPath, "Macros.xml")));
 
             // Special command handling always starts off after a load. The direct call keeps the
             // handler in step, because setting Checked to a value it already holds raises no
