@@ -7,7 +7,7 @@ namespace Veldelor.RtuTerminal.Controls
 
     /// <summary>
     /// Edits a copy of a macro list: a list of the macros, the properties of the chosen one, and
-    /// buttons to add and remove macros.
+    /// buttons to add and remove macros and to close.
     /// </summary>
     public class MacrosEditor : Form
     {
@@ -51,8 +51,10 @@ namespace Veldelor.RtuTerminal.Controls
             btnAdd.Click += this.btnAdd_Click;
             var btnRemove = new Button { Text = "Remove" };
             btnRemove.Click += this.btnRemove_Click;
+            var btnClose = new Button { Text = "Close" };
+            btnClose.Click += (sender, e) => this.Close();
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 32 };
-            buttons.Controls.AddRange(new Control[] { btnAdd, btnRemove });
+            buttons.Controls.AddRange(new Control[] { btnAdd, btnRemove, btnClose });
 
             this.Controls.Add(this.pgMacro);
             this.Controls.Add(this.lstMacros);

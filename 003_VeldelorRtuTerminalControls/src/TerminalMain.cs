@@ -398,8 +398,8 @@ namespace Veldelor.RtuTerminal.Controls
             settings.Top = label.Height;
 
             this.mMacrosEditor = new MacrosEditor();
-            this.mMacrosEditor.FormClosing += new FormClosingEventHandler(this.PersistentDialog_FormClosing);
             this.mMacrosEditor.FormClosing += new FormClosingEventHandler(this.mMacrosEditor_FormClosing);
+            this.mMacrosEditor.FormClosing += new FormClosingEventHandler(this.PersistentDialog_FormClosing);
 
             // The field starts as false, so this assignment runs OnOnlineChanged and tries to
             // connect every filter in the handler that exists at this point. It also checks the
@@ -473,9 +473,9 @@ namespace Veldelor.RtuTerminal.Controls
         /// </param>
         private void mMacrosEditor_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // This runs on every close, including the hide done by PersistentDialog_FormClosing.
-            // The editor's list replaces the current macros each time, and the two lists may be
-            // the same object; see mnuMacrosEdit_Click.
+            // This runs on every close, including the hide done by PersistentDialog_FormClosing,
+            // and before it, so the save there holds the edited macros. The editor's list (its own
+            // copy; see mnuMacrosEdit_Click) replaces the current macros each time.
             this.Macros.Clear();
             this.Macros.AddRange(((MacrosEditor)sender).Macros);
             this.RefreshMacros();
@@ -1614,7 +1614,7 @@ namespace Veldelor.RtuTerminal.Controls
             // before buffering and before it reaches the console.
             var debugFilter = new DelegateFilter(
                 null,
-                new Func<FilterException, bool>(TerminalMain.HandleError),
+                new Func<FilterException, bool>(this.HandleError),
                 null,
                 this.StackAltered,
                 this.FilterStateChanged);
@@ -1644,12 +1644,13 @@ namespace Veldelor.RtuTerminal.Controls
         }
 
         /// <summary>
-        /// Handles filter <see cref="FilterException"/>s.
+        /// Handles filter <see cref="FilterException"/>s. The message is shown on the window's
+        /// thread, as a message box run on a communication thread hangs the window under Mono.
         /// </summary>
         /// <param name="exp">
         /// The exp.
         /// </param>
-        private static bool HandleError(FilterException exp)
+        private bool HandleError(FilterException exp)
         {
             if (exp.InnerException != null)
             {
@@ -1662,11 +1663,11 @@ namespace Veldelor.RtuTerminal.Controls
                 }
                 catch (ConnectionException cExp)
                 {
-                    MessageBox.Show(string.Format(CONNECTION_ERROR, cExp.Message, exp.Instance));
+                    this.BeginInvoke((Action)(() => MessageBox.Show(string.Format(CONNECTION_ERROR, cExp.Message, exp.Instance))));
                 }
                 catch (Exception err)
                 {
-                    MessageBox.Show(string.Format(UNKNOWN_ERROR, err.Message));
+                    this.BeginInvoke((Action)(() => MessageBox.Show(string.Format(UNKNOWN_ERROR, err.Message))));
                 }
             }
 
