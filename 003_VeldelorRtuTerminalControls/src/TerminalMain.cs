@@ -1852,6 +1852,7 @@ namespace Veldelor.RtuTerminal.Controls
             // output keeps its trace and extra-info filters.
             Filter previousLowerFilter = this.CommHandler.DefaultUpwardsFilter;
             this.CommHandler = new CommunicationsHandler();
+            this.SetCommHandlerEvents();
             this.CommHandler.DefaultUpwardsFilter = previousLowerFilter;
             // This fallback handler has no stream-switch or exit events wired and does not echo
             // commands. Only a successful load installs the fully wired handler.
