@@ -68,11 +68,11 @@ namespace Veldelor.RtuTerminal.Controls
             // This steps into the PCCheckedPaths element so the serializer starts on the list
             // element inside it.
             subTreeReader.Read();
-            var tmp1 = (List<string>)ser.Deserialize(subTreeReader);
+            this.CheckedPCItems = (List<string>)ser.Deserialize(subTreeReader);
             reader.Read();
             reader.Read();
 
-            var tmp2 = (List<string>)ser.Deserialize(subTreeReader);   
+            this.CheckedRTUItems = (List<string>)ser.Deserialize(subTreeReader);
             // Closing the subtree reader leaves the outer reader on the wrapper's end element, so
             // the next Read moves past this object.
             subTreeReader.Close();
