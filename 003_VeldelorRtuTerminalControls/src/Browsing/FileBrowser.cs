@@ -462,8 +462,9 @@ namespace Veldelor.RtuTerminal.Controls.Browsing
         {
             if (e.KeyCode == Keys.Enter)
             {
+                // No key press follows, so a message box the host shows does not get the Enter.
+                e.SuppressKeyPress = true;
                 this.OnPathEvent(this.DirectoryNeeded, this.cbxPath.Text);
-                e.Handled = true;
             }
         }
     }
