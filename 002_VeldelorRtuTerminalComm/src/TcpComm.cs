@@ -95,6 +95,7 @@ namespace Veldelor.RtuTerminal.Comm
                 {
                     mClient.Close();
                     mClient = null;
+                    mAsyncConnect = null;
                 }
             }
 

@@ -1645,7 +1645,8 @@ namespace Veldelor.RtuTerminal.Controls
 
         /// <summary>
         /// Handles filter <see cref="FilterException"/>s. The message is shown on the window's
-        /// thread, as a message box run on a communication thread hangs the window under Mono.
+        /// thread (<see cref="ShowError"/>), as a message box run on a communication thread hangs
+        /// the window under Mono.
         /// </summary>
         /// <param name="exp">
         /// The exp.
@@ -1663,17 +1664,35 @@ namespace Veldelor.RtuTerminal.Controls
                 }
                 catch (ConnectionException cExp)
                 {
-                    this.BeginInvoke((Action)(() => MessageBox.Show(string.Format(CONNECTION_ERROR, cExp.Message, exp.Instance))));
+                    this.ShowError(string.Format(CONNECTION_ERROR, cExp.Message, exp.Instance));
                 }
                 catch (Exception err)
                 {
-                    this.BeginInvoke((Action)(() => MessageBox.Show(string.Format(UNKNOWN_ERROR, err.Message))));
+                    this.ShowError(string.Format(UNKNOWN_ERROR, err.Message));
                 }
             }
 
             // Returning true is assumed to mark the error as handled for the filter stack. This
             // handler returns true in every case, including when there is no inner exception.
             return true;
+        }
+
+        /// <summary>
+        /// Shows an error message on the window's thread. Once the window handle has gone the
+        /// message is dropped, as in <see cref="StackAltered(bool, Filter, Filter)"/>.
+        /// </summary>
+        /// <param name="text">
+        /// The message.
+        /// </param>
+        private void ShowError(string text)
+        {
+            try
+            {
+                this.BeginInvoke((Action)(() => MessageBox.Show(text)));
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         /// <summary>

@@ -1,0 +1,86 @@
+namespace Veldelor.Tests.Gui
+{
+    using System.IO;
+    using System.Windows.Forms;
+    using Veldelor.Tests.Support;
+    using Xunit;
+
+    public class TerminalTests
+    {
+        [Fact]
+        public void TypedTextReachesTheRtuAndItsReplyShows()
+        {
+            using (var rtu = new StandIn())
+            using (var window = new MainWindow(rtu.Port))
+            {
+                window.Type("md TYPED\r");
+                window.Type("dir\r");
+
+                Assert.True(MainWindow.WaitFor(() => window.Shown.Contains("README   TXT")), window.Shown);
+                Assert.Matches(@"TYPED +<DIR>", window.Shown);
+                Assert.True(Directory.Exists(Path.Combine(rtu.Folder, "TYPED")));
+            }
+        }
+
+        [Fact]
+        public void CopyTakesTheSelectionAndPasteSendsTheClipboard()
+        {
+            using (var rtu = new StandIn())
+            using (var window = new MainWindow(rtu.Port))
+            {
+                window.Type("dir\r");
+                Assert.True(MainWindow.WaitFor(() => window.Shown.Contains("README")), window.Shown);
+
+                window.Ui(() => window.Terminal.Pane.Select(window.Terminal.Pane.Text.IndexOf("README"), 6));
+                window.Click("mnuCopy");
+                Assert.Equal("README", window.Ui(() => Clipboard.GetText()));
+
+                window.Ui(() => Clipboard.SetText("md PASTED\r"));
+                window.Click("mnuPaste");
+                Assert.True(MainWindow.WaitFor(() => Directory.Exists(Path.Combine(rtu.Folder, "PASTED"))), window.Shown);
+            }
+        }
+
+        [Fact]
+        public void CtrlAltATurnsOnTheBackslashCommandsAndQuitTurnsThemOff()
+        {
+            using (var rtu = new StandIn())
+            using (var window = new MainWindow(rtu.Port))
+            {
+                var button = window.Get<ToolStripButton>("btnActivateSpecialCommands");
+                Assert.False(window.Ui(() => button.Checked));
+
+                window.Ui(() => typeof(Form).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(window.Form, new object[] { new Message(), Keys.Control | Keys.Alt | Keys.A }));
+                Assert.True(window.Ui(() => button.Checked && window.Terminal.Handler.UseSpecialHandling));
+
+                window.Type("\\help\r");
+                Assert.True(MainWindow.WaitFor(() => window.Shown.Contains("List of commands")), window.Shown);
+
+                window.Type("\\quit\r");
+                Assert.True(MainWindow.WaitFor(() => !window.Ui(() => button.Checked)));
+                Assert.False(window.Terminal.Handler.UseSpecialHandling);
+            }
+        }
+
+        [Fact]
+        public void ReadRunsAScriptThatReadsAnother()
+        {
+            using (var rtu = new StandIn())
+            using (var window = new MainWindow(rtu.Port))
+            {
+                string outer = Path.Combine(window.Folder, "outer.rtmf"), inner = Path.Combine(window.Folder, "inner");
+                File.WriteAllText(outer, "md OUTER\r\n\\READ " + inner + "\r\ndir\r\n");
+                File.WriteAllText(inner + ".rtmf", "md INNER\r\n");
+                window.Click("btnActivateSpecialCommands");
+
+                window.Type("\\read " + outer + "\r");
+
+                Assert.True(MainWindow.WaitFor(() => window.Shown.Contains("README   TXT")), window.Shown);
+                Assert.True(Directory.Exists(Path.Combine(rtu.Folder, "OUTER")), window.Shown);
+                Assert.True(Directory.Exists(Path.Combine(rtu.Folder, "INNER")), window.Shown);
+                Assert.True(MainWindow.WaitFor(() => window.Ui(() => window.Terminal.Enabled)));
+            }
+        }
+    }
+}
