@@ -1,5 +1,6 @@
 namespace Veldelor.Tests.Gui
 {
+    using System.Drawing;
     using System.Linq;
     using System.Windows.Forms;
     using Veldelor.RtuTerminal.Comm;
@@ -21,14 +22,29 @@ namespace Veldelor.Tests.Gui
 
                 Assert.True(MainWindow.WaitFor(() => info().Contains("127.0.0.1:" + rtu.Port + " (Ready)")), info());
                 Assert.True(window.Ui(() => online.Checked));
+                Color lamp = window.Ui(() => Lamp(view));
+                Assert.True(lamp.G > 2 * lamp.R, lamp.ToString());
 
                 window.Click("tsbOnline");
                 Assert.True(MainWindow.WaitFor(() => info().Contains("(Closed)")), info());
                 Assert.Equal(ConnectionState.Closed, view.Connection.Connected);
+                lamp = window.Ui(() => Lamp(view));
+                Assert.True(lamp.R > 2 * lamp.G, lamp.ToString());
 
                 window.Click("tsbOnline");
                 Assert.True(MainWindow.WaitFor(() => info().Contains("(Ready)")), info());
                 Assert.True(window.Ui(() => online.Checked));
+            }
+        }
+
+        /// <summary>The colour the view's lamp paints near its lower right edge.</summary>
+        private static Color Lamp(Control view)
+        {
+            Light light = view.Controls[0].Controls.OfType<Light>().Single();
+            using (var bitmap = new Bitmap(light.Width, light.Height))
+            {
+                light.DrawToBitmap(bitmap, new Rectangle(Point.Empty, light.Size));
+                return bitmap.GetPixel(light.Width * 3 / 4, light.Height * 3 / 4);
             }
         }
 

@@ -1,6 +1,7 @@
 namespace Veldelor.Tests.Support
 {
     using System;
+    using System.ComponentModel;
     using System.Configuration;
     using System.IO;
     using System.Linq;
@@ -10,12 +11,14 @@ namespace Veldelor.Tests.Support
     using System.Windows.Forms;
     using Veldelor.RtuTerminal.Comm;
     using Veldelor.RtuTerminal.Controls;
+    using Veldelor.Technology.UI;
 
     /// <summary>
     /// Runs the GUI terminal as its start (007) does, Application.Run(new TerminalMain()) on an STA
     /// thread, with latestConfigPath in the exe configuration naming a .rtc (in a fresh folder)
-    /// that links to the stand-in RTU on 127.0.0.1:port. Disposing answers open message boxes,
-    /// closes the window and puts back the exe configuration and the Macros.xml beside the exe.
+    /// that links to the stand-in RTU on 127.0.0.1:port. Disposing clears the operations,
+    /// answers the message boxes that brings, closes the window and puts back the exe
+    /// configuration and the Macros.xml beside the exe.
     /// </summary>
     public sealed class MainWindow : IDisposable
     {
@@ -99,6 +102,23 @@ namespace Veldelor.Tests.Support
             Ui(() => { foreach (char ch in text) keyPress.Invoke(Terminal.Pane, new object[] { new KeyPressEventArgs(ch) }); });
         }
 
+        /// <summary>
+        /// Opens Preferences > Terminal and changes one value in its property grid, as a user
+        /// edit does (the grid then raises PropertyValueChanged).
+        /// </summary>
+        public void EditSetting(string property, object value)
+        {
+            Click("mnuAppearance");
+            Ui(() =>
+            {
+                PropertyGrid grid = Settings.MainControl;
+                TypeDescriptor.GetProperties(grid.SelectedObject)[property].SetValue(grid.SelectedObject, value);
+                typeof(PropertyGrid).GetMethod("OnPropertyValueChanged", ANY).Invoke(grid, new object[] { new PropertyValueChangedEventArgs(null, null) });
+            });
+        }
+
+        public MainControlForm<PropertyGrid> Settings { get { return Get<MainControlForm<PropertyGrid>>("mSettingsDialog"); } }
+
         /// <summary>Answers the next message box the window shows (Mono shows it as a form).</summary>
         public void Answer(DialogResult result)
         {
@@ -139,7 +159,14 @@ namespace Veldelor.Tests.Support
         {
             try
             {
-                Ui(() => { foreach (Form box in MessageBoxes()) box.DialogResult = DialogResult.OK; });
+                // Operations left running would report to the window after it has gone.
+                Ui(() => Form.CommHandler.ClearAllOperations());
+                for (int quiet = 0; quiet < 3; quiet++)
+                {
+                    Thread.Sleep(100);
+                    if (Ui(() => MessageBoxes().Select(box => box.DialogResult = DialogResult.OK).Count()) > 0)
+                        quiet = 0;
+                }
                 Ui(() => Form.Close());
             }
             catch (Exception)
