@@ -398,8 +398,8 @@ namespace Veldelor.RtuTerminal.Controls
             settings.Top = label.Height;
 
             this.mMacrosEditor = new MacrosEditor();
-            this.mMacrosEditor.FormClosing += new FormClosingEventHandler(this.PersistentDialog_FormClosing);
             this.mMacrosEditor.FormClosing += new FormClosingEventHandler(this.mMacrosEditor_FormClosing);
+            this.mMacrosEditor.FormClosing += new FormClosingEventHandler(this.PersistentDialog_FormClosing);
 
             // The field starts as false, so this assignment runs OnOnlineChanged and tries to
             // connect every filter in the handler that exists at this point. It also checks the
@@ -473,9 +473,9 @@ namespace Veldelor.RtuTerminal.Controls
         /// </param>
         private void mMacrosEditor_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // This runs on every close, including the hide done by PersistentDialog_FormClosing.
-            // The editor's list replaces the current macros each time, and the two lists may be
-            // the same object; see mnuMacrosEdit_Click.
+            // This runs on every close, including the hide done by PersistentDialog_FormClosing,
+            // and before it, so the save there holds the edited macros. The editor's list (its own
+            // copy; see mnuMacrosEdit_Click) replaces the current macros each time.
             this.Macros.Clear();
             this.Macros.AddRange(((MacrosEditor)sender).Macros);
             this.RefreshMacros();
@@ -1614,7 +1614,7 @@ namespace Veldelor.RtuTerminal.Controls
             // before buffering and before it reaches the console.
             var debugFilter = new DelegateFilter(
                 null,
-                new Func<FilterException, bool>(TerminalMain.HandleError),
+                new Func<FilterException, bool>(this.HandleError),
                 null,
                 this.StackAltered,
                 this.FilterStateChanged);
@@ -1644,12 +1644,14 @@ namespace Veldelor.RtuTerminal.Controls
         }
 
         /// <summary>
-        /// Handles filter <see cref="FilterException"/>s.
+        /// Handles filter <see cref="FilterException"/>s. The message is shown on the window's
+        /// thread (<see cref="ShowError"/>), as a message box run on a communication thread hangs
+        /// the window under Mono.
         /// </summary>
         /// <param name="exp">
         /// The exp.
         /// </param>
-        private static bool HandleError(FilterException exp)
+        private bool HandleError(FilterException exp)
         {
             if (exp.InnerException != null)
             {
@@ -1662,17 +1664,35 @@ namespace Veldelor.RtuTerminal.Controls
                 }
                 catch (ConnectionException cExp)
                 {
-                    MessageBox.Show(string.Format(CONNECTION_ERROR, cExp.Message, exp.Instance));
+                    this.ShowError(string.Format(CONNECTION_ERROR, cExp.Message, exp.Instance));
                 }
                 catch (Exception err)
                 {
-                    MessageBox.Show(string.Format(UNKNOWN_ERROR, err.Message));
+                    this.ShowError(string.Format(UNKNOWN_ERROR, err.Message));
                 }
             }
 
             // Returning true is assumed to mark the error as handled for the filter stack. This
             // handler returns true in every case, including when there is no inner exception.
             return true;
+        }
+
+        /// <summary>
+        /// Shows an error message on the window's thread. Once the window handle has gone the
+        /// message is dropped, as in <see cref="StackAltered(bool, Filter, Filter)"/>.
+        /// </summary>
+        /// <param name="text">
+        /// The message.
+        /// </param>
+        private void ShowError(string text)
+        {
+            try
+            {
+                this.BeginInvoke((Action)(() => MessageBox.Show(text)));
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         /// <summary>
@@ -1780,7 +1800,7 @@ namespace Veldelor.RtuTerminal.Controls
                 foreach (ConnectionView cview
                     in this.pnlHardware.Controls.OfType<ConnectionView>())
                 {
-                    if (cview.Connection.Connected == ConnectionState.Connected)
+                    if (cview.Connection.Connected == ConnectionState.Ready)
                     {
                         onlineCount++;
                     }
@@ -1851,6 +1871,7 @@ namespace Veldelor.RtuTerminal.Controls
             // output keeps its trace and extra-info filters.
             Filter previousLowerFilter = this.CommHandler.DefaultUpwardsFilter;
             this.CommHandler = new CommunicationsHandler();
+            this.SetCommHandlerEvents();
             this.CommHandler.DefaultUpwardsFilter = previousLowerFilter;
             // This fallback handler has no stream-switch or exit events wired and does not echo
             // commands. Only a successful load installs the fully wired handler.
@@ -1893,7 +1914,7 @@ namespace Veldelor.RtuTerminal.Controls
             // The tracer is reconnected only if it was connected before. Changing TraceTarget
             // while disconnected avoids writing to the old target, and the tracer reopens on the
             // new one.
-            bool connected = this.mTracer.Connected == ConnectionState.Connected;
+            bool connected = this.mTracer.Connected == ConnectionState.Ready;
             this.mTracer.Disconnect();
             this.mTracer.TraceTarget = this.Terminal.TraceTarget;
             if (connected)
@@ -1947,7 +1968,7 @@ namespace Veldelor.RtuTerminal.Controls
             fHandler.Save();
 
             // Save the macros
-            this.SaveMacros(this.Macros, Application.StartupPath + "\\Macros.xml");
+            this.SaveMacros(this.Macros, Path.Combine(Application.StartupPath, "Macros.xml"));
         }
 
         /// <summary>
@@ -2036,7 +2057,7 @@ namespace Veldelor.RtuTerminal.Controls
             this.RefreshConnectionFilters();
 
             this.Macros.Clear();
-            this.Macros.AddRange(this.LoadMacros(Application.StartupPath + "\\Macros.xml"));
+            this.Macros.AddRange(this.LoadMacros(Path.Combine(Application.StartupPath, "Macros.xml")));
 
             // Special command handling always starts off after a load. The direct call keeps the
             // handler in step, because setting Checked to a value it already holds raises no
@@ -2368,7 +2389,7 @@ namespace Veldelor.RtuTerminal.Controls
                 // A connection is disconnected before it is opened in the property grid, so its
                 // settings are not changed while it is in use. Closing the settings dialog
                 // reconnects it.
-                if (connection.Connected != ConnectionState.Disconnected)
+                if (connection.Connected != ConnectionState.Closed)
                 {
                     connection.Disconnect();
                 }
