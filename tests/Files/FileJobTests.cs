@@ -50,7 +50,7 @@ namespace Veldelor.Tests.Files
             {
                 File.WriteAllBytes(Pc("data.bin"), Bytes(300));
 
-                var terminal = new Terminal(rtu.Port);
+                var terminal = new ConsoleChain(rtu.Port);
                 terminal.Type("\\PUT " + Pc("data.bin") + " C:\\");
 
                 // A target ending in a backslash takes the file's (short) name; the PC pads the last
@@ -69,7 +69,7 @@ namespace Veldelor.Tests.Files
                 File.WriteAllBytes(Pc("Project Files/measurement log.data"), Bytes(200));
                 File.WriteAllBytes(Pc("Project Files/configuration/a.cfg"), Bytes(128));
 
-                new Terminal(rtu.Port).Type("\\PUT \"" + Pc("Project Files") + "\" C:\\DST");
+                new ConsoleChain(rtu.Port).Type("\\PUT \"" + Pc("Project Files") + "\" C:\\DST");
 
                 string target = Path.Combine(rtu.Folder, "DST", "PROJEC~1");
                 Assert.Equal(Padded(Bytes(200), (byte)'\n'), File.ReadAllBytes(Path.Combine(target, "MEASUR~1.DAT")));
@@ -84,7 +84,7 @@ namespace Veldelor.Tests.Files
             {
                 File.WriteAllBytes(Path.Combine(rtu.Folder, "DATA.BIN"), Bytes(300));
 
-                var terminal = new Terminal(rtu.Port);
+                var terminal = new ConsoleChain(rtu.Port);
                 terminal.Type("\\GET C:\\DATA.BIN " + mPc + "/");
 
                 // The stand-in pads with SUB; an unacknowledged block would come again and be written twice.
@@ -105,7 +105,7 @@ namespace Veldelor.Tests.Files
                 File.WriteAllText(Path.Combine(rtu.Folder, "TMP", "A.LOG"), "a");
                 File.WriteAllText(Path.Combine(rtu.Folder, "TMP", "C.TXT"), "c");
 
-                var terminal = new Terminal(rtu.Port);
+                var terminal = new ConsoleChain(rtu.Port);
                 terminal.Type(command);
 
                 Assert.True(File.Exists(Path.Combine(rtu.Folder, made)) || Directory.Exists(Path.Combine(rtu.Folder, made)), terminal.Output);
@@ -121,7 +121,7 @@ namespace Veldelor.Tests.Files
             {
                 File.WriteAllBytes(Pc("data.bin"), Bytes(1000));
 
-                var terminal = new Terminal(rtu.Port);
+                var terminal = new ConsoleChain(rtu.Port);
                 terminal.Type("\\TFTP PATH tftp");
                 terminal.Type("\\TFTP IP 127.0.0.1");
                 terminal.Type("\\TFTP PORT " + tftp.Port);
@@ -146,7 +146,7 @@ namespace Veldelor.Tests.Files
             {
                 File.WriteAllBytes(Pc("data.bin"), Bytes(10));
 
-                var terminal = new Terminal(rtu.Port);
+                var terminal = new ConsoleChain(rtu.Port);
                 terminal.Type("\\TFTP PORT " + tftp.Port);
                 terminal.Type(string.Format(command, Pc(local)));
 
@@ -163,7 +163,7 @@ namespace Veldelor.Tests.Files
             {
                 File.WriteAllBytes(Pc("big.bin"), Bytes(64 * 1024));
 
-                var terminal = new Terminal(rtu.Port);
+                var terminal = new ConsoleChain(rtu.Port);
                 terminal.Type("\\PUT " + Pc("big.bin") + " C:\\BIG.BIN", false);
                 for (int waited = 0; (terminal.Comm.CurrentOperation == null || terminal.Comm.CurrentOperation.Progress == 0) && waited < 10000; waited += 10)
                     Thread.Sleep(10);

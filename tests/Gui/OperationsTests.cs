@@ -17,13 +17,13 @@ namespace Veldelor.Tests.Gui
             using (var rtu = new StandIn())
             using (var window = new MainWindow(rtu.Port))
             {
-                File.WriteAllBytes(Path.Combine(rtu.Folder, "BIG.BIN"), new byte[2000]);
+                File.WriteAllBytes(Path.Combine(rtu.Folder, "BIG.BIN"), new byte[300000]);
                 window.Click("tsbOperations");
                 Assert.True(window.Ui(() => window.Get<Form>("mOperationsDialog").Visible));
 
                 window.Ui(() =>
                 {
-                    var receive = (OperationFilter)window.Call("CreateFileReceiver", "BIG.BIN", Path.Combine(window.Folder, "BIG.BIN"), 2000L);
+                    var receive = (OperationFilter)window.Call("CreateFileReceiver", "BIG.BIN", Path.Combine(window.Folder, "BIG.BIN"), 300000L);
                     window.Form.CommHandler.EnqueueOperation(receive);
                     window.Form.CommHandler.DoOperations();
                 });

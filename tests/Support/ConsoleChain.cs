@@ -12,11 +12,11 @@ namespace Veldelor.Tests.Support
     /// on a TCP link to 127.0.0.1:port, connected. Type feeds a line to the command handler the way
     /// the program's read loop does; Output holds what the program would print.
     /// </summary>
-    public sealed class Terminal
+    public sealed class ConsoleChain
     {
         private readonly StringBuilder mOutput = new StringBuilder();
 
-        public Terminal(int port)
+        public ConsoleChain(int port)
         {
             Comm = new CommunicationsHandler();
             Comm.TopFilter.DownwardsFilter = new TcpComm("127.0.0.1", port);
