@@ -1342,7 +1342,7 @@ namespace Veldelor.RtuTerminal.Comm
                                         // Only rooted DOS paths (a drive or a leading backslash)
                                         // are accepted. A relative name is refused with help
                                         // instead of going to the DOS delete.
-                                        if (Regex.IsMatch(arguments[1], @"^([a-zA-Z]:|\\)"))
+                                        if (PathConversion.IsDosPathRooted(arguments[1]))
                                         {
                                             opFilter = new DosPatternDelete(null, arguments[1]);
                                             break;
@@ -1363,7 +1363,7 @@ namespace Veldelor.RtuTerminal.Comm
                                 {
                                     if (arguments.Length == 2)
                                     {
-                                        if (Regex.IsMatch(arguments[1], @"^([a-zA-Z]:|\\)"))
+                                        if (PathConversion.IsDosPathRooted(arguments[1]))
                                         {
                                             opFilter = new DosDirectoryCreateStructure(null, arguments[1]);
                                             break;

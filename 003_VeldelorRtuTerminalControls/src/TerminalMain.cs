@@ -747,8 +747,9 @@ namespace Veldelor.RtuTerminal.Controls
                 foreach (string path in (string[])e.Data.GetData(DataFormats.FileDrop))
                 {
                     // Dropped items are sent under their short 8.3 names into the RTU folder. For
-                    // example, "C:\Data\LongName.txt" becomes "<folder>\LONGNA~1.TXT". Paths that
-                    // are neither a file nor a directory are skipped.
+                    // example, "C:\Data\LongName.txt" becomes "<folder>\LONGNA~1.TXT"; a folder
+                    // goes to the RTU folder itself, as DosDirectorySender appends its name. Paths
+                    // that are neither a file nor a directory are skipped.
                     string shortFile = PathConversion.GetPathShortName(path);
                     string destFile = appendDirName + Path.GetFileName(shortFile);
 
@@ -759,7 +760,7 @@ namespace Veldelor.RtuTerminal.Controls
                     }
                     else if (Directory.Exists(path))
                     {
-                        ops.Add(this.CreateCopyDirectory(path, destFile));
+                        ops.Add(this.CreateCopyDirectory(path, appendDirName));
                     }
                 }
 
@@ -3100,6 +3101,7 @@ namespace Veldelor.RtuTerminal.Controls
             this.btnRefreshFB.Name = "btnRefreshFB";
             this.btnRefreshFB.Size = new System.Drawing.Size(92, 22);
             this.btnRefreshFB.Text = "Refresh [Ctrl-R]";
+            this.btnRefreshFB.Click += new System.EventHandler(this.tsbRefresh_Click);
             // 
             // btnRename
             // 
@@ -3278,9 +3280,9 @@ namespace Veldelor.RtuTerminal.Controls
             }
 
             string restoreRoot = null;
-            if (Path.IsPathRooted(currentPath))
+            if (PathConversion.IsDosPathRooted(currentPath))
             {
-                restoreRoot = Path.GetPathRoot(currentPath);
+                restoreRoot = PathConversion.GetDosPathRoot(currentPath);
             }
 
             var folderBrowser = new FolderBrowser(currentPath, restoreRoot);
@@ -3341,12 +3343,6 @@ namespace Veldelor.RtuTerminal.Controls
                 // The local destination is the target folder plus the RTU file's name. For
                 // example, "C:\IN\" and "CFG.DAT" give "C:\IN\CFG.DAT".
                 FileHandler cHandler = this.CreateFileReceiver(fileObj.FullName, basePath + fileObj.Name, fileObj.Size);
-
-                // Add event for progress report form updating.
-                cHandler.ProgressChanged += new ProgressChangedEventHandler(FileReceiver_Progress);
-                cHandler.Completed += new EventHandler(FileReceiver_Completed);
-                cHandler.Initialized += new EventHandler(FileReceiver_Initialized);
-
                 this.CommHandler.EnqueueOperation(cHandler);
             }
         }
@@ -3533,12 +3529,14 @@ namespace Veldelor.RtuTerminal.Controls
             // The current directory takes priority. Typed path text is used only when the caller
             // allows it and the text is rooted. Otherwise the call throws
             // InvalidOperationException, which callers turn into the no-directory message.
+            // The RTU's paths are DOS paths, with backslashes whatever the PC's are.
+            bool rtu = fb == this.fbRTU;
             string dirName;
             if (fb.CurrentDirectory != null)
             {
                 dirName = fb.CurrentDirectory.FullName;
             }
-            else if (Path.IsPathRooted(fb.CustomPathText) && useCustomDirText != false)
+            else if ((rtu ? PathConversion.IsDosPathRooted(fb.CustomPathText) : Path.IsPathRooted(fb.CustomPathText)) && useCustomDirText != false)
             {
                 dirName = fb.CustomPathText;
             }
@@ -3549,7 +3547,8 @@ namespace Veldelor.RtuTerminal.Controls
 
             // Exactly one separator is left at the end, so callers can append a bare name. For
             // example, "C:\DATA\" and "C:\DATA" both become "C:\DATA\".
-            dirName = dirName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            char separator = rtu ? '\\' : Path.DirectorySeparatorChar;
+            dirName = dirName.TrimEnd(separator) + separator;
             return dirName;
         }
 
@@ -4129,16 +4128,18 @@ namespace Veldelor.RtuTerminal.Controls
         /// </param>
         private void RefreshPCDirectory(string path)
         {
-            // One trailing backslash is enforced so that directory keys are consistent. For
-            // example, "C:\DATA" becomes "C:\DATA\".
-            path = path.TrimEnd('\\') + '\\';
+            // One trailing separator is enforced so that directory keys are consistent. For
+            // example, "C:\DATA" becomes "C:\DATA\" (under Mono "/tmp" becomes "/tmp/").
+            char separator = Path.DirectorySeparatorChar;
+            path = path.TrimEnd(separator) + separator;
             this.mPCCurrentFileSystem = new FileSystem();
 
             // The separator is removed again before taking the parent and the name, so that
-            // GetFileName returns the folder name and not an empty string.
-            string parentPath = Path.GetDirectoryName(path.TrimEnd('\\'));
+            // GetFileName returns the folder name and not an empty string. A root has no parent
+            // (Mono's "/" would leave nothing to take one from).
+            string parentPath = path.Length > 1 ? Path.GetDirectoryName(path.TrimEnd(separator)) : null;
 
-            string dirName = Path.GetFileName(path.TrimEnd('\\'));
+            string dirName = Path.GetFileName(path.TrimEnd(separator));
             var dirObj = new DirectoryObject(dirName, path, DateTime.Now, parentPath);
             this.mPCCurrentFileSystem.AddDirectory(dirObj);
             var currentDir = new DirectoryInfo(path);
@@ -4226,10 +4227,7 @@ namespace Veldelor.RtuTerminal.Controls
         {
             this.BeginInvoke((Action)(() =>
                 {
-                    // The initialized event is keyed by Identifier, while the later progress and
-                    // completion events are keyed by LocalFile. Row colours match only if both
-                    // give the same path.
-                    this.fbPC.UpdateRowColor(((FileHandler)sender).Identifier, Color.LimeGreen);
+                    this.fbPC.UpdateRowColor(((FileHandler)sender).LocalFile, Color.LimeGreen);
                 }));
         }
 
@@ -4285,7 +4283,7 @@ namespace Veldelor.RtuTerminal.Controls
         {
             this.BeginInvoke((Action)(() =>
                 {
-                    this.fbRTU.UpdateRowColor(((FileHandler)sender).LocalFile, Color.LimeGreen);
+                    this.fbRTU.UpdateRowColor(((FileHandler)sender).RemoteFile, Color.LimeGreen);
                 }));
         }
 
@@ -4441,6 +4439,20 @@ namespace Veldelor.RtuTerminal.Controls
         }
 
         /// <summary>
+        /// Toolstrip button for the toolbar to refresh the focused file browser, as Ctrl+R does.
+        /// </summary>
+        /// <param name="sender">
+        /// The sender.
+        /// </param>
+        /// <param name="e">
+        /// The e.
+        /// </param>
+        private void tsbRefresh_Click(object sender, EventArgs e)
+        {
+            this.mActionRefreshView();
+        }
+
+        /// <summary>
         /// The tsb new folder_ click.
         /// </summary>
         /// <param name="sender">
@@ -4506,7 +4518,7 @@ namespace Veldelor.RtuTerminal.Controls
                 {
                     // GetPathRoot throws on invalid characters, and that case is treated the same
                     // as an unrooted path.
-                    restoreRoot = Path.GetPathRoot(e.Value);
+                    restoreRoot = PathConversion.GetDosPathRoot(e.Value);
                 }
                 catch
                 {

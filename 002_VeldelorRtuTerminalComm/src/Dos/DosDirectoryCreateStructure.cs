@@ -28,9 +28,8 @@ namespace Veldelor.RtuTerminal.Comm.Dos
             private set
             {
                 // The message names "directoryName" as the parameter, although the argument
-                // checked is the value set on DirectoryPath. A DOS path is rooted by a drive or a
-                // leading backslash, on any PC (Path.IsPathRooted knows only the PC's own paths).
-                if (!System.Text.RegularExpressions.Regex.IsMatch(value, @"^([a-zA-Z]:|\\)"))
+                // checked is the value set on DirectoryPath, a DOS path whatever the PC's are.
+                if (!PathConversion.IsDosPathRooted(value))
                 {
                     throw new ArgumentException("The directory name must be rooted", "directoryName");
                 }

@@ -90,8 +90,10 @@ namespace Veldelor.RtuTerminal.Comm.RtuFolders {
             if (path != null) {
                 if (RootDirectory == null) {
                     // The first listing fixes the root; later listings add to mCurrentParent set
-                    // by GetNextDirectory.
-                    this.RootDirectory = new RtuDirectory(Path.GetFileName(path.TrimEnd('\\')), path, DateTime.UtcNow);
+                    // by GetNextDirectory. Its name follows the last DOS backslash, whatever the PC's
+                    // separator.
+                    string name = path.TrimEnd('\\');
+                    this.RootDirectory = new RtuDirectory(name.Substring(name.LastIndexOf('\\') + 1), path, DateTime.UtcNow);
                     mCurrentParent = this.RootDirectory;
                 }
                 foreach (RtuFile f in files) {

@@ -48,6 +48,12 @@ namespace Veldelor.RtuTerminal.Controls.Browsing
         private bool mFilling;
 
         /// <summary>
+        /// True while the second press of a double click is handled: it opens a row, and the
+        /// check box the list toggles with it is put back.
+        /// </summary>
+        private bool mDoubleClicking;
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="FileBrowser"/> class.
         /// </summary>
         public FileBrowser()
@@ -71,11 +77,14 @@ namespace Veldelor.RtuTerminal.Controls.Browsing
             this.lvwItems.Columns.Add("Size", 70, HorizontalAlignment.Right);
             this.lvwItems.Columns.Add("Modified", 120);
             this.colStatus = this.lvwItems.Columns.Add("Status", 50);
+            this.lvwItems.MouseDown += (sender, e) => this.mDoubleClicking = e.Clicks > 1;
+            this.lvwItems.MouseUp += (sender, e) => this.mDoubleClicking = false;
             this.lvwItems.ItemChecked += this.lvwItems_ItemChecked;
             this.lvwItems.ItemActivate += this.lvwItems_ItemActivate;
 
-            // Drops land on the list, which covers the control, so they are passed on as the
-            // control's own.
+            // Dragged rows go as a file drop of their paths. Drops land on the list, which covers
+            // the control, so they are passed on as the control's own.
+            this.lvwItems.ItemDrag += this.lvwItems_ItemDrag;
             this.lvwItems.DragOver += (sender, e) => this.OnDragOver(e);
             this.lvwItems.DragDrop += (sender, e) => this.OnDragDrop(e);
 
@@ -147,7 +156,7 @@ namespace Veldelor.RtuTerminal.Controls.Browsing
                     this.cbxPath.Text = value.FullName;
                     if (value.Parent != null)
                     {
-                        this.lvwItems.Items.Add(new ListViewItem(PARENT_ROW));
+                        this.lvwItems.Items.Add(new ListViewItem(new[] { PARENT_ROW, string.Empty, string.Empty, string.Empty }));
                     }
 
                     foreach (DirectoryObject dir in value.System.GetChildDirectories(value.FullName))
@@ -416,6 +425,13 @@ namespace Veldelor.RtuTerminal.Controls.Browsing
         /// <param name="e">The event data.</param>
         private void lvwItems_ItemChecked(object sender, ItemCheckedEventArgs e)
         {
+            if (this.mDoubleClicking)
+            {
+                this.mDoubleClicking = false;
+                e.Item.Checked = !e.Item.Checked;
+                return;
+            }
+
             var entry = e.Item.Tag as PathObject;
             if (this.mFilling || entry == null)
             {
@@ -427,6 +443,20 @@ namespace Veldelor.RtuTerminal.Controls.Browsing
             if (e.Item.Checked)
             {
                 this.SavedCheckedPaths.Add(entry.FullName);
+            }
+        }
+
+        /// <summary>
+        /// Drags the selected rows as a file drop of their full paths.
+        /// </summary>
+        /// <param name="sender">The sender.</param>
+        /// <param name="e">The event data.</param>
+        private void lvwItems_ItemDrag(object sender, ItemDragEventArgs e)
+        {
+            string[] paths = this.lvwItems.SelectedItems.Cast<ListViewItem>().Select(i => i.Tag).OfType<PathObject>().Select(p => p.FullName).ToArray();
+            if (paths.Length > 0)
+            {
+                this.DoDragDrop(new DataObject(DataFormats.FileDrop, paths), DragDropEffects.Copy);
             }
         }
 

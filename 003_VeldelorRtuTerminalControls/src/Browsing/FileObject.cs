@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 namespace Veldelor.RtuTerminal.Controls.Browsing
 {
@@ -60,12 +61,13 @@ namespace Veldelor.RtuTerminal.Controls.Browsing
             get 
             {
                 string tmp = "";
-                // Adds a backslash only when Parent lacks one, so "C:\" plus "x.log" gives
-                // "C:\x.log" and not "C:\\x.log"; a null Parent yields just Name.
+                // Adds a backslash only when Parent ends in no separator, so "C:\" plus "x.log"
+                // gives "C:\x.log" and not "C:\\x.log", and a PC folder's own separator (under
+                // Mono "/tmp/") is kept; a null Parent yields just Name.
                 if (Parent != null)
                 {
                     tmp = Parent;
-                    if (!tmp.EndsWith(@"\"))
+                    if (!tmp.EndsWith(@"\") && !tmp.EndsWith(Path.DirectorySeparatorChar.ToString()))
                         tmp += @"\";
                 }
                 tmp += Name;
