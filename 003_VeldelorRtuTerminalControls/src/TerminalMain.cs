@@ -3860,8 +3860,10 @@ namespace Veldelor.RtuTerminal.Controls
         /// </returns>
         private static IEnumerable<string> RemoveSavedCheckedPath(string directoryName, FileBrowser fb)
         {
-            // Trim extra path separator to avoid trimming possible root dir.
-            directoryName = directoryName.TrimEnd('\\');
+            // Trim extra path separator to avoid trimming possible root dir. An RTU (DOS) path
+            // takes backslashes, a PC path the PC's separator (under Mono "/").
+            char separator = PathConversion.IsDosPathRooted(directoryName) ? '\\' : Path.DirectorySeparatorChar;
+            directoryName = directoryName.TrimEnd(separator);
 
             // Enumeration problem, separate the queries and the call
             // to RemoveAll. Then return the initial query information.
@@ -3870,10 +3872,10 @@ namespace Veldelor.RtuTerminal.Controls
             // separator is appended so that "C:\LOG" does not match "C:\LOGS". The matches are
             // collected before RemoveAll because the list cannot be changed while it is being
             // enumerated.
-            ret.AddRange(fb.SavedCheckedPaths.Where(path => path.StartsWith(directoryName + "\\", StringComparison.CurrentCultureIgnoreCase)
+            ret.AddRange(fb.SavedCheckedPaths.Where(path => path.StartsWith(directoryName + separator, StringComparison.CurrentCultureIgnoreCase)
                 || path.Equals(directoryName, StringComparison.CurrentCultureIgnoreCase)));
             fb.SavedCheckedPaths.RemoveAll(
-                path => path.StartsWith(directoryName + "\\", StringComparison.CurrentCultureIgnoreCase)
+                path => path.StartsWith(directoryName + separator, StringComparison.CurrentCultureIgnoreCase)
                     || path.Equals(directoryName, StringComparison.CurrentCultureIgnoreCase));
 
             return ret;
@@ -4091,9 +4093,9 @@ namespace Veldelor.RtuTerminal.Controls
         private void RefreshRTUDirectory(string path)
         {
             DirectoryObject dirObj;
-            // A path that is not in the last listing clears the pane instead of keeping stale
-            // contents.
-            if (this.mRTUFileSystem.Directories.TryGetValue(path, out dirObj))
+            // A path that is not in the last listing, or none (a listing that named no
+            // directory), clears the pane instead of keeping stale contents.
+            if (path != null && this.mRTUFileSystem.Directories.TryGetValue(path, out dirObj))
             {
                 this.fbRTU.CurrentDirectory = dirObj;
             }
