@@ -140,10 +140,13 @@ namespace Veldelor.RtuTerminal.Comm.Dos {
 
         private FSM<IEnumerable<byte>>.StateFn ReceivingData(IEnumerable<byte> data) {
             // A single byte 3 from the XModem layer means the transfer finished; a single byte 4
-            // means it failed.
+            // means it failed. After the transfer the unit prints its prompt, which is waited
+            // for (as the sender does), so the next operation does not take it for its own.
             if ((data.Count() == 1) && (data.First() == 3)) {
                 this.mDestinationFile.Close();
-                return null;
+                this.ClearReceiveBuffer();
+                this.DownwardsFilter = this.OriginalFilter;
+                return this.WaitingForPrompt;
             }
             else if ((data.Count() == 1) && (data.First() == 4)) {
                 this.Cancel(new OperationCancelledReason(CancelReason.InvalidResponse, "The XModem transfer failed"));
@@ -163,6 +166,13 @@ namespace Veldelor.RtuTerminal.Comm.Dos {
                 this.OnProgressChanged(this.ExpectedSourceSize, this.BytesCopied);
             }
             return this.ReceivingData;
+        }
+
+        private FSM<IEnumerable<byte>>.StateFn WaitingForPrompt(IEnumerable<byte> data) {
+            if (DosSystemModeFilter.DeterminePrompt(GetReceiveBufferString()) != APPModeEnum.Other) {
+                return null;
+            }
+            return this.WaitingForPrompt;
         }
 
         public override string ToString() {
