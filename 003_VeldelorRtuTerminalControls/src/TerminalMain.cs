@@ -4518,8 +4518,8 @@ namespace Veldelor.RtuTerminal.Controls
                 string restoreRoot = string.Empty;
                 try
                 {
-                    // GetPathRoot throws on invalid characters, and that case is treated the same
-                    // as an unrooted path.
+                    // The root of the RTU's DOS path (a drive or a leading backslash); a failure
+                    // is treated the same as an unrooted path.
                     restoreRoot = PathConversion.GetDosPathRoot(e.Value);
                 }
                 catch
