@@ -78,7 +78,16 @@ namespace Veldelor.RtuTerminal.Comm
 		private void ReceiveCompleted(IAsyncResult result)
 		{
 			var stateObject = (BufferStateObject<TcpClient>)result.AsyncState;
-			var bytes = stateObject.Information.Client.EndReceive(result);
+			int bytes;
+			try
+			{
+				bytes = stateObject.Information.Client.EndReceive(result);
+			}
+			catch (Exception)
+			{
+				// Disconnect closed the client while its receive was pending.
+				return;
+			}
 			// Zero bytes means the client closed its end.
 			if (bytes == 0)
 			{
