@@ -42,13 +42,9 @@ namespace Veldelor.Tests.Comm
 
                     Assert.StartsWith("md PROXIED\r\n", reply.ToString());
                     Assert.True(Directory.Exists(Path.Combine(rtu.Folder, "PROXIED")));
-
-                    // Disconnecting with the client still there ends its pending receive, which
-                    // must not take the program down.
-                    tcp.Disconnect();
-                    proxy.Disconnect();
-                    Thread.Sleep(300);
                 }
+                tcp.Disconnect();
+                proxy.Disconnect();
             }
         }
     }

@@ -149,6 +149,9 @@ namespace Veldelor.Tests.Files
                 var terminal = new ConsoleChain(rtu.Port);
                 terminal.Type("\\TFTP PORT " + tftp.Port);
                 terminal.Type(string.Format(command, Pc(local)));
+                // The handler moves on before the cancel is reported and its reason recorded.
+                for (int waited = 0; terminal.Reason == null && waited < 5000; waited += 10)
+                    Thread.Sleep(10);
 
                 Assert.Equal(reason, terminal.Reason.Reason);
                 Assert.Equal(message, terminal.Reason.Information);
