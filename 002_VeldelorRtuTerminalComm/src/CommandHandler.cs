@@ -1386,7 +1386,7 @@ namespace Veldelor.RtuTerminal.Comm
                                         // Only the file-name parts are used, so any directory
                                         // given in either argument (after a DOS backslash) is
                                         // dropped.
-                                        opFilter = PromptArgumentCommand.CreateRenameFileCommand((string)null, this.TextEncoding, arguments[1].Substring(arguments[1].LastIndexOf('\\') + 1), arguments[2].Substring(arguments[2].LastIndexOf('\\') + 1), false);
+                                        opFilter = PromptArgumentCommand.CreateRenameFileCommand((string)null, this.TextEncoding, PathConversion.GetDosFileName(arguments[1]), PathConversion.GetDosFileName(arguments[2]), false);
                                         break;
                                     }
 

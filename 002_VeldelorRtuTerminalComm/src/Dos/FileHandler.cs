@@ -38,11 +38,11 @@ namespace Veldelor.RtuTerminal.Comm.Dos
                 // Make sure the local file is a filename
                 if(localFile.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    localFile += remoteFile.Substring(remoteFile.LastIndexOf('\\') + 1);
+                    localFile += PathConversion.GetDosFileName(remoteFile);
                 }
                 else if(string.IsNullOrEmpty(localFile))
                 {
-                    localFile = remoteFile.Substring(remoteFile.LastIndexOf('\\') + 1);
+                    localFile = PathConversion.GetDosFileName(remoteFile);
                 }
             }
             

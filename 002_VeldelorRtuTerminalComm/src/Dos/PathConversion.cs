@@ -30,6 +30,14 @@ namespace Veldelor.RtuTerminal.Comm.Dos {
         }
 
         /// <summary>
+        /// The name in an RTU (DOS) path after its last backslash; Path.GetFileName splits only at
+        /// the PC's own separators.
+        /// </summary>
+        public static string GetDosFileName(string path) {
+            return path.Substring(path.LastIndexOf('\\') + 1);
+        }
+
+        /// <summary>
         /// Whether an RTU (DOS) path is rooted by a drive or a leading backslash.
         /// </summary>
         public static bool IsDosPathRooted(string path) {

@@ -92,8 +92,7 @@ namespace Veldelor.RtuTerminal.Comm.RtuFolders {
                     // The first listing fixes the root; later listings add to mCurrentParent set
                     // by GetNextDirectory. Its name follows the last DOS backslash, whatever the PC's
                     // separator.
-                    string name = path.TrimEnd('\\');
-                    this.RootDirectory = new RtuDirectory(name.Substring(name.LastIndexOf('\\') + 1), path, DateTime.UtcNow);
+                    this.RootDirectory = new RtuDirectory(PathConversion.GetDosFileName(path.TrimEnd('\\')), path, DateTime.UtcNow);
                     mCurrentParent = this.RootDirectory;
                 }
                 foreach (RtuFile f in files) {
