@@ -113,7 +113,8 @@ namespace Veldelor.RtuTerminal.Controls
 
         /// <summary>
         /// Gives one character to the command handler, followed by an LF after a CR when
-        /// <see cref="SendLFWithCR"/> is set.
+        /// <see cref="SendLFWithCR"/> is set and the handler does not add one itself
+        /// (<see cref="OperationFilter.CrLf"/>, on for a TCP link).
         /// </summary>
         /// <param name="ch">The character.</param>
         private void Send(char ch)
@@ -124,7 +125,7 @@ namespace Veldelor.RtuTerminal.Controls
             }
 
             this.Handler.DoState(ch);
-            if (ch == '\r' && this.SendLFWithCR)
+            if (ch == '\r' && this.SendLFWithCR && !OperationFilter.CrLf)
             {
                 this.Handler.DoState('\n');
             }

@@ -1874,9 +1874,12 @@ namespace Veldelor.RtuTerminal.Controls
             this.CommHandler = new CommunicationsHandler();
             this.SetCommHandlerEvents();
             this.CommHandler.DefaultUpwardsFilter = previousLowerFilter;
-            // This fallback handler has no stream-switch or exit events wired and does not echo
-            // commands. Only a successful load installs the fully wired handler.
+            // The fallback handler is joined to the window as a loaded one is: it echoes commands,
+            // and \READ and \QUIT reach the window.
             var cHandler = new CommandHandler(this.CommHandler, Encoding.ASCII);
+            cHandler.EchoCommands = true;
+            cHandler.SwitchStreamRequested += this.CommandHandler_SwitchStreamRequested;
+            cHandler.ExitRequested += this.CommandHandler_ExitRequested;
             this.mTerminal.Handler = cHandler;
 
             // Each reset ends with an unconfigured serial connection as the only hardware filter.

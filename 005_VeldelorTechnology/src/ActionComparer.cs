@@ -12,10 +12,6 @@ namespace Veldelor.Technology
 
         public ActionComparer(Func<T, T, int> compare)
         {
-            if (compare == null)
-            {
-                throw new ArgumentNullException("compare");
-            }
             mCompare = compare;
         }
 

@@ -9,10 +9,6 @@ namespace Veldelor.Technology
     public class CollectionDictionary<KeyT, CollectionT, ValueT> : Dictionary<KeyT, CollectionT>
         where CollectionT : ICollection<ValueT>, new()
     {
-        public CollectionDictionary()
-        {
-        }
-
         public CollectionDictionary(IEqualityComparer<KeyT> comparer) : base(comparer)
         {
         }

@@ -9,7 +9,7 @@ namespace Veldelor.Technology.UI
     /// The owner-drawn tab button of a TabPanelPage. TabLayoutPanel lays it out, paints it and
     /// hit-tests it; it is not a control of its own.
     /// </summary>
-    public class TabPanelPageButton : IComparable<TabPanelPageButton>, IComparable
+    public class TabPanelPageButton : IComparable<TabPanelPageButton>
     {
         private const int BUTTON_HEIGHT = 20;
         private const int PADDING = 6;
@@ -110,11 +110,6 @@ namespace Veldelor.Technology.UI
         public int CompareTo(TabPanelPageButton other)
         {
             return (other == null) ? 1 : mId.CompareTo(other.mId);
-        }
-
-        int IComparable.CompareTo(object obj)
-        {
-            return CompareTo(obj as TabPanelPageButton);
         }
     }
 }

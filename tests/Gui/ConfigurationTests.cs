@@ -1,10 +1,16 @@
 namespace Veldelor.Tests.Gui
 {
+    using System;
+    using System.ComponentModel;
     using System.Configuration;
     using System.Drawing;
     using System.IO;
     using System.Linq;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Reflection;
     using System.Windows.Forms;
+    using System.Xml;
     using Veldelor.RtuTerminal.Comm;
     using Veldelor.RtuTerminal.Controls;
     using Veldelor.Tests.Support;
@@ -23,9 +29,11 @@ namespace Veldelor.Tests.Gui
                 Assert.True(window.Ui(() => window.Settings.Visible && window.Settings.Text == "Terminal"));
                 Assert.Equal(Color.Yellow.ToArgb(), window.Ui(() => window.Terminal.Pane.BackColor.ToArgb()));
 
+                Assert.NotEqual("255 255 0", SavedBackColor(window));
+
                 window.Ui(() => window.Settings.Close());
                 Assert.False(window.Ui(() => window.Settings.Visible));
-                Assert.Contains("b=\"0\"", File.ReadAllText(window.ConfigPath));
+                Assert.Equal("255 255 0", SavedBackColor(window));
             }
         }
 
@@ -69,6 +77,53 @@ namespace Veldelor.Tests.Gui
         }
 
         [Fact]
+        public void AfterResetAllBackslashCommandsAreEchoedAndReadAndQuitReachTheWindow()
+        {
+            using (var rtu = new StandIn())
+            using (var window = new MainWindow(rtu.Port))
+            {
+                string script = Path.Combine(window.Folder, "help.rtmf");
+                File.WriteAllText(script, "\\HELP\r\n");
+                window.Click("mnuDefaultAll");
+                window.Click("btnActivateSpecialCommands");
+
+                window.Type("\\read " + script + "\r");
+                Assert.True(MainWindow.WaitFor(() => window.Shown.Contains("List of commands")), window.Shown);
+                Assert.Contains("\\read " + script, window.Shown);
+
+                window.Type("\\quit\r");
+                Assert.True(MainWindow.WaitFor(() => !window.Ui(() => window.Get<ToolStripButton>("btnActivateSpecialCommands").Checked)));
+            }
+        }
+
+        [Fact]
+        public void ConnectionDialogLinksToTheAddressSetThereAndARefusedOneIsAHardwareError()
+        {
+            using (var rtu = new StandIn())
+            using (var second = new StandIn())
+            using (var window = new MainWindow(rtu.Port))
+            {
+                ConnectionView view = window.Ui(() => window.Get<FlowLayoutPanel>("pnlHardware").Controls.OfType<ConnectionView>().Single());
+                Assert.True(MainWindow.WaitFor(() => view.Connection.Connected == ConnectionState.Ready));
+
+                EditConnection(window, view, "127.0.0.1", second.Port);
+                Assert.True(MainWindow.WaitFor(() => view.Connection.Connected == ConnectionState.Ready));
+                Assert.Equal(second.Port, ((TcpComm)view.Connection).Port);
+                Assert.Contains("port=\"" + second.Port + "\"", File.ReadAllText(window.ConfigPath));
+
+                // A port nothing listens on. (Mono takes an empty address for this machine's own,
+                // which some machines leave unanswered for minutes.)
+                var closed = new TcpListener(IPAddress.Loopback, 0);
+                closed.Start();
+                int closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
+                closed.Stop();
+                EditConnection(window, view, "127.0.0.1", closedPort);
+                Assert.True(MainWindow.WaitFor(() => window.Ui(() => MainWindow.MessageBoxes().Any(box => Message(box).StartsWith("Hardware error")))));
+                Assert.True(MainWindow.WaitFor(() => view.Connection.Connected == ConnectionState.Closed));
+            }
+        }
+
+        [Fact]
         public void AfterResetAllTheOperationsViewStillFollowsTheOperations()
         {
             using (var rtu = new StandIn())
@@ -83,6 +138,37 @@ namespace Veldelor.Tests.Gui
                 Assert.True(window.Ui(() => window.Get<ToolStripButton>("tsbOperations").Checked));
                 Assert.True(MainWindow.WaitFor(() => OperationsTests.Rows(window).Length == 0));
             }
+        }
+
+        /// <summary>
+        /// Double-clicks the connection view, sets the address and port in the settings dialog it
+        /// opens and closes the dialog, as a user does.
+        /// </summary>
+        private static void EditConnection(MainWindow window, ConnectionView view, string host, int port)
+        {
+            window.Ui(() =>
+            {
+                typeof(Control).GetMethod("OnDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(view, new object[] { EventArgs.Empty });
+                object connection = window.Settings.MainControl.SelectedObject;
+                TypeDescriptor.GetProperties(connection)["Host"].SetValue(connection, host);
+                TypeDescriptor.GetProperties(connection)["Port"].SetValue(connection, port);
+                window.Settings.Close();
+            });
+        }
+
+        /// <summary>The text of a message box (Mono shows it as a form).</summary>
+        private static string Message(Form box)
+        {
+            return (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+        }
+
+        /// <summary>The r, g and b of the BackColor saved in the window's configuration.</summary>
+        private static string SavedBackColor(MainWindow window)
+        {
+            var saved = new XmlDocument();
+            saved.Load(window.ConfigPath);
+            var back = (XmlElement)saved.SelectSingleNode("//BackColor");
+            return back.GetAttribute("r") + " " + back.GetAttribute("g") + " " + back.GetAttribute("b");
         }
 
         /// <summary>The one connection the window's connection views show.</summary>

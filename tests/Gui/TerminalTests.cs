@@ -1,6 +1,9 @@
 namespace Veldelor.Tests.Gui
 {
     using System.IO;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Text;
     using System.Windows.Forms;
     using Veldelor.Tests.Support;
     using Xunit;
@@ -20,6 +23,29 @@ namespace Veldelor.Tests.Gui
                 Assert.Matches(@"TYPED +<DIR>", window.Shown);
                 Assert.True(Directory.Exists(Path.Combine(rtu.Folder, "TYPED")));
             }
+        }
+
+        [Fact]
+        public void SendLfWithCrOnATcpLinkSendsOneLfAfterTheCr()
+        {
+            var relay = new TcpListener(IPAddress.Loopback, 0);
+            relay.Start();
+            using (var window = new MainWindow(((IPEndPoint)relay.LocalEndpoint).Port))
+            using (TcpClient rtu = relay.AcceptTcpClient())
+            {
+                window.EditSetting("SendLFWithCR", true);
+                window.Type("md LF1\rx");
+
+                var received = new StringBuilder();
+                while (!received.ToString().EndsWith("x"))
+                {
+                    received.Append((char)rtu.GetStream().ReadByte());
+                }
+
+                Assert.Equal("md LF1\r\nx", received.ToString());
+            }
+
+            relay.Stop();
         }
 
         [Fact]
