@@ -13,9 +13,13 @@ namespace Veldelor.RtuTerminal.Comm
         /// <summary>
         /// Stores the state reported by the subclass, so ConnectedChanged fires only when that
         /// state actually differs from the current one.
+        /// Held under the filter's lock, which a connect completing on another thread
+        /// (TcpComm) waits for, so its state is not overwritten with the one returned here.
         /// </summary>
         public void Connect() {
-            Connected = HandleConnect();
+            lock (this) {
+                Connected = HandleConnect();
+            }
         }
 
         /// <summary>

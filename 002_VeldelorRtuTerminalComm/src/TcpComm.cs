@@ -104,6 +104,13 @@ namespace Veldelor.RtuTerminal.Comm
 
         private void ConnectComplete(IAsyncResult result)
         {
+            // A connect refused at once can end before Connect has stored HandleConnect's
+            // Connecting and its IAsyncResult; waiting for Connect's lock keeps them from
+            // overwriting what this sets.
+            lock (this)
+            {
+            }
+
             // Cleared first so HandleConnect may start a new attempt after this one ends, even on
             // failure.
             mAsyncConnect = null;

@@ -83,13 +83,14 @@ namespace Veldelor.Tests.Gui
             using (var window = new MainWindow(rtu.Port))
             {
                 string script = Path.Combine(window.Folder, "help.rtmf");
-                File.WriteAllText(script, "\\HELP\r\n");
+                File.WriteAllText(script, "\\HELP DELAY\r\n");
                 window.Click("mnuDefaultAll");
                 window.Click("btnActivateSpecialCommands");
 
                 window.Type("\\read " + script + "\r");
-                Assert.True(MainWindow.WaitFor(() => window.Shown.Contains("List of commands")), window.Shown);
+                Assert.True(MainWindow.WaitFor(() => window.Shown.Contains("Make a delay")), window.Shown);
                 Assert.Contains("\\read " + script, window.Shown);
+                Assert.True(MainWindow.WaitFor(() => window.Ui(() => window.Terminal.Enabled)));
 
                 window.Type("\\quit\r");
                 Assert.True(MainWindow.WaitFor(() => !window.Ui(() => window.Get<ToolStripButton>("btnActivateSpecialCommands").Checked)));
