@@ -62,7 +62,12 @@ namespace Veldelor.RtuTerminal.Comm.Dos
             mProcess.Exited += new EventHandler(Process_Exited);
             try
             {
-                mProcess.Start();
+                // The client can end before Start returns, and Process_Exited reads the output
+                // streams that Start makes; it waits for this lock.
+                lock (mProcess)
+                {
+                    mProcess.Start();
+                }
             }
             catch (Exception ex)
             {
@@ -72,6 +77,10 @@ namespace Veldelor.RtuTerminal.Comm.Dos
 
         private void Process_Exited(object sender, EventArgs e)
         {
+            lock (mProcess)
+            {
+            }
+
             string output = mProcess.StandardOutput.ReadToEnd() + mProcess.StandardError.ReadToEnd();
             // The client prints nothing when the transfer succeeds; an error the server answers
             // with ("Error code 1: File not found") is only printed, with exit code 0.
