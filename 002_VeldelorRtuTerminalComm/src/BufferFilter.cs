@@ -48,8 +48,12 @@ namespace Veldelor.RtuTerminal.Comm
 
 		public override void ClearSendBuffer()
 		{
-			mDataToSend.Clear();
-			mEchoBytes.Clear();
+			// The queue is shared with the timer's CheckToSend, which holds the echo list's lock.
+			lock (mEchoBytes)
+			{
+				mDataToSend.Clear();
+				mEchoBytes.Clear();
+			}
 			base.ClearSendBuffer();
 		}
 
@@ -57,17 +61,26 @@ namespace Veldelor.RtuTerminal.Comm
 		{
 			// The queue is copied and cleared first because SendData goes back into HandleSend,
 			// which queues the bytes again.
-			IEnumerable<byte> dataToSend = mDataToSend.ToArray();
-			mDataToSend.Clear();
-			mEchoBytes.Clear();
+			IEnumerable<byte> dataToSend;
+			lock (mEchoBytes)
+			{
+				dataToSend = mDataToSend.ToArray();
+				mDataToSend.Clear();
+				mEchoBytes.Clear();
+			}
 			SendData(dataToSend);
 		}
 
 		public override IEnumerable<byte> HandleSend(IEnumerable<byte> data)
 		{
-			foreach (var d in data)
+			// Queued under the echo list's lock, which the timer's CheckToSend holds while it
+			// takes bytes from the queue.
+			lock (mEchoBytes)
 			{
-				mDataToSend.Enqueue(d);
+				foreach (var d in data)
+				{
+					mDataToSend.Enqueue(d);
+				}
 			}
 			CheckToSend();
 			// An empty result stops the base class from sending anything itself, since CheckToSend
@@ -87,7 +100,7 @@ namespace Veldelor.RtuTerminal.Comm
 					{
 						KeyValuePair<DateTime, byte> echo = mEchoBytes[0];
 						newData = newData.SkipWhile(bt => !bt.Equals(echo.Value));
-						if (data.FirstOrDefault() != echo.Value)
+						if (newData.FirstOrDefault() != echo.Value)
 						{
 							break;
 						}

@@ -1443,16 +1443,17 @@ namespace Veldelor.RtuTerminal.Comm
                                 {
                                     if (arguments.Length == 1)
                                     {
-                                        // Connect failures are swallowed, so a failed CONNECT
-                                        // prints nothing.
+                                        // A failed connect is reported as an error, without the
+                                        // help that other failing commands get.
                                         try
                                         {
                                             var conFilter = CommHandler.Filters.OfType<ConnectionFilter>().LastOrDefault();
                                             conFilter.Connect();
                                             this.ReceiveText("Connected " + conFilter.ToString() + Environment.NewLine);
                                         }
-                                        catch (Exception)
+                                        catch (Exception ex)
                                         {
+                                            this.ReceiveError(string.Format("{0}: {1}", command, ex.Message), ex);
                                         }
 
                                         break;

@@ -112,9 +112,12 @@ namespace Veldelor.RtuTerminal.Comm
 
         private void mOpTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (CurrentOperation != null)
+            // Read once, so an operation that completes on another thread meanwhile is not lost
+            // between the check and the Tick.
+            var operation = CurrentOperation;
+            if (operation != null)
             {
-                CurrentOperation.Tick();
+                operation.Tick();
             }
         }
 
@@ -288,14 +291,19 @@ namespace Veldelor.RtuTerminal.Comm
         /// </summary>
         public void DoOperations()
         {
-            // Moves every waiting operation to the run list in order; the count is read outside
-            // the lock.
+            // Moves every waiting operation to the run list in order; the count is read again
+            // under the lock, as another thread may have emptied the list meanwhile.
             while (mOperations.Count > 0)
             {
                 OperationFilter opFilter;
 
                 lock (LockingObject)
                 {
+                    if (mOperations.Count == 0)
+                    {
+                        break;
+                    }
+
                     opFilter = mOperations.ElementAt(0);
 
                     mPerformOperations.Add(opFilter);
@@ -316,6 +324,12 @@ namespace Veldelor.RtuTerminal.Comm
 
                 lock (LockingObject)
                 {
+                    // Checked again under the lock, so two threads never both start an operation.
+                    if (CurrentOperation != null || mPerformOperations.Count == 0)
+                    {
+                        return false;
+                    }
+
                     CurrentOperation = mPerformOperations[0];
 
                     mPerformOperations.RemoveAt(0);
@@ -489,6 +503,13 @@ namespace Veldelor.RtuTerminal.Comm
 
                 Type type = Type.GetType(filterTypeName, false, true);
 
+                // Only a filter is made from the file; any other type named there is refused
+                // before a serializer is built for it.
+                if (!typeof(Filter).IsAssignableFrom(type))
+                {
+                    throw new XmlException(string.Format("{0} is not a filter.", filterTypeName));
+                }
+
                 subReader.Read();
 
                 XmlSerializer ser = new XmlSerializer(type);
@@ -598,20 +619,21 @@ namespace Veldelor.RtuTerminal.Comm
         {
             lock (LockingObject)
             {
+                // The queues are emptied first, so cancelling the current operation starts none of
+                // them; queued ones are dropped without a cancel event.
+                lock (mOperations)
+                {
+                    lock (mPerformOperations)
+                    {
+                        mPerformOperations.Clear();
+                        mOperations.Clear();
+                    }
+                }
+
                 if (CurrentOperation != null)
                 {
-                    // Only the current operation gets a cancel event; queued ones are dropped
-                    // without one, and nothing is cleared when no operation is running.
+                    // Only the current operation gets a cancel event.
                     CurrentOperation.Cancel(new OperationCancelledReason(CancelReason.UserRequest, "User request"));
-
-                    lock (mOperations)
-                    {
-                        lock (mPerformOperations)
-                        {
-                            mPerformOperations.Clear();
-                            mOperations.Clear();
-                        }
-                    }
                 }
             }
         }

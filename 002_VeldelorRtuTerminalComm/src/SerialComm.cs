@@ -396,16 +396,14 @@ namespace Veldelor.RtuTerminal.Comm
         Port.Parity = (Parity)Enum.Parse(
                                 typeof(Parity),
                                 subTreeReader.GetAttribute("parity"));
-        // The dataBits and dtrEnable values are read from reader, not from subTreeReader, so they
-        // come from whatever element that reader is on.
-        Port.DataBits = int.Parse(reader.GetAttribute("dataBits"));
+        Port.DataBits = int.Parse(subTreeReader.GetAttribute("dataBits"));
         Port.StopBits = (StopBits)Enum.Parse(
                                 typeof(StopBits),
                                 subTreeReader.GetAttribute("stopBits"));
         Port.Handshake = (Handshake)Enum.Parse(
                                 typeof(Handshake),
                                 subTreeReader.GetAttribute("handShake"));
-        Port.DtrEnable = bool.Parse(reader.GetAttribute("dtrEnable"));
+        Port.DtrEnable = bool.Parse(subTreeReader.GetAttribute("dtrEnable"));
       }
       catch (ArgumentNullException) 
       {

@@ -145,6 +145,12 @@ namespace Veldelor.RtuTerminal.Comm
 
                 this.ReceiveError(new Comm.FilterException(se.Message, se, this, false));
 
+                // The failed socket is closed; the next connect makes a new one.
+                if (mClient != null)
+                {
+                    mClient.Close();
+                }
+
                 Connected = ConnectionState.Closed;
             }
         }

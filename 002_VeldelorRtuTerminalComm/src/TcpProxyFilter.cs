@@ -20,6 +20,14 @@ namespace Veldelor.RtuTerminal.Comm
 		private readonly AsyncCallback mReceiveCallBack;
 			
 		
+		/// <summary>
+		/// For the serializer that loads a saved link; ReadXmlAttributes sets address and port.
+		/// </summary>
+		public TcpProxyFilter()
+			: this(IPAddress.Loopback, 0)
+		{
+		}
+
 		public TcpProxyFilter(IPAddress address, int port)
 		{
 			Address = address;
@@ -63,7 +71,11 @@ namespace Veldelor.RtuTerminal.Comm
 				{
 				}
 				// Accepting is re-armed after every attempt, including failed ones, so later
-				// clients can still connect.
+				// clients can still connect; a listener a later connect has replaced is not.
+				if (stateObject.Information != mListener)
+				{
+					return;
+				}
 				try
 				{
 					mListener.BeginAcceptTcpClient(mAcceptCallBack, stateObject);
@@ -85,14 +97,19 @@ namespace Veldelor.RtuTerminal.Comm
 			}
 			catch (Exception)
 			{
-				// Disconnect closed the client while its receive was pending.
+				// Disconnect closed the client while its receive was pending, or the client reset
+				// the connection.
 				return;
 			}
-			// Zero bytes means the client closed its end.
+			// Zero bytes means the client closed its end. It is dropped under the lock that
+			// HandleReceive sends under.
 			if (bytes == 0)
 			{
-				stateObject.Information.Client.Close();
-				mClient = null;
+				lock (mListener)
+				{
+					stateObject.Information.Client.Close();
+					mClient = null;
+				}
 			}
 			else
 			{
@@ -110,7 +127,14 @@ namespace Veldelor.RtuTerminal.Comm
 			{
 				if (mClient != null && mClient.Connected)
 				{
-					mClient.Client.Send(data.ToArray());
+					// A client that has dropped its end does not keep the data from going on.
+					try
+					{
+						mClient.Client.Send(data.ToArray());
+					}
+					catch (SocketException)
+					{
+					}
 				}
 			}
 			return base.HandleReceive(data);
@@ -119,7 +143,8 @@ namespace Veldelor.RtuTerminal.Comm
 		
 		protected override ConnectionState HandleConnect()
 		{
-			if (mListener != null && mListener.Server.Connected)
+			// A listening socket never counts as connected, so any earlier listener is stopped.
+			if (mListener != null)
 			{
 				mListener.Stop();
 			}
@@ -137,7 +162,11 @@ namespace Veldelor.RtuTerminal.Comm
 
 		protected override ConnectionState HandleDisconnect()
 		{
-			mListener.Stop();
+			// A proxy never connected has no listener.
+			if (mListener != null)
+			{
+				mListener.Stop();
+			}
 
 			try
 			{

@@ -50,9 +50,9 @@ namespace Veldelor.RtuTerminal.Comm
                 // Receive data is converted from code page 850 to the system default encoding
                 // before it is written, while sent data is written as raw bytes.
                 byte[] convertedData = Encoding.Convert(Encoding.GetEncoding(850), Encoding.Default, data.ToArray());
-                // The write length is the input byte count, not the converted length; both match
-                // only while the conversion keeps one byte per character.
-                mTraceFile.Write(convertedData, 0, data.Count());
+                // The whole converted text is written; a multi-byte default encoding makes it longer
+                // than the input.
+                mTraceFile.Write(convertedData, 0, convertedData.Length);
                 mTraceFile.Flush();
             }
             return base.HandleReceive(data);

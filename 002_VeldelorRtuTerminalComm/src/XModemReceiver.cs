@@ -35,6 +35,7 @@ namespace Veldelor.RtuTerminal.Comm
 		public void Initialize()
 		{
 			mTransferBegun = false;
+			mNAKTries = 0;
 			// XMODEM numbers blocks from 1.
 			mReceivedSectorNumber = 1;
 			SendInitialNAK();
@@ -132,12 +133,14 @@ namespace Veldelor.RtuTerminal.Comm
 				else if (Buffer[0] == EOT)
 				{
 					// EOT and CAN are only looked for when fewer than 132 bytes are buffered, and
-					// only at the start of the buffer.
+					// only at the start of the buffer; each is taken from it, so it is answered once.
+					Buffer.RemoveAt(0);
 					SendACK();
 					ReceiveDataUp(new byte[] { 0x03 });
 				}
 				else if (Buffer[0] == CAN)
 				{
+					Buffer.RemoveAt(0);
 					ReceiveDataUp(new byte[] { 0x04 });
 				}
 			}

@@ -114,6 +114,7 @@ namespace Veldelor.RtuTerminal.Comm
     public void Initialize()
     {
       mHasBeenFlushed = false;
+      mLastSectorNumber = 0;
       mCurrentState = XModemSenderState.WaitingForInitialNAK;
     }
 

@@ -3,6 +3,7 @@ namespace Veldelor.Tests.Comm
     using System;
     using System.IO;
     using System.Linq;
+    using System.Net;
     using System.Text;
     using Veldelor.RtuTerminal.Comm;
     using Veldelor.RtuTerminal.Controls;
@@ -30,22 +31,26 @@ namespace Veldelor.Tests.Comm
         }
 
         [Fact]
-        public void ConfigurationKeepsALinkOfTwoFiltersAndTheInfoSettings()
+        public void ConfigurationKeepsALinkOfThreeFiltersAndTheInfoSettings()
         {
             string path = Path.GetTempFileName();
             try
             {
                 var comm = new CommunicationsHandler();
                 comm.TopFilter.DownwardsFilter = new TracerFilter("trace.txt");
-                comm.TopFilter.DownwardsFilter.DownwardsFilter = new TcpComm("127.0.0.1", 5023);
+                comm.TopFilter.DownwardsFilter.DownwardsFilter = new TcpProxyFilter(IPAddress.Loopback, 5024);
+                comm.TopFilter.DownwardsFilter.DownwardsFilter.DownwardsFilter = new TcpComm("127.0.0.1", 5023);
                 var info = new ExtraInfoFilter(Encoding.UTF8) { TimeStampFormat = "HH:mm ", Active = true };
                 new ConfigFileHandler(path) { Terminal = new TerminalConfig(), Comm = comm, Files = new FilesConfig(), ExtraInfo = info }.Save();
 
                 var loaded = new ConfigFileHandler(path);
                 loaded.Load();
 
-                Assert.Equal(new[] { typeof(TracerFilter), typeof(TcpComm) }, loaded.Comm.Filters.Select(f => f.GetType()));
+                Assert.Equal(new[] { typeof(TracerFilter), typeof(TcpProxyFilter), typeof(TcpComm) }, loaded.Comm.Filters.Select(f => f.GetType()));
+                Assert.Equal(5024, loaded.Comm.Filters.OfType<TcpProxyFilter>().Single().Port);
                 Assert.Equal(5023, ((TcpComm)loaded.Comm.Filters.Last()).Port);
+                // As the window's reset does before the links were ever connected.
+                loaded.Comm.DisconnectAllFilters();
                 Assert.Equal("HH:mm ", loaded.ExtraInfo.TimeStampFormat);
                 Assert.True(loaded.ExtraInfo.Active);
             }

@@ -35,6 +35,30 @@ namespace Veldelor.Tests.Comm
         }
 
         [Fact]
+        public void ClearingAllOperationsCancelsTheRunningOneAndStartsNoneOfTheQueued()
+        {
+            var comm = new CommunicationsHandler();
+            comm.TopFilter.DownwardsFilter = new Filter();
+            var ops = new[] { new CharacterSender("a"), new CharacterSender("b"), new CharacterSender("c") };
+            var cancelled = new List<OperationFilter>();
+            comm.OperationCancelled += (s, e) => cancelled.Add(e.Value);
+            comm.EnqueueOperations(ops);
+            comm.DoOperations();
+            comm.EnqueueOperation(new CharacterSender("d"));
+
+            comm.ClearAllOperations();
+
+            Assert.Same(ops[0], Assert.Single(cancelled));
+            Assert.Null(comm.CurrentOperation);
+            Assert.Empty(comm.Operations);
+
+            // With nothing running, what is queued is dropped too.
+            comm.EnqueueOperations(new[] { new CharacterSender("e"), new CharacterSender("f") });
+            comm.ClearAllOperations();
+            Assert.Empty(comm.Operations);
+        }
+
+        [Fact]
         public void ATimedOutOperationIsCancelledOnceAndNeverCompletes()
         {
             var command = new PromptArgumentCommand("probe", false, "ver", 100);

@@ -26,6 +26,8 @@ namespace Veldelor.Tests.Comm
                 comm.TopFilter.DownwardsFilter = proxy;
                 proxy.DownwardsFilter = tcp;
                 proxy.Connect();
+                // Connecting again replaces the listener on the same port.
+                proxy.Connect();
                 tcp.Connect();
 
                 using (var client = new TcpClient("127.0.0.1", port))
