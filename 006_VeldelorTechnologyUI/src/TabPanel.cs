@@ -409,10 +409,9 @@ namespace Veldelor.Technology.UI
 
         private void btnClose_Click(object sender, EventArgs e)
         {
-            // Only closes when the first shown, unlocked page in MRU order is also the selected
-            // tab.
-            var TabToRemove = mTabsMRU.FirstOrDefault(pg => pg.IsShownInTabPanel && !pg.Locked);
-            if ((TabToRemove != null) && (!TabToRemove.Locked) && (TabToRemove == SelectedTab))
+            // Closes the selected tab unless it is locked.
+            var TabToRemove = SelectedTab;
+            if ((TabToRemove != null) && (!TabToRemove.Locked))
             {
                 CloseTab(TabToRemove, true);
             }

@@ -191,13 +191,21 @@ namespace Veldelor.Technology.UI
 
         private void TabForm_FormClosed(object sender, FormClosedEventArgs e)
         {
-            // A locked page cannot be closed, so closing its window docks it back; closes started
-            // from code clear the trigger flag and skip both.
+            // A locked page cannot be closed, so closing its window docks it back, as does a close
+            // a CloseTab handler cancels; closes started from code clear the trigger flag and skip
+            // both.
             if ((mTriggerCloseOnFormClose) && !this.Locked)
             {
-                OnCloseTab(true);
+                try
+                {
+                    OnCloseTab(true);
+                }
+                catch (OperationCanceledException)
+                {
+                    DisplayInTabPanel();
+                }
             }
-            else if (this.Locked)
+            else if ((mTriggerCloseOnFormClose) && this.Locked)
             {
                 DisplayInTabPanel();
             }
@@ -338,11 +346,13 @@ namespace Veldelor.Technology.UI
                 }
                 else
                 {
-                    this.mTriggerCloseOnFormClose = false;
                     Form displayForm = this.Page.FindForm();
                     try
                     {
                         OnCloseTab(generateEvent);
+                        // Cleared only once the close goes ahead, so a cancelled one leaves closing
+                        // the window as a close of the tab.
+                        this.mTriggerCloseOnFormClose = false;
                         displayForm.Close();
                     }
                     catch (OperationCanceledException)

@@ -1,5 +1,6 @@
 namespace Veldelor.Tests.Library
 {
+    using System;
     using System.Collections.Generic;
     using System.Drawing;
     using System.Linq;
@@ -105,6 +106,90 @@ namespace Veldelor.Tests.Library
                 desktop.Click(Label(">"));
                 Assert.True(desktop.Pump(() => moved.Count == 1));
                 Assert.Equal("Alpha", moved[0]);
+            }
+        }
+
+        [Fact]
+        public void CloseClosesTheSelectedTabAfterATabAddedWithoutFocusAndWhileCtrlIsStillHeld()
+        {
+            var alpha = Add("Alpha");
+            var beta = Add("Beta");
+            var gamma = Add("Gamma");
+            mPanel.AddTab("Delta", false, false);
+            using (var desktop = Open(4))
+            {
+                Assert.Same(gamma, mPanel.SelectedTab);
+                // Ctrl+F4 with Ctrl still held from the Ctrl+Tab closes the tab it landed on.
+                desktop.Click(gamma.Page.Controls[0]);
+                foreach (var keys in new[] { "ctrl", "Tab", "-Tab", "F4", "-F4", "-ctrl" })
+                {
+                    desktop.Keys(keys.StartsWith("-") ? "keyup " + keys.Substring(1) : "keydown " + keys);
+                    desktop.Settle();
+                }
+                Assert.True(desktop.Pump(() => mPanel.Tabs.Length == 3));
+                Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, Strip());
+
+                // The close label closes the selected tab though a tab added without focus is
+                // more recent.
+                mPanel.AddTab("Epsilon", false, false);
+                desktop.Click(Label("X"));
+                Assert.True(desktop.Pump(() => mPanel.Tabs.Length == 3));
+                Assert.Equal(new[] { "Alpha", "Beta", "Epsilon" }, Strip());
+            }
+        }
+
+        [Fact]
+        public void AFloatingPageWhoseCloseIsCancelledStaysOrDocksBackAndClosesLater()
+        {
+            var alpha = Add("Alpha");
+            var beta = Add("Beta");
+            var gamma = Add("Gamma", true);
+            var cancel = true;
+            var closing = new List<string>();
+            mPanel.PageClosing += (s, e) =>
+            {
+                closing.Add(e.Value.Text);
+                if (cancel)
+                {
+                    throw new OperationCanceledException();
+                }
+            };
+            using (var desktop = Open(3))
+            {
+                var strip = mPanel.ButtonPanel;
+                desktop.Drag(strip, Tab(beta), new Point(300, 200));
+                Assert.True(desktop.Pump(() => !beta.IsShownInTabPanel));
+                var window = beta.Page.FindForm();
+
+                // A close from code that is cancelled leaves the window open; closing the window
+                // later closes the page.
+                mPanel.CloseTab(beta, true);
+                desktop.Settle();
+                Assert.True(window.Visible);
+                cancel = false;
+                window.Close();
+                Assert.True(desktop.Pump(() => window.IsDisposed));
+                Assert.Equal(new[] { "Beta", "Beta" }, closing);
+                Assert.Equal(new[] { "Alpha", "Gamma" }, mPanel.Tabs.Select(page => page.Text));
+
+                // The user closes the window and the close is cancelled: the page docks back.
+                desktop.Drag(strip, Tab(alpha), new Point(300, 200));
+                Assert.True(desktop.Pump(() => !alpha.IsShownInTabPanel));
+                cancel = true;
+                alpha.Page.FindForm().Close();
+                Assert.True(desktop.Pump(() => alpha.IsShownInTabPanel && mPanel.SelectedTab == alpha));
+                Assert.False(alpha.Page.IsDisposed);
+                Assert.Equal(new[] { "Gamma", "Alpha" }, Strip());
+
+                // A locked floating page closed from code is closed, not docked back.
+                desktop.Drag(strip, Tab(gamma), new Point(300, 200));
+                Assert.True(desktop.Pump(() => !gamma.IsShownInTabPanel));
+                window = gamma.Page.FindForm();
+                mPanel.CloseTab(gamma, false);
+                Assert.True(desktop.Pump(() => window.IsDisposed));
+                desktop.Settle();
+                Assert.Equal(new[] { "Alpha" }, mPanel.Tabs.Select(page => page.Text));
+                Assert.Equal(new[] { "Alpha" }, Strip());
             }
         }
 
