@@ -24,14 +24,20 @@ namespace Veldelor.Technology.UI
             this.MainControl = mainControl;
         }
         /// <summary>
-        /// Escape always routes through CloseForm, so a persistent form hides instead of closing;
-        /// the key is still passed to the base handler afterwards.
+        /// Escape always routes through CloseForm, so a persistent form hides instead of closing,
+        /// with a cancel result when CancelOnEscape is set; the key goes no further, so the Cancel
+        /// button is not clicked as well.
         /// </summary>
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
             if (keyData == Keys.Escape)
             {
+                if (Persistent && CancelOnEscape)
+                {
+                    this.DialogResult = DialogResult.Cancel;
+                }
                 CloseForm();
+                return true;
             }
             return base.ProcessCmdKey(ref msg, keyData);
         }

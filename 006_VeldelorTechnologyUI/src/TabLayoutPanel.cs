@@ -97,7 +97,7 @@ namespace Veldelor.Technology.UI
             if (TabsParent != null)
             {
                 e.Graphics.Clear(TabsParent.CanvasColor);
-                // Both brushes are built once per paint and shared by all buttons.
+                // Both brushes are built once per paint, shared by all buttons and disposed after.
                 var checkedBrush = new SolidBrush(TabsParent.CheckedForeColor);
                 var uncheckedBrush = new SolidBrush(TabsParent.UncheckedForeColor);
                 foreach (var button in Buttons)
@@ -125,6 +125,8 @@ namespace Veldelor.Technology.UI
                         button.Paint(e.Graphics, fore_brush, rect, Font, fore_color, back_color, TabsParent.CanvasColor);
                     }
                 }
+                checkedBrush.Dispose();
+                uncheckedBrush.Dispose();
             }
         }
 

@@ -15,17 +15,24 @@ namespace Veldelor.Technology.UI.ComponentModel
     public class FilteredFileNameEditor : System.Windows.Forms.Design.FileNameEditor
     {
         private List<FileNameFilterAttribute> mFilters;
+        private OpenFileDialog mDialog;
         public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value)
         {
             // Filters are reread on each edit because one editor instance can serve many
             // properties.
             mFilters = new List<FileNameFilterAttribute>();
             mFilters.AddRange(context.PropertyDescriptor.Attributes.OfType<FileNameFilterAttribute>());
+            // The base builds and initializes its dialog once, so later edits initialize it again.
+            if (mDialog != null)
+            {
+                InitializeDialog(mDialog);
+            }
             return base.EditValue(context, provider, value);            
         }
         protected override void InitializeDialog(OpenFileDialog openFileDialog)
         {
             base.InitializeDialog(openFileDialog);
+            mDialog = openFileDialog;
             // With no filter attributes the base dialog's own filter stays.
             if(mFilters.Count > 0)
             {
