@@ -6,6 +6,7 @@ namespace Veldelor.Tests.Comm
     using System.Threading;
     using Veldelor.RtuTerminal.Comm;
     using Veldelor.RtuTerminal.Comm.Dos;
+    using Veldelor.RtuTerminal.Comm.RtuFolders;
     using Xunit;
 
     public class OperationFilterTests
@@ -70,6 +71,79 @@ namespace Veldelor.Tests.Comm
 
             Assert.Equal(CancelReason.DependantOperationCancelled, reason.Reason);
             Assert.Equal(CancelReason.TimeOut, reason.InnerReason.Reason);
+        }
+
+        [Fact]
+        public void ADosOnlyCommandAtTheForthPromptPutsTheChainBackAsItEnds()
+        {
+            var below = new Filter();
+            var command = new PromptArgumentCommand("md", true, "md", "C:\\NEW");
+            int completed = 0;
+            command.Completed += (s, e) => completed++;
+            command.DownwardsFilter = below;
+            command.Run();
+
+            // The prompt that picks the Forth path, then one after each line it types: CREATE, the
+            // "/c " and command chunks, the $dos line and FORGET.
+            for (int i = 0; i < 6; i++)
+                below.ReceiveData(Encoding.ASCII.GetBytes("\r\nforth>"));
+
+            Assert.Equal(1, completed);
+            Assert.Same(below, command.DownwardsFilter);
+        }
+
+        /// <summary>
+        /// Answers a FolderBrowser's "dir" as the unit does at its DOS prompt: the prompt the
+        /// command waits for, then the echo, the listing of the folder with its subfolders, and the
+        /// prompt.
+        /// </summary>
+        private static void Dir(Filter below, string folder, params string[] subfolders)
+        {
+            below.ReceiveData(Encoding.ASCII.GetBytes("\r\nC:\\>"));
+            below.ReceiveData(Encoding.ASCII.GetBytes("dir " + folder + "\r\n\r\n Directory of " + folder + "\r\n\r\n"
+                + string.Concat(subfolders.Select(d => d + "         <DIR>         01-02-2020   3:04p\r\n")) + "\r\nC:\\>"));
+        }
+
+        [Fact]
+        public void AFolderBrowserRunAgainAfterACancelBrowsesAfresh()
+        {
+            var below = new Filter();
+            var browser = new FolderBrowser("browse", "C:\\");
+            int completed = 0;
+            browser.Completed += (s, e) => completed++;
+            browser.DownwardsFilter = below;
+            browser.Run();
+            Dir(below, "C:\\", "A", "B");
+            Dir(below, "C:\\A", "X");
+            // Cancelled while C:\B is listed, with C:\A\X still to go.
+            browser.Cancel(new OperationCancelledReason(CancelReason.UserRequest, "stop"));
+
+            // Spliced in again as the handler does for each run.
+            browser.DownwardsFilter = below;
+            browser.Run();
+            Dir(below, "C:\\", "A", "B");
+            Dir(below, "C:\\A", "X");
+            Dir(below, "C:\\B");
+            Dir(below, "C:\\A\\X");
+
+            Assert.Equal(1, completed);
+            Assert.Equal(new[] { "A", "B" }, browser.RootDirectory.Directories.Select(d => d.Name));
+        }
+
+        [Fact]
+        public void AFolderBrowserTakesTheListingsPathNotAPromptBeforeIt()
+        {
+            var below = new Filter();
+            var browser = new FolderBrowser("browse", "C:\\DATA");
+            browser.DownwardsFilter = below;
+            browser.Run();
+            below.ReceiveData(Encoding.ASCII.GetBytes("\r\nC:\\>"));
+            // A second prompt (as for the LF of a CR LF) reaches the listing ahead of its header.
+            below.ReceiveData(Encoding.ASCII.GetBytes("C:\\>dir C:\\DATA\r\n\r\n Directory of C:\\DATA\r\n\r\n"
+                + "LOG      TXT          1,234  01-02-2020   3:04p\r\n\r\nC:\\>"));
+
+            Assert.Equal("C:\\DATA\\", browser.RootDirectory.FullPath);
+            Assert.Equal("LOG", Assert.Single(browser.RootDirectory.Files).Name);
         }
 
         /// <summary>Hangs a child below itself and, like FileHandler, leaves timing out to it.</summary>

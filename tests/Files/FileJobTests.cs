@@ -5,6 +5,7 @@ namespace Veldelor.Tests.Files
     using System.Linq;
     using System.Threading;
     using Veldelor.RtuTerminal.Comm;
+    using Veldelor.RtuTerminal.Comm.Dos;
     using Veldelor.Tests.Support;
     using Xunit;
 
@@ -156,6 +157,61 @@ namespace Veldelor.Tests.Files
                 Assert.Equal(reason, terminal.Reason.Reason);
                 Assert.Equal(message, terminal.Reason.Information);
                 Assert.Contains("!!! Operation cancelled", terminal.Output);
+            }
+        }
+
+        /// <summary>
+        /// Queues the operations on the chain's link as the files tab does, and waits until each
+        /// has ended.
+        /// </summary>
+        private static void RunOperations(ConsoleChain terminal, params OperationFilter[] operations)
+        {
+            int ended = 0;
+            foreach (OperationFilter op in operations)
+            {
+                op.Completed += (s, e) => Interlocked.Increment(ref ended);
+                op.Cancelled += (s, e) => Interlocked.Increment(ref ended);
+            }
+            terminal.Comm.EnqueueOperations(operations);
+            terminal.Comm.DoOperations();
+            for (int waited = 0; Volatile.Read(ref ended) < operations.Length && waited < 60000; waited += 10)
+                Thread.Sleep(10);
+        }
+
+        [Fact]
+        public void AFolderRemovedByItsRootedPathGoesWithItsSubfoldersWhereverTheUnitStands()
+        {
+            using (var rtu = new StandIn())
+            {
+                Directory.CreateDirectory(Path.Combine(rtu.Folder, "DATA", "SUB"));
+                Directory.CreateDirectory(Path.Combine(rtu.Folder, "OTHER"));
+                File.WriteAllText(Path.Combine(rtu.Folder, "DATA", "SUB", "A.TXT"), "a");
+                File.WriteAllText(Path.Combine(rtu.Folder, "DATA", "B.TXT"), "b");
+
+                var terminal = new ConsoleChain(rtu.Port);
+                RunOperations(terminal, new DosDirectoryChange("cd", "C:\\OTHER"), new DosDirectoryRemove("rd", "\\DATA", true));
+
+                Assert.False(Directory.Exists(Path.Combine(rtu.Folder, "DATA")), terminal.Output);
+                Assert.True(Directory.Exists(Path.Combine(rtu.Folder, "OTHER")), terminal.Output);
+                Assert.Null(terminal.Reason);
+            }
+        }
+
+        [Fact]
+        public void AFolderReceivedIntoAPcFolderNamedWithoutATrailingSeparatorLandsInside()
+        {
+            using (var rtu = new StandIn())
+            {
+                Directory.CreateDirectory(Path.Combine(rtu.Folder, "DATA", "SUB"));
+                File.WriteAllBytes(Path.Combine(rtu.Folder, "DATA", "A.BIN"), Bytes(128));
+                File.WriteAllBytes(Path.Combine(rtu.Folder, "DATA", "SUB", "B.BIN"), Bytes(128));
+
+                var terminal = new ConsoleChain(rtu.Port);
+                RunOperations(terminal, new DosDirectoryReceive("get", "C:\\DATA", mPc, null, 69));
+
+                Assert.Equal(Bytes(128), File.ReadAllBytes(Pc("DATA/A.BIN")));
+                Assert.Equal(Bytes(128), File.ReadAllBytes(Pc("DATA/SUB/B.BIN")));
+                Assert.Null(terminal.Reason);
             }
         }
 

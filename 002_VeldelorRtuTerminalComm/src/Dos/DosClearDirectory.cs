@@ -97,9 +97,9 @@ namespace Veldelor.RtuTerminal.Comm.Dos
             List<String> directories = new List<string>();
             FillDirectoriesList(browser.RootDirectory, directories);
 
-            // Leading and trailing backslashes are trimmed from Path, then one is appended, e.g.
-            // "\\DATA\\" gives "DATA\\".
-            String rootPath = Path.Trim(new char[] { '\\' }) + "\\";
+            // Trailing backslashes are trimmed from Path, then one is appended, e.g. "\\DATA" gives
+            // "\\DATA\\"; a rooted Path keeps its root, as the root's own delete does.
+            String rootPath = Path.TrimEnd(new char[] { '\\' }) + "\\";
             var paths = from str in directories
                         select rootPath + str;
 

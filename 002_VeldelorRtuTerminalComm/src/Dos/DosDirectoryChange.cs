@@ -52,7 +52,8 @@ namespace Veldelor.RtuTerminal.Comm.Dos
 
         void op_Cancelled(object sender, Technology.ValueEventArgs<OperationCancelledReason> e)
         {
-            // A cancelled drive change cancels the whole operation with the same reason.
+            // A cancelled drive or directory change cancels the whole operation with the same
+            // reason.
             this.Cancel(new OperationCancelledReason(e.Value));
         }
 
@@ -60,11 +61,12 @@ namespace Veldelor.RtuTerminal.Comm.Dos
         {
             PromptArgumentCommand changePath;
 
-            // Second step runs only after the drive change completed; no cancel handler is
-            // attached to it.
+            // Second step runs only after the drive change completed; a cancel of it cancels the
+            // whole operation too.
             changePath = new PromptArgumentCommand("cd", false, "cd", NewPath);
 
             changePath.Completed += new EventHandler(changeDir_Completed);
+            changePath.Cancelled += new EventHandler<Technology.ValueEventArgs<Veldelor.RtuTerminal.Comm.OperationCancelledReason>>(op_Cancelled);
 
             changePath.DownwardsFilter = this.OriginalFilter;
             this.DownwardsFilter = changePath;

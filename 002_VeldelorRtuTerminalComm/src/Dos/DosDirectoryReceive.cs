@@ -49,7 +49,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos
 			{
 				mTargetPath = value;
 				if (mTargetPath != null && mTargetPath != string.Empty)
-					mTargetPath.TrimEnd(Path.DirectorySeparatorChar);
+					mTargetPath = mTargetPath.TrimEnd(Path.DirectorySeparatorChar);
 			}
 		}
 
@@ -106,7 +106,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos
 			
 			mFilesToCopy = new List<KeyValuePair<RtuFile, string>>();
 			
-			FillCopyLists(TargetPath, browser.RootDirectory, directoriesToCreate, mFilesToCopy);
+			FillCopyLists(TargetPath + Path.DirectorySeparatorChar, browser.RootDirectory, directoriesToCreate, mFilesToCopy);
 			
 			CreateDirectories(TargetPath, directoriesToCreate);
 			CopyFiles();
@@ -115,7 +115,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos
 		private void FillCopyLists(string baseTargetPath, RtuDirectory directory, List<string> directories, List<KeyValuePair<RtuFile, string>> files)
 		{
 			// Target paths are built by plain concatenation, so baseTargetPath must already end
-			// with a separator for nested levels; the recursive call passes one that does.
+			// with a separator; Browser_Completed and the recursive call pass one that does.
 			string targetPath = (baseTargetPath + directory.Name);
 			
 			directories.Add(baseTargetPath + directory.Name);

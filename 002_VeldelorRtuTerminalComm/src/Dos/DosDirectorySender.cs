@@ -143,6 +143,8 @@ namespace Veldelor.RtuTerminal.Comm.Dos
         mDirectoriesToCreate.Add(directory);
       }
 
+      mDirectories.AddRange(directories);
+
       foreach (var file in files)
       {
         mFiles.Add(file);
@@ -183,8 +185,8 @@ namespace Veldelor.RtuTerminal.Comm.Dos
       if (mFileIdx < mFiles.Count)
       {
         KeyValuePair<string, string> pair = mFiles[mFileIdx++];
-        // A file that no longer exists is skipped without starting a transfer and without calling
-        // CopyFiles again.
+        // A file that no longer exists is skipped without starting a transfer; the next file
+        // follows at once.
         if (File.Exists(pair.Key))
         {
             long fileSize = (new FileInfo(pair.Key)).Length;
@@ -195,6 +197,10 @@ namespace Veldelor.RtuTerminal.Comm.Dos
             xmodem.ProgressChanged += new ProgressChangedEventHandler(cp_Progress);
             xmodem.Cancelled += new EventHandler<Veldelor.Technology.ValueEventArgs<OperationCancelledReason>>(op_Cancelled);
             xmodem.Run();
+        }
+        else
+        {
+            CopyFiles();
         }
       }
       else

@@ -119,6 +119,8 @@ namespace Veldelor.RtuTerminal.Comm.Dos
         public override void Cancel(OperationCancelledReason reason)
         {
             DownwardsFilter = OriginalFilter;
+            if (StreamToSend != null)
+                StreamToSend.Close();
 
             // Send enough cancels to make sure the TRANSFER operation is cancelled
             List<byte> cancels = new List<byte>();
@@ -199,7 +201,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos
             }
             else if (data.Last() == 3)
             {
-                // The stream is closed only on the end byte; a cancel leaves it open.
+                // The stream is closed on the end byte, or by Cancel.
                 StreamToSend.Close();
                 DownwardsFilter = OriginalFilter;
                 return WaitingForPrompt;

@@ -177,7 +177,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos
       mResponse.Clear();
       mReflect.DownwardsFilter = DownwardsFilter;
       // The buffer filter is put in front of the current downwards filter so replies are collected
-      // here; Finish restores OriginalFilter when done.
+      // here; each way the run ends restores OriginalFilter.
       DownwardsFilter = mReflect;
       ClearReceiveBuffer();
       PassThroughSend = true;
@@ -211,6 +211,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos
         if (String.IsNullOrEmpty(Command))
         {
           ClearReceiveBuffer();
+          DownwardsFilter = OriginalFilter;
           return null;
         }
 
@@ -262,6 +263,8 @@ namespace Veldelor.RtuTerminal.Comm.Dos
         }
         else
         {
+          // The buffered command has ended: the redirection made in DoOperation is undone.
+          DownwardsFilter = OriginalFilter;
           return null;
         }
       }

@@ -35,7 +35,7 @@ namespace Veldelor.RtuTerminal.Comm.RtuFolders {
         /// The atomic group with the trailing (?!&gt;) keeps a prompt such as "C:\&gt;" from being
         /// taken as the listing path.
         /// </summary>
-        public const string DRIVE_SPEC_STR = @"(?<Spec>(?>(\w:((\\[\w\-_~]+)*|(\\)))))(?!>)";
+        public const string DRIVE_SPEC_STR = @"(?<Spec>(?>(\w:((\\[\w\-_~]+)+|(\\)))))(?!>)";
         
         private Dictionary<string, RtuDirectory> mBrowsed;
         private RtuDirectory mCurrentParent;
@@ -52,9 +52,11 @@ namespace Veldelor.RtuTerminal.Comm.RtuFolders {
         
         protected override void DoOperation() {
             this.ResetReceiveState(this.GNDN);
-            // The browsed map is cleared, but RootDirectory and the queue are not, so a rerun adds
-            // to the earlier tree.
+            // The browsed map, the queue and RootDirectory are cleared, so a rerun builds a new
+            // tree.
             mBrowsed.Clear();
+            this.SearchDirectories.Clear();
+            this.RootDirectory = null;
 
             if (this.InitialPath == null || this.InitialPath.Length == 0) {
                 SendDir(@"\");
