@@ -30,9 +30,7 @@ namespace Veldelor.RtuTerminal.Comm {
             private set {
                 if (this.mDosMode != value) {
                     this.mDosMode = value;
-                    // Raises the event without a null check, so it throws when no handler is
-                    // attached.
-                    this.DosModeChanged(this, null);
+                    this.OnDosModeChanged(null);
                 }
             }
         }
@@ -62,9 +60,8 @@ namespace Veldelor.RtuTerminal.Comm {
         /// unchanged.
         /// </summary>
         public static string RemoveLastPrompt(string lines) {
-            // REGULAR_OPTIONS is not passed here, so this match is case-sensitive unlike
-            // DeterminePrompt.
-            var matches = Regex.Matches(lines, ANY_PROMPT);
+            // The same options as DeterminePrompt, so a prompt it recognises is removed here.
+            var matches = Regex.Matches(lines, ANY_PROMPT, REGULAR_OPTIONS);
             if (matches.Count > 0) {
                 var match = Enumerable.OfType<Match>(matches).Last();
                 string retVal = lines.Substring(0, match.Index);
