@@ -250,10 +250,14 @@ namespace Veldelor.RtuTerminal.Comm
             // reopened afterwards only if it had been connected.
             if(SerialComm != null) SerialComm.Disconnect();
 
-            string result = WritePorts();
-
-            if(SerialComm != null && connected) SerialComm.Connect();
-            return result;
+            try
+            {
+                return WritePorts();
+            }
+            finally
+            {
+                if(SerialComm != null && connected) SerialComm.Connect();
+            }
         }
 
         /// <summary>
@@ -272,9 +276,10 @@ namespace Veldelor.RtuTerminal.Comm
             else if(nbr >= 1 && nbr <= list.Count) 
             {
                 SerialComm.Disconnect();
-                // The list is shared with workers under mLck. Choosing during a running search can
-                // see a list that is still growing.
-                list.ElementAt(nbr - 1).CopySettings(SerialComm);
+                // The list is shared with workers under mLck, so it is read under the lock while a
+                // running search may still add to it.
+                lock (mLck)
+                    list.ElementAt(nbr - 1).CopySettings(SerialComm);
                 SerialComm.Connect();
                 result = "RTU " + nbr + " is now connected.";
             }
@@ -451,8 +456,8 @@ namespace Veldelor.RtuTerminal.Comm
                 bw.ReportProgress(0, counter);
                 counter = 0;                
             }
-            lock (mBackgroundWorkers) 
-                mBackgroundWorkers.RemoveFirst();
+            lock (mLck) 
+                mBackgroundWorkers.Remove(bw);
 
             return null;
         }
@@ -645,10 +650,14 @@ namespace Veldelor.RtuTerminal.Comm
         private String WritePorts()
         {
             var sb = new StringBuilder();
-            if (list.Count != 0)
+            // A copy taken under mLck, as workers of a running search may still add to the list.
+            PortBox[] ports;
+            lock (mLck)
+                ports = list.ToArray();
+            if (ports.Length != 0)
             {
                 int counter = 1;
-                foreach (PortBox port in list)
+                foreach (PortBox port in ports)
                 {
                     sb.AppendLine("RTU nbr: " + (counter++));
                     sb.AppendLine(port.ToString());
@@ -666,30 +675,36 @@ namespace Veldelor.RtuTerminal.Comm
             SerialPort port = pb.getPort();
 
             port.Open();
-            // Asks the unit for register 100. The reply's first number after "100" is shown as the
-            // station ID.
-            port.WriteLine("100 .reg" + Environment.NewLine);
-            port.ReadTimeout = 100;
+            try
+            {
+                // Asks the unit for register 100. The reply's first number after "100" is shown as
+                // the station ID.
+                port.WriteLine("100 .reg" + Environment.NewLine);
+                port.ReadTimeout = 100;
 
-            string output = this.GetOutput(port);
-            StringBuilder sb = new StringBuilder();
+                string output = this.GetOutput(port);
+                StringBuilder sb = new StringBuilder();
 
-            Match match = Regex.Match(output, @".*100\D*(\d+).*");
+                Match match = Regex.Match(output, @".*100\D*(\d+).*");
 
-            if (match.Success)
-                sb.AppendLine("Station ID: " + match.Groups[1].Value);
+                if (match.Success)
+                    sb.AppendLine("Station ID: " + match.Groups[1].Value);
 
-            // Character 27 is ESC, sent after the reply has been read.
-            port.Write(((char)27).ToString());
+                // Character 27 is ESC, sent after the reply has been read.
+                port.Write(((char)27).ToString());
 
-            match = Regex.Match(output, "Ett mönster");
+                match = Regex.Match(output, "Ett mönster");
 
-            if (match.Success)
-                sb.AppendLine("Message: " + match.Value);
+                if (match.Success)
+                    sb.AppendLine("Message: " + match.Value);
 
-            if (port.IsOpen)
-                port.Close();
-            return sb.ToString();
+                return sb.ToString();
+            }
+            finally
+            {
+                if (port.IsOpen)
+                    port.Close();
+            }
         }
 
         private void bw_DoWork(object sender, DoWorkEventArgs e)
