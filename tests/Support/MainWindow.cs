@@ -55,6 +55,8 @@ namespace Veldelor.Tests.Support
             mThread.Start();
             if (!shown.WaitOne(30000))
                 throw new TimeoutException("The window did not show");
+            // A user types once the lamp shows the link up; the connect can end after the window shows.
+            WaitFor(() => Ui(() => Form.CommHandler.Filters.OfType<ConnectionFilter>().All(f => f.Connected == ConnectionState.Ready)));
         }
 
         public TerminalMain Form { get; private set; }
