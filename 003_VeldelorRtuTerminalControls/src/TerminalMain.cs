@@ -2152,10 +2152,8 @@ namespace Veldelor.RtuTerminal.Controls
             }
             else
             {
-                // Any other name puts the terminal into redirect mode. Keyboard input is disabled
-                // and the wait cursor is shown until the stack empties again.
-                this.mTerminal.Enabled = false;
-                this.mTerminal.UseWaitCursor = true;
+                // Any other name changes the stack of command files. Redirect mode (keyboard input
+                // disabled, the wait cursor shown) is set below, from what the stack then holds.
                 // The first test cannot succeed here, because blank names were taken by the outer
                 // branch. In practice this handles "..", which closes only the innermost command
                 // file and so returns to the file that called it.
@@ -2169,10 +2167,8 @@ namespace Veldelor.RtuTerminal.Controls
                 }
                 else if (name.Equals(@"\"))
                 {
-                    // A backslash name closes every nested command file at once. Unlike the
-                    // blank-name case, the terminal stays disabled here. Leaving redirect mode
-                    // then depends on the background thread seeing the empty stack and calling
-                    // back with an empty name.
+                    // A backslash name closes every nested command file at once, and so ends
+                    // redirect mode below.
                     while (this.mRedirectReaders.Count > 0)
                     {
                         StreamReader reader = this.mRedirectReaders.Pop();
@@ -2187,9 +2183,21 @@ namespace Veldelor.RtuTerminal.Controls
                     string fullPath = System.IO.File.Exists(name) ? name : string.Format("{0}.rtmf", name);
                     // If the file does not exist, the StreamReader constructor throws before
                     // anything is pushed. The exception goes to whoever raised
-                    // SwitchStreamRequested, and the terminal is left disabled.
+                    // SwitchStreamRequested, and the terminal stays as it was.
                     var newReader = new StreamReader(fullPath);
                     this.mRedirectReaders.Push(newReader);
+                }
+
+                // The worker calls back only when a file runs out, so a stack emptied here (by
+                // ".." or "\") ends redirect mode at once.
+                if (this.mRedirectReaders.Count > 0)
+                {
+                    this.mTerminal.Enabled = false;
+                    this.mTerminal.UseWaitCursor = true;
+                }
+                else
+                {
+                    this.HandleSwitchStream(string.Empty);
                 }
             }
         }

@@ -108,5 +108,28 @@ namespace Veldelor.Tests.Gui
                 Assert.True(MainWindow.WaitFor(() => window.Ui(() => window.Terminal.Enabled)));
             }
         }
+
+        [Fact]
+        public void ReadOfAMissingFileAndAScriptThatClosesItselfLeaveTheTerminalEnabled()
+        {
+            using (var rtu = new StandIn())
+            using (var window = new MainWindow(rtu.Port))
+            {
+                string closing = Path.Combine(window.Folder, "closing.rtmf");
+                File.WriteAllText(closing, "md CLOSING\r\n\\READ ..\r\n");
+                window.Click("btnActivateSpecialCommands");
+
+                window.Type("\\read " + Path.Combine(window.Folder, "missing") + "\r");
+                // The error shows in a message box, which keeps the window disabled until it is
+                // answered.
+                Assert.True(MainWindow.WaitFor(() => window.Ui(() => MainWindow.MessageBoxes().Length > 0)));
+                window.Ui(() => MainWindow.MessageBoxes()[0].DialogResult = DialogResult.OK);
+                Assert.True(MainWindow.WaitFor(() => window.Ui(() => window.Terminal.Enabled && !window.Terminal.UseWaitCursor)));
+
+                window.Type("\\read " + closing + "\r");
+                Assert.True(MainWindow.WaitFor(() => Directory.Exists(Path.Combine(rtu.Folder, "CLOSING"))), window.Shown);
+                Assert.True(MainWindow.WaitFor(() => window.Ui(() => window.Terminal.Enabled && !window.Terminal.UseWaitCursor)));
+            }
+        }
     }
 }
