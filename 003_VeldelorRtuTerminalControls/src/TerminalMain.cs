@@ -1790,10 +1790,17 @@ namespace Veldelor.RtuTerminal.Controls
             int customCode,
             object customInfo)
         {
-            // The counts stay at zero for non-connection filters, so any other filter's state
-            // change clears the online button. Connection state is read from the views in
+            // Only a change of a connection shown in pnlHardware sets the online button, whose
+            // handler connects or disconnects every connection. The tracer and the extra-info
+            // filter report their own state too, which must not, e.g. while a link is still
+            // connecting, take the window offline. Connection state is read from the views in
             // pnlHardware, not from the handler's filter list. The panel must therefore be rebuilt
             // by RefreshConnectionFilters before this result is meaningful.
+            if (!this.pnlHardware.Controls.OfType<ConnectionView>().Any(cview => cview.Connection == filter))
+            {
+                return;
+            }
+
             int onlineCount = 0;
             int offlineCount = 0;
             if (filter is ConnectionFilter)

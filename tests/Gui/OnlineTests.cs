@@ -1,7 +1,10 @@
 namespace Veldelor.Tests.Gui
 {
     using System.Drawing;
+    using System.IO;
     using System.Linq;
+    using System.Net;
+    using System.Net.Sockets;
     using System.Windows.Forms;
     using Veldelor.RtuTerminal.Comm;
     using Veldelor.RtuTerminal.Controls;
@@ -34,6 +37,36 @@ namespace Veldelor.Tests.Gui
                 window.Click("tsbOnline");
                 Assert.True(MainWindow.WaitFor(() => info().Contains("(Ready)")), info());
                 Assert.True(window.Ui(() => online.Checked));
+            }
+        }
+
+        [Fact]
+        public void SwitchingTheTraceOnWhileTheLinkIsConnectingLeavesTheWindowOnline()
+        {
+            // An RTU that takes no new connection for now: its one queued connection fills its
+            // listen queue, so the window's connect stays pending.
+            using (var busy = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            using (var queued = new TcpClient())
+            {
+                busy.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                busy.Listen(0);
+                int port = ((IPEndPoint)busy.LocalEndPoint).Port;
+                queued.Connect(IPAddress.Loopback, port);
+                using (var window = new MainWindow(port))
+                {
+                    var online = window.Get<ToolStripButton>("tsbOnline");
+                    ConnectionView view = window.Ui(() => window.Get<FlowLayoutPanel>("pnlHardware").Controls.OfType<ConnectionView>().Single());
+                    Assert.Equal(ConnectionState.Connecting, view.Connection.Connected);
+
+                    window.EditSetting("TraceTarget", Path.Combine(window.Folder, "trace.txt"));
+                    window.Click("btnTrace");
+                    // The tracer's state change reaches the window by BeginInvoke; this call is
+                    // handled after it.
+                    window.Ui(() => { });
+
+                    Assert.True(window.Ui(() => online.Checked && window.Form.Online));
+                    Assert.Equal(ConnectionState.Connecting, view.Connection.Connected);
+                }
             }
         }
 
