@@ -134,17 +134,17 @@ namespace Veldelor.RtuTerminal.Controls
             try
             {
                 XmlSerializer ser = new XmlSerializer(typeof(T));
-                // Errors here are swallowed, so Save can succeed while leaving a section out of
-                // the file.
+                // A section that cannot be written fails the save as a file error, which the
+                // callers report, instead of leaving the section out of the file unseen.
                 ser.Serialize(writer, obj);
             }
             catch (NullReferenceException e)
             {
-
+                throw new IOException("The " + typeof(T).Name + " section could not be written: " + e.Message, e);
             }
             catch(Exception e)
             {
-
+                throw new IOException("The " + typeof(T).Name + " section could not be written: " + e.Message, e);
             }
         }
 

@@ -2059,8 +2059,16 @@ namespace Veldelor.RtuTerminal.Controls
                 this.Online = connectAll;
                 this.mTerminal.Handler = cHandler;
             }
-            catch (Exception)
+            catch (Exception err)
             {
+                // A file that is there but cannot be read is reported, as the defaults used
+                // instead are saved over it later. A missing file (a first start) just gives the
+                // defaults.
+                if (File.Exists(this.ConfigPath))
+                {
+                    MessageBox.Show("Error loading the configuration " + this.ConfigPath + ": " + err.Message);
+                }
+
                 this.ResetConfiguration();
             }
 

@@ -60,6 +60,37 @@ namespace Veldelor.Tests.Gui
         }
 
         [Fact]
+        public void AConfigurationFileThatCannotBeReadIsReported()
+        {
+            using (var rtu = new StandIn())
+            using (var window = new MainWindow(rtu.Port))
+            {
+                string bad = Path.Combine(window.Folder, "bad.rtc");
+                File.WriteAllText(bad, "not a configuration");
+                window.Ui(() => typeof(TerminalMain).GetProperty("ConfigPath").SetValue(window.Form, bad));
+
+                window.Ui(() => window.Form.BeginInvoke((Action)(() => window.Call("LoadConfiguration", true))));
+
+                Assert.True(MainWindow.WaitFor(() => window.Ui(() => MainWindow.MessageBoxes().Any(box => Message(box).StartsWith("Error loading the configuration " + bad)))));
+            }
+        }
+
+        [Fact]
+        public void ClosingWithASettingThatCannotBeSavedSaysSo()
+        {
+            using (var rtu = new StandIn())
+            using (var window = new MainWindow(rtu.Port))
+            {
+                // What the settings grid sets when the font's text is cleared.
+                window.EditSetting("TerminalFont", null);
+
+                window.Ui(() => window.Form.BeginInvoke((Action)(() => window.Form.Close())));
+
+                Assert.True(MainWindow.WaitFor(() => window.Ui(() => MainWindow.MessageBoxes().Any(box => Message(box).StartsWith("Error while saving configuration")))));
+            }
+        }
+
+        [Fact]
         public void ResetProtocolReplacesTheConnection()
         {
             using (var rtu = new StandIn())
