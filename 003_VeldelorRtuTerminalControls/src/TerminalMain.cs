@@ -3818,6 +3818,10 @@ namespace Veldelor.RtuTerminal.Controls
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
             }
+            catch (IOException err)
+            {
+                MessageBox.Show("Error renaming: " + err.Message);
+            }
         }
 
         /// <summary>
@@ -3844,6 +3848,10 @@ namespace Veldelor.RtuTerminal.Controls
                     string.Empty,
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
+            }
+            catch (IOException err)
+            {
+                MessageBox.Show("Error renaming: " + err.Message);
             }
         }
 

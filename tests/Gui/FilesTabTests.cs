@@ -209,6 +209,34 @@ namespace Veldelor.Tests.Gui
         }
 
         [Fact]
+        public void ShiftF6ToANameTakenOnThePcIsReportedAndRenamesNothing()
+        {
+            using (var rtu = new StandIn())
+            using (var window = new MainWindow(rtu.Port))
+            {
+                string pc = Pc(window);
+                File.WriteAllText(Path.Combine(pc, "c.txt"), "c");
+                window.Ui(() => Fb(window, "fbPC").GotoPath(pc));
+                Focus(window, "fbPC");
+
+                Check(window, "fbPC", Path.Combine(pc, "a.txt"));
+                Fill(window, "c.txt");
+                window.Answer(DialogResult.OK);
+                Key(window, Keys.Shift | Keys.F6);
+                Assert.Equal("a", File.ReadAllText(Path.Combine(pc, "a.txt")));
+                Assert.Equal("c", File.ReadAllText(Path.Combine(pc, "c.txt")));
+
+                window.Ui(() => Fb(window, "fbPC").CheckPath(Path.Combine(pc, "a.txt"), false));
+                Check(window, "fbPC", Path.Combine(pc, "sub"));
+                Fill(window, "c.txt");
+                window.Answer(DialogResult.OK);
+                Key(window, Keys.Shift | Keys.F6);
+                Assert.True(File.Exists(Path.Combine(pc, "sub", "b.txt")));
+                Assert.Equal("c", File.ReadAllText(Path.Combine(pc, "c.txt")));
+            }
+        }
+
+        [Fact]
         public void PlusChecksAllFilesAndMinusUnchecksThem()
         {
             using (var rtu = new StandIn())
