@@ -69,8 +69,8 @@ namespace Veldelor.RtuTerminal.Controls
             // element inside it.
             subTreeReader.Read();
             this.CheckedPCItems = (List<string>)ser.Deserialize(subTreeReader);
-            reader.Read();
-            reader.Read();
+            subTreeReader.Read();
+            subTreeReader.Read();
 
             this.CheckedRTUItems = (List<string>)ser.Deserialize(subTreeReader);
             // Closing the subtree reader leaves the outer reader on the wrapper's end element, so

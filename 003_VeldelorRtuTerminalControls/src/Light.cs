@@ -25,9 +25,11 @@ namespace Veldelor.RtuTerminal.Controls
             base.OnPaint(pe);
             // The gradient runs from the top-left corner to the bottom-right corner of the
             // control's size.
-            var brush = new LinearGradientBrush(new Point(), new Point(this.Size), this.ColorOne, this.ColorTwo);
-            var graphics = pe.Graphics;
-            graphics.FillEllipse(brush, 0, 0, this.Width, this.Height);
+            using (var brush = new LinearGradientBrush(new Point(), new Point(this.Size), this.ColorOne, this.ColorTwo))
+            {
+                var graphics = pe.Graphics;
+                graphics.FillEllipse(brush, 0, 0, this.Width, this.Height);
+            }
         }
 
         public Color ColorOne

@@ -205,7 +205,7 @@ namespace Veldelor.RtuTerminal.Controls
 			subreader.Read() ;
 
 			XmlSerializer serializer = new XmlSerializer(typeof(List<string>)) ;
-			mMRUMacros = (List<string>)serializer.Deserialize(reader) ;
+			mMRUMacros = (List<string>)serializer.Deserialize(subreader) ;
 			mMRUMacros = mMRUMacros != null ? mMRUMacros : new List<string>() ;
 			subreader.Close() ;
 
