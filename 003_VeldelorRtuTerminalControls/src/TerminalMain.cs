@@ -1790,10 +1790,17 @@ namespace Veldelor.RtuTerminal.Controls
             int customCode,
             object customInfo)
         {
-            // The counts stay at zero for non-connection filters, so any other filter's state
-            // change clears the online button. Connection state is read from the views in
+            // Only a change of a connection shown in pnlHardware sets the online button, whose
+            // handler connects or disconnects every connection. The tracer and the extra-info
+            // filter report their own state too, which must not, e.g. while a link is still
+            // connecting, take the window offline. Connection state is read from the views in
             // pnlHardware, not from the handler's filter list. The panel must therefore be rebuilt
             // by RefreshConnectionFilters before this result is meaningful.
+            if (!this.pnlHardware.Controls.OfType<ConnectionView>().Any(cview => cview.Connection == filter))
+            {
+                return;
+            }
+
             int onlineCount = 0;
             int offlineCount = 0;
             if (filter is ConnectionFilter)
@@ -2052,8 +2059,16 @@ namespace Veldelor.RtuTerminal.Controls
                 this.Online = connectAll;
                 this.mTerminal.Handler = cHandler;
             }
-            catch (Exception)
+            catch (Exception err)
             {
+                // A file that is there but cannot be read is reported, as the defaults used
+                // instead are saved over it later. A missing file (a first start) just gives the
+                // defaults.
+                if (File.Exists(this.ConfigPath))
+                {
+                    MessageBox.Show("Error loading the configuration " + this.ConfigPath + ": " + err.Message);
+                }
+
                 this.ResetConfiguration();
             }
 
@@ -2152,10 +2167,8 @@ namespace Veldelor.RtuTerminal.Controls
             }
             else
             {
-                // Any other name puts the terminal into redirect mode. Keyboard input is disabled
-                // and the wait cursor is shown until the stack empties again.
-                this.mTerminal.Enabled = false;
-                this.mTerminal.UseWaitCursor = true;
+                // Any other name changes the stack of command files. Redirect mode (keyboard input
+                // disabled, the wait cursor shown) is set below, from what the stack then holds.
                 // The first test cannot succeed here, because blank names were taken by the outer
                 // branch. In practice this handles "..", which closes only the innermost command
                 // file and so returns to the file that called it.
@@ -2169,10 +2182,8 @@ namespace Veldelor.RtuTerminal.Controls
                 }
                 else if (name.Equals(@"\"))
                 {
-                    // A backslash name closes every nested command file at once. Unlike the
-                    // blank-name case, the terminal stays disabled here. Leaving redirect mode
-                    // then depends on the background thread seeing the empty stack and calling
-                    // back with an empty name.
+                    // A backslash name closes every nested command file at once, and so ends
+                    // redirect mode below.
                     while (this.mRedirectReaders.Count > 0)
                     {
                         StreamReader reader = this.mRedirectReaders.Pop();
@@ -2187,9 +2198,21 @@ namespace Veldelor.RtuTerminal.Controls
                     string fullPath = System.IO.File.Exists(name) ? name : string.Format("{0}.rtmf", name);
                     // If the file does not exist, the StreamReader constructor throws before
                     // anything is pushed. The exception goes to whoever raised
-                    // SwitchStreamRequested, and the terminal is left disabled.
+                    // SwitchStreamRequested, and the terminal stays as it was.
                     var newReader = new StreamReader(fullPath);
                     this.mRedirectReaders.Push(newReader);
+                }
+
+                // The worker calls back only when a file runs out, so a stack emptied here (by
+                // ".." or "\") ends redirect mode at once.
+                if (this.mRedirectReaders.Count > 0)
+                {
+                    this.mTerminal.Enabled = false;
+                    this.mTerminal.UseWaitCursor = true;
+                }
+                else
+                {
+                    this.HandleSwitchStream(string.Empty);
                 }
             }
         }
@@ -3795,6 +3818,10 @@ namespace Veldelor.RtuTerminal.Controls
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
             }
+            catch (IOException err)
+            {
+                MessageBox.Show("Error renaming: " + err.Message);
+            }
         }
 
         /// <summary>
@@ -3821,6 +3848,10 @@ namespace Veldelor.RtuTerminal.Controls
                     string.Empty,
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
+            }
+            catch (IOException err)
+            {
+                MessageBox.Show("Error renaming: " + err.Message);
             }
         }
 
