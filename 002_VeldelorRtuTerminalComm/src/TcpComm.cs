@@ -65,9 +65,15 @@ namespace Veldelor.RtuTerminal.Comm
         protected override ConnectionState HandleConnect()
         {
             // A new socket is made only when no connect is pending and no socket is connected, so
-            // a socket left by a failed connect is replaced; later calls just report state.
+            // a socket left by a failed connect is closed and replaced; later calls just report
+            // state.
             if (mAsyncConnect == null && (mClient == null || !mClient.Connected))
             {
+                if (mClient != null)
+                {
+                    mClient.Close();
+                }
+
                 mClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
                 // Connect is asynchronous; ConnectComplete sets the state to Ready or Closed when
@@ -144,12 +150,6 @@ namespace Veldelor.RtuTerminal.Comm
                 ConnectionException se = new ConnectionException(CONNECTION_ERROR, e);
 
                 this.ReceiveError(new Comm.FilterException(se.Message, se, this, false));
-
-                // The failed socket is closed; the next connect makes a new one.
-                if (mClient != null)
-                {
-                    mClient.Close();
-                }
 
                 Connected = ConnectionState.Closed;
             }

@@ -66,6 +66,9 @@ namespace Veldelor.Tests.Gui
 
                     Assert.True(window.Ui(() => online.Checked && window.Form.Online));
                     Assert.Equal(ConnectionState.Connecting, view.Connection.Connected);
+                    // Offline before the window closes, so the pending connect does not end by
+                    // reporting to a window that has gone.
+                    window.Click("tsbOnline");
                 }
             }
         }

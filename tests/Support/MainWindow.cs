@@ -55,8 +55,6 @@ namespace Veldelor.Tests.Support
             mThread.Start();
             if (!shown.WaitOne(30000))
                 throw new TimeoutException("The window did not show");
-            // A user types once the lamp shows the link up; the connect can end after the window shows.
-            WaitFor(() => Ui(() => Form.CommHandler.Filters.OfType<ConnectionFilter>().All(f => f.Connected == ConnectionState.Ready)));
         }
 
         public TerminalMain Form { get; private set; }
@@ -100,6 +98,9 @@ namespace Veldelor.Tests.Support
         /// <summary>Presses keys in the terminal pane, one key press per character.</summary>
         public void Type(string text)
         {
+            // A user types once the lamp no longer shows a link connecting (the window's connect
+            // can end after it shows).
+            WaitFor(() => Ui(() => !Form.CommHandler.Filters.OfType<ConnectionFilter>().Any(f => f.Connected == ConnectionState.Connecting)));
             MethodInfo keyPress = typeof(Control).GetMethod("OnKeyPress", ANY);
             Ui(() => { foreach (char ch in text) keyPress.Invoke(Terminal.Pane, new object[] { new KeyPressEventArgs(ch) }); });
         }
