@@ -123,17 +123,21 @@ namespace Veldelor.RtuTerminal.Comm
 		/// </summary>
 		public override IEnumerable<byte> HandleReceive(IEnumerable<byte> data)
 		{
-			lock (mListener)
+			// A proxy never connected has no listener to lock and no client.
+			if (mListener != null)
 			{
-				if (mClient != null && mClient.Connected)
+				lock (mListener)
 				{
-					// A client that has dropped its end does not keep the data from going on.
-					try
+					if (mClient != null && mClient.Connected)
 					{
-						mClient.Client.Send(data.ToArray());
-					}
-					catch (SocketException)
-					{
+						// A client that has dropped its end does not keep the data from going on.
+						try
+						{
+							mClient.Client.Send(data.ToArray());
+						}
+						catch (SocketException)
+						{
+						}
 					}
 				}
 			}

@@ -51,6 +51,11 @@ namespace Veldelor.Tests.Comm
                 Assert.Equal(5023, ((TcpComm)loaded.Comm.Filters.Last()).Port);
                 // As the window's reset does before the links were ever connected.
                 loaded.Comm.DisconnectAllFilters();
+                // The unit's data passes a proxy never connected (\CONNECT connects the last link only).
+                var shown = new StringBuilder();
+                loaded.Comm.DefaultUpwardsFilter = new DelegateFilter(b => { shown.Append(Encoding.ASCII.GetString(b.ToArray())); return b; }, null, null, null, null);
+                loaded.Comm.Filters.Last().ReceiveData(Encoding.ASCII.GetBytes("C:\\>"));
+                Assert.Equal("C:\\>", shown.ToString());
                 Assert.Equal("HH:mm ", loaded.ExtraInfo.TimeStampFormat);
                 Assert.True(loaded.ExtraInfo.Active);
             }
