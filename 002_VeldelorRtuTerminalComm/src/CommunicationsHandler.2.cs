@@ -291,20 +291,13 @@ namespace Veldelor.RtuTerminal.Comm
         /// </summary>
         public void DoOperations()
         {
-            // Moves every waiting operation to the run list in order; the count is read again
-            // under the lock, as another thread may have emptied the list meanwhile.
-            while (mOperations.Count > 0)
+            // Moves every waiting operation to the run list in order; the count is read under the
+            // lock, as another thread may empty the list meanwhile.
+            lock (LockingObject)
             {
-                OperationFilter opFilter;
-
-                lock (LockingObject)
+                while (mOperations.Count > 0)
                 {
-                    if (mOperations.Count == 0)
-                    {
-                        break;
-                    }
-
-                    opFilter = mOperations.ElementAt(0);
+                    OperationFilter opFilter = mOperations.ElementAt(0);
 
                     mPerformOperations.Add(opFilter);
 
@@ -319,35 +312,29 @@ namespace Veldelor.RtuTerminal.Comm
 
         private bool DoFirstOperation()
         {
-            if (CurrentOperation == null && mPerformOperations.Count > 0)
+            lock (LockingObject)
             {
-
-                lock (LockingObject)
+                // Checked under the lock, so two threads never both start an operation.
+                if (CurrentOperation != null || mPerformOperations.Count == 0)
                 {
-                    // Checked again under the lock, so two threads never both start an operation.
-                    if (CurrentOperation != null || mPerformOperations.Count == 0)
-                    {
-                        return false;
-                    }
-
-                    CurrentOperation = mPerformOperations[0];
-
-                    mPerformOperations.RemoveAt(0);
-
-                    // The operation is spliced in above the top filter, keeping the previous
-                    // upwards filter above it, so incoming data passes through it first.
-                    CurrentOperation.UpwardsFilter = TopFilter.UpwardsFilter;
-                    TopFilter.UpwardsFilter = CurrentOperation;
+                    return false;
                 }
 
-                // Run is called outside the lock, so a handler raised during Run can take the lock
-                // again.
-                CurrentOperation.Run();
+                CurrentOperation = mPerformOperations[0];
 
-                return true;
+                mPerformOperations.RemoveAt(0);
+
+                // The operation is spliced in above the top filter, keeping the previous
+                // upwards filter above it, so incoming data passes through it first.
+                CurrentOperation.UpwardsFilter = TopFilter.UpwardsFilter;
+                TopFilter.UpwardsFilter = CurrentOperation;
             }
 
-            return false;
+            // Run is called outside the lock, so a handler raised during Run can take the lock
+            // again.
+            CurrentOperation.Run();
+
+            return true;
         }
         
         void CurrentOperation_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)

@@ -138,10 +138,6 @@ namespace Veldelor.RtuTerminal.Controls
                 // callers report, instead of leaving the section out of the file unseen.
                 ser.Serialize(writer, obj);
             }
-            catch (NullReferenceException e)
-            {
-                throw new IOException("The " + typeof(T).Name + " section could not be written: " + e.Message, e);
-            }
             catch(Exception e)
             {
                 throw new IOException("The " + typeof(T).Name + " section could not be written: " + e.Message, e);

@@ -1803,24 +1803,21 @@ namespace Veldelor.RtuTerminal.Controls
 
             int onlineCount = 0;
             int offlineCount = 0;
-            if (filter is ConnectionFilter)
+            foreach (ConnectionView cview
+                in this.pnlHardware.Controls.OfType<ConnectionView>())
             {
-                foreach (ConnectionView cview
-                    in this.pnlHardware.Controls.OfType<ConnectionView>())
+                if (cview.Connection.Connected == ConnectionState.Ready)
                 {
-                    if (cview.Connection.Connected == ConnectionState.Ready)
-                    {
-                        onlineCount++;
-                    }
-                    else
-                    {
-                        offlineCount++;
-                    }
+                    onlineCount++;
+                }
+                else
+                {
+                    offlineCount++;
                 }
             }
 
             // Mixed connection states show as Indeterminate. All connected shows as Checked. All
-            // disconnected, or no views at all, shows as Unchecked.
+            // disconnected shows as Unchecked.
             if (onlineCount > 0 && offlineCount > 0)
             {
                 this.tsbOnline.CheckState = CheckState.Indeterminate;
