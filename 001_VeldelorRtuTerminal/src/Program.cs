@@ -84,9 +84,9 @@ namespace Veldelor.RtuTerminal
             mOutput = Console.OpenStandardOutput();
             // This handler is replaced by ConsoleReceiveFunc before the read loop starts.
             targetDef.ReceiveFunc +=
-                btes =>
+                bytes =>
                     {
-                        return btes;
+                        return bytes;
                     };
             targetDef.HandleErrorFunc = ErrorFunc;
 
@@ -124,14 +124,12 @@ namespace Veldelor.RtuTerminal
             {
                 // The one-off command is fed through the same reader stack as script files, so it
                 // is read just like a script.
-                var reader = new StringReader(command);
                 var stream = new MemoryStream();
                 var writer = new StreamWriter(stream);
-                writer.Write(reader.ReadToEnd());
+                writer.Write(command);
                 writer.Flush();
                 stream.Position = 0;
-                var r = new System.IO.StreamReader(stream);
-                PushReader(r);
+                PushReader(new System.IO.StreamReader(stream));
             }
 
             // Handle incoming commands
@@ -187,9 +185,9 @@ namespace Veldelor.RtuTerminal
                 // false means no character this pass.
                 if (Console.KeyAvailable)
                 {
-                    var i = Console.ReadKey(true);
+                    var key = Console.ReadKey(true);
                     // Enter ends a line with CR, as the command handler expects; Mono gives LF.
-                    outChar = i.Key == ConsoleKey.Enter ? '\r' : i.KeyChar;
+                    outChar = key.Key == ConsoleKey.Enter ? '\r' : key.KeyChar;
                     return true;
                 }
                 else
@@ -247,8 +245,7 @@ namespace Veldelor.RtuTerminal
 
         private void cmdHandler_SwitchStreamRequested(object sender, Technology.ValueEventArgs<string> e)
         {
-            var value = e.Value;
-            HandleFileReaders(value);
+            HandleFileReaders(e.Value);
         }
 
         private void HandleFileReaders(string value)
