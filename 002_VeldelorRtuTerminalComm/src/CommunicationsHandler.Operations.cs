@@ -353,7 +353,7 @@ namespace Veldelor.RtuTerminal.Comm
             // FilterException.
             if (e.Value.Reason != CancelReason.UserRequest)
             {
-                TopFilter.ReceiveError(new FilterException("Operation cancelled", new OperationCanceledException(((OperationFilter)sender).ToString() + " cancelled"), op, true));
+                TopFilter.ReceiveError(new FilterException("Operation cancelled", new OperationCanceledException(op.ToString() + " cancelled"), op, true));
             }
 
             lock (LockingObject)
@@ -578,9 +578,9 @@ namespace Veldelor.RtuTerminal.Comm
         {
             lock (LockingObject)
             {
-                foreach (Filter filt in this.Filters.OfType<Comm.ConnectionFilter>())
+                foreach (ConnectionFilter filter in this.Filters.OfType<ConnectionFilter>())
                 {
-                    ((Comm.ConnectionFilter)filt).Disconnect();
+                    filter.Disconnect();
                 }
             }
         }
@@ -592,9 +592,9 @@ namespace Veldelor.RtuTerminal.Comm
         {
             lock (LockingObject)
             {
-                foreach (Filter filt in this.Filters.OfType<Comm.ConnectionFilter>())
+                foreach (ConnectionFilter filter in this.Filters.OfType<ConnectionFilter>())
                 {
-                    ((Comm.ConnectionFilter)filt).Connect();
+                    filter.Connect();
                 }
             }
         }
