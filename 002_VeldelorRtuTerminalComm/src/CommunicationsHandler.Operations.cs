@@ -271,7 +271,7 @@ namespace Veldelor.RtuTerminal.Comm
         /// </summary>
         public event EventHandler<Technology.ValueEventArgs<OperationFilter>> OperationComplete;
 
-        protected void OnOperationCacelled(OperationFilter operation)
+        protected void OnOperationCancelled(OperationFilter operation)
         {
             OnProgressChanged(operation);
 
@@ -365,7 +365,7 @@ namespace Veldelor.RtuTerminal.Comm
                 mPerformOperations.Remove(op);
             }
 
-            OnOperationCacelled(op);
+            OnOperationCancelled(op);
         }
 
         void CurrentOperation_Completed(object sender, EventArgs e)
@@ -479,7 +479,7 @@ namespace Veldelor.RtuTerminal.Comm
 
             int filterCount = int.Parse(subReader.GetAttribute("count"));
 
-            Filter topFilter = this.TopFilter;
+            Filter lastFilter = this.TopFilter;
 
             for (int i = 0; i < filterCount; i++)
             {
@@ -499,16 +499,16 @@ namespace Veldelor.RtuTerminal.Comm
 
                 subReader.Read();
 
-                XmlSerializer ser = new XmlSerializer(type);
-                Filter filt = (Filter)ser.Deserialize(subReader);
+                XmlSerializer serializer = new XmlSerializer(type);
+                Filter filter = (Filter)serializer.Deserialize(subReader);
 
                 // Each loaded filter is hung below the previous one, so chain order is file order,
                 // starting under TopFilter.
-                topFilter.DownwardsFilter = filt;
+                lastFilter.DownwardsFilter = filter;
 
                 subReader.Read();
 
-                topFilter = filt;
+                lastFilter = filter;
             }
 
             subReader.Close();
@@ -539,9 +539,9 @@ namespace Veldelor.RtuTerminal.Comm
                 // another assembly.
                 writer.WriteAttributeString("type", filterType.FullName + ", " + filterType.Assembly.FullName);
 
-                XmlSerializer ser = new XmlSerializer(filterType);
+                XmlSerializer serializer = new XmlSerializer(filterType);
 
-                ser.Serialize(writer, f);
+                serializer.Serialize(writer, f);
 
                 writer.WriteEndElement();
             }
@@ -559,12 +559,12 @@ namespace Veldelor.RtuTerminal.Comm
                 List<Filter> filters = new List<Filter>();
                 // TopFilter itself is not listed; the walk starts below it and follows
                 // DownwardsFilter until null.
-                Filter filt = this.TopFilter.DownwardsFilter;
-                while (filt != null)
+                Filter filter = this.TopFilter.DownwardsFilter;
+                while (filter != null)
                 {
-                    filters.Add(filt);
+                    filters.Add(filter);
 
-                    filt = filt.DownwardsFilter;
+                    filter = filter.DownwardsFilter;
                 }
 
                 return filters.AsEnumerable();
