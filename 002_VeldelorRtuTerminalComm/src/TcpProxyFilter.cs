@@ -114,7 +114,7 @@ namespace Veldelor.RtuTerminal.Comm
 			else
 			{
 				SendData(stateObject.Buffer.Take(bytes).ToArray());
-				stateObject.Information.Client.BeginReceive(stateObject.Buffer, 0, 1024, SocketFlags.None, ReceiveCompleted, stateObject);
+				stateObject.Information.Client.BeginReceive(stateObject.Buffer, 0, BufferStateObject<TcpClient>.BUFFER_SIZE, SocketFlags.None, ReceiveCompleted, stateObject);
 			}
 		}
 		

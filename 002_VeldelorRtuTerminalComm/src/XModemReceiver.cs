@@ -117,7 +117,7 @@ namespace Veldelor.RtuTerminal.Comm
 							if (tmp.ElementAt(131) == checkSum)
 							{
 								mCurrentState = XModemReceiverState.WaitingToSendACK;
-								ReceiveDataUp(tmp.Skip(3).Take(128).ToArray());
+								ReceiveDataUp(tmp.Skip(3).Take(SEND_SIZE).ToArray());
 							}
 							else
 							{

@@ -42,7 +42,7 @@ namespace Veldelor.RtuTerminal.Comm
 
       /* Pad buffer with LF:s until all sectors have
        * complete packets. */
-      int charsToFillWith = (128 - Buffer.Count % 128) % 128;
+      int charsToFillWith = (SEND_SIZE - Buffer.Count % SEND_SIZE) % SEND_SIZE;
       for (int fillInd = 0; fillInd < charsToFillWith; fillInd++)
         Buffer.Add((byte) '\n');
 
@@ -69,7 +69,7 @@ namespace Veldelor.RtuTerminal.Comm
     {
       if (IsAvailable)
       {
-        if (Buffer.Count >= 128)
+        if (Buffer.Count >= SEND_SIZE)
         {
           /* Send complete block. */
           List<byte> newData = new List<byte>();
@@ -81,8 +81,8 @@ namespace Veldelor.RtuTerminal.Comm
           newData.Add((byte)(255 - mLastSectorNumber));
 
           // Data
-          newData.AddRange(Buffer.Take(128));
-          Buffer.RemoveRange(0, 128);
+          newData.AddRange(Buffer.Take(SEND_SIZE));
+          Buffer.RemoveRange(0, SEND_SIZE);
 
           // Checksum
           newData.Add(CalculateCheckSum(newData));
