@@ -107,17 +107,17 @@ namespace Veldelor.RtuTerminal.Comm
 					// buffered for the next receive.
 					while (Buffer.Count >= 132)
 					{
-						byte[] tmp = Buffer.Take(132).ToArray();
+						byte[] block = Buffer.Take(132).ToArray();
 						Buffer.RemoveRange(0, 132);
 						// The state must be WaitingForData, so a block that arrives before the
 						// layer above has answered the previous one is NAKed.
-						if (tmp.ElementAt(0) == SOH && tmp.ElementAt(1) == mReceivedSectorNumber && tmp.ElementAt(2) == 255 - mReceivedSectorNumber && mCurrentState == XModemReceiverState.WaitingForData)
+						if (block.ElementAt(0) == SOH && block.ElementAt(1) == mReceivedSectorNumber && block.ElementAt(2) == 255 - mReceivedSectorNumber && mCurrentState == XModemReceiverState.WaitingForData)
 						{
-							byte checkSum = CalculateCheckSum(tmp.Take(131));
-							if (tmp.ElementAt(131) == checkSum)
+							byte checkSum = CalculateCheckSum(block.Take(131));
+							if (block.ElementAt(131) == checkSum)
 							{
 								mCurrentState = XModemReceiverState.WaitingToSendACK;
-								ReceiveDataUp(tmp.Skip(3).Take(SEND_SIZE).ToArray());
+								ReceiveDataUp(block.Skip(3).Take(SEND_SIZE).ToArray());
 							}
 							else
 							{
