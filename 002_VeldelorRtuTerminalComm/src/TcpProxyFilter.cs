@@ -194,8 +194,6 @@ namespace Veldelor.RtuTerminal.Comm
 		{
 			base.WriteXmlAttributes(writer);
 			
-			base.WriteXmlAttributes(writer);
-			
 			string address = "";
 			if (Address != null)
 				address = Address.ToString();
