@@ -149,7 +149,7 @@ namespace Veldelor.RtuTerminal.Comm
             {
                 ConnectionException se = new ConnectionException(CONNECTION_ERROR, e);
 
-                this.ReceiveError(new Comm.FilterException(se.Message, se, this, false));
+                this.ReceiveError(new FilterException(se.Message, se, this, false));
 
                 Connected = ConnectionState.Closed;
             }
@@ -209,7 +209,7 @@ namespace Veldelor.RtuTerminal.Comm
                 {
                     ConnectionException e = new ConnectionException(CONNECTION_CLOSED, null);
 
-                    this.ReceiveError(new Comm.FilterException(CONNECTION_CLOSED, e, this, false));
+                    this.ReceiveError(new FilterException(CONNECTION_CLOSED, e, this, false));
 
                     this.Connected = ConnectionState.Closed;
                 }
@@ -218,7 +218,7 @@ namespace Veldelor.RtuTerminal.Comm
             {
                 ConnectionException se = new ConnectionException(COMM_ERROR, e);
 
-                this.ReceiveError(new Comm.FilterException(se.Message, se, this, false));
+                this.ReceiveError(new FilterException(se.Message, se, this, false));
             }
             // Data is returned unchanged whether or not the send worked.
             return data;
