@@ -147,9 +147,9 @@ namespace Veldelor.RtuTerminal.Comm
             }
             catch (Exception e)
             {
-                ConnectionException se = new ConnectionException(CONNECTION_ERROR, e);
+                ConnectionException connectionException = new ConnectionException(CONNECTION_ERROR, e);
 
-                this.ReceiveError(new FilterException(se.Message, se, this, false));
+                this.ReceiveError(new FilterException(connectionException.Message, connectionException, this, false));
 
                 Connected = ConnectionState.Closed;
             }
@@ -184,9 +184,9 @@ namespace Veldelor.RtuTerminal.Comm
                 }
                 catch (Exception e)
                 {
-                    ConnectionException se = new ConnectionException(COMM_ERROR, e);
+                    ConnectionException connectionException = new ConnectionException(COMM_ERROR, e);
 
-                    this.ReceiveError(new FilterException(se.Message, se, this, true));
+                    this.ReceiveError(new FilterException(connectionException.Message, connectionException, this, true));
                 }
             }
         }
@@ -216,9 +216,9 @@ namespace Veldelor.RtuTerminal.Comm
             }
             catch (Exception e)
             {
-                ConnectionException se = new ConnectionException(COMM_ERROR, e);
+                ConnectionException connectionException = new ConnectionException(COMM_ERROR, e);
 
-                this.ReceiveError(new FilterException(se.Message, se, this, false));
+                this.ReceiveError(new FilterException(connectionException.Message, connectionException, this, false));
             }
             // Data is returned unchanged whether or not the send worked.
             return data;
