@@ -46,7 +46,7 @@ namespace Veldelor.RtuTerminal.Comm
         private int mNbrPorts;
         private LinkedList<BackgroundWorker> mBackgroundWorkers;
         /// <summary>
-        /// Guards list, mCounts and mBackgroundWorkers, which the worker threads and the console
+        /// Guards mFoundPorts, mCounts and mBackgroundWorkers, which the worker threads and the console
         /// thread share.
         /// </summary>
         private object mLck;
@@ -77,7 +77,7 @@ namespace Veldelor.RtuTerminal.Comm
             if(SerialComm != null) SerialComm.Disconnect();
 
             mBackgroundWorkers = new LinkedList<BackgroundWorker>();
-            list = new LinkedList<PortBox>();
+            mFoundPorts = new LinkedList<PortBox>();
             mCounts = 0;
             // Captured before the workers start so that Status divides by the number of ports
             // being scanned. With zero ports the percentage divides by zero.
@@ -116,7 +116,7 @@ namespace Veldelor.RtuTerminal.Comm
 
             // The first unit added wins. Workers finish in any order, so which port comes first
             // depends on timing rather than on the port name.
-            PortBox first = list.FirstOrDefault();
+            PortBox first = mFoundPorts.FirstOrDefault();
             if(first != null) 
             {
                 first.CopySettings(SerialComm);
@@ -126,7 +126,7 @@ namespace Veldelor.RtuTerminal.Comm
             return "No RTU found.";
         }
 
-        private LinkedList<PortBox> list;
+        private LinkedList<PortBox> mFoundPorts;
 
         /// <summary>
         /// Search all possible combinations of connection parameters even handshake parameters
@@ -165,7 +165,7 @@ namespace Veldelor.RtuTerminal.Comm
         public void SearchAll()
         {
             mBackgroundWorkers = new LinkedList<BackgroundWorker>();
-            list = new LinkedList<PortBox>();
+            mFoundPorts = new LinkedList<PortBox>();
             mCounts = 0;
             mNbrPorts = SerialPort.GetPortNames().Length;
 
@@ -208,7 +208,7 @@ namespace Veldelor.RtuTerminal.Comm
             String status = "0";
             lock (mLck)
                 status = "\r" + (mCounts / (16d * mNbrPorts)).ToString("P0") + 
-                    " Found RTU’s: " + (list == null ? 0 : list.Count);
+                    " Found RTU’s: " + (mFoundPorts == null ? 0 : mFoundPorts.Count);
             return status;
         }
 
@@ -226,9 +226,9 @@ namespace Veldelor.RtuTerminal.Comm
             
             lock (mLck)
             {
-                if (list != null)
+                if (mFoundPorts != null)
                     status = "\r" + (mCounts / (8640d * mNbrPorts)).ToString("P0") +
-                        " Found RTU’s: " + list.Count;
+                        " Found RTU’s: " + mFoundPorts.Count;
                 else
                     status = "You need to star searching before checking status.";
             }
@@ -271,20 +271,20 @@ namespace Veldelor.RtuTerminal.Comm
             if (SerialComm == null) return "You must activate serial connection by running the command SERIAL USE.";
             
             string result;
-            if(list == null)
+            if(mFoundPorts == null)
                 result = "You must do a search before you can choose a port.";
-            else if(nbr >= 1 && nbr <= list.Count) 
+            else if(nbr >= 1 && nbr <= mFoundPorts.Count) 
             {
                 SerialComm.Disconnect();
                 // The list is shared with workers under mLck, so it is read under the lock while a
                 // running search may still add to it.
                 lock (mLck)
-                    list.ElementAt(nbr - 1).CopySettings(SerialComm);
+                    mFoundPorts.ElementAt(nbr - 1).CopySettings(SerialComm);
                 SerialComm.Connect();
                 result = "RTU " + nbr + " is now connected.";
             }
             else
-                result = "Not in right span. Must be an integer between 1 and " + list.Count;
+                result = "Not in right span. Must be an integer between 1 and " + mFoundPorts.Count;
             return result;
         }
 
@@ -313,7 +313,7 @@ namespace Veldelor.RtuTerminal.Comm
                 Thread.Sleep(1000);
             }
 
-            if(list.Count == 0) 
+            if(mFoundPorts.Count == 0) 
             {
                 writer.WriteLine(Environment.NewLine + 
                     "No RTU:s was found do you want to do a full search. Warning it can take up till" + 
@@ -629,10 +629,10 @@ namespace Veldelor.RtuTerminal.Comm
 
         private SerialPort ChosePort()
         {
-            if (list.Count != 0)
+            if (mFoundPorts.Count != 0)
             {
                 int counter = 1;
-                foreach (PortBox port in list)
+                foreach (PortBox port in mFoundPorts)
                 {
                     counter++;
                 }
@@ -642,7 +642,7 @@ namespace Veldelor.RtuTerminal.Comm
                 // the count, so the check is read < counter.
                 do { } while (!Int32.TryParse(Console.ReadLine(), out read) || (read >= counter || read < 1));
 
-                return list.ElementAt(read - 1).getPort();
+                return mFoundPorts.ElementAt(read - 1).getPort();
             }
             return null;
         }
@@ -653,7 +653,7 @@ namespace Veldelor.RtuTerminal.Comm
             // A copy taken under mLck, as workers of a running search may still add to the list.
             PortBox[] ports;
             lock (mLck)
-                ports = list.ToArray();
+                ports = mFoundPorts.ToArray();
             if (ports.Length != 0)
             {
                 int counter = 1;
@@ -719,7 +719,7 @@ namespace Veldelor.RtuTerminal.Comm
             lock (mLck)
             {
                 if (p != null)
-                    list.AddLast(p);
+                    mFoundPorts.AddLast(p);
             }
         }
 
@@ -751,7 +751,7 @@ namespace Veldelor.RtuTerminal.Comm
             lock (mLck)
             {
                 if (p != null)
-                    list.AddLast(p);
+                    mFoundPorts.AddLast(p);
             }
         }
 
