@@ -32,7 +32,7 @@ namespace Veldelor.RtuTerminal.Comm
         /// The prompt check: any received text containing FORTH, in any case, counts as a first
         /// hit. HardTest must then confirm it.
         /// </summary>
-        private string regex = ".*FORTH.*";
+        private string promptRegex = ".*FORTH.*";
         /// <summary>
         /// Needs three separate dd-dd-dddd dates in the reply to "dir". A file listing with at
         /// least three dated entries confirms the unit and filters out devices that only echo.
@@ -428,7 +428,7 @@ namespace Veldelor.RtuTerminal.Comm
                           
                             // HardTest runs only after a prompt match, because it costs up to a
                             // second more per try.
-                            if (Regex.IsMatch(output, regex, RegexOptions.IgnoreCase) && HardTest(serialPort))
+                            if (Regex.IsMatch(output, promptRegex, RegexOptions.IgnoreCase) && HardTest(serialPort))
                             {
                                 // The port is returned in its matching configuration. HardTest has
                                 // already closed it, and PortBox copies the settings from it.
@@ -470,7 +470,7 @@ namespace Veldelor.RtuTerminal.Comm
         private bool HardTest(SerialPort port)
         {
             bool result = false;
-            int pReadTimeout = port.ReadTimeout;
+            int oldReadTimeout = port.ReadTimeout;
 
             try
             {
@@ -490,7 +490,7 @@ namespace Veldelor.RtuTerminal.Comm
             catch (Exception) 
             {}
 
-            port.ReadTimeout = pReadTimeout;
+            port.ReadTimeout = oldReadTimeout;
             port.Close();
             return result;
         }
@@ -545,7 +545,7 @@ namespace Veldelor.RtuTerminal.Comm
                                             var s = GetOutput(serialPort);
                                             var output = c + s;
 
-                                            if (Regex.IsMatch(output, regex, RegexOptions.IgnoreCase) && HardTest(serialPort))
+                                            if (Regex.IsMatch(output, promptRegex, RegexOptions.IgnoreCase) && HardTest(serialPort))
                                             {
                                                 var returnPortBox = new PortBox(serialPort);
                                                 return returnPortBox;
@@ -583,10 +583,10 @@ namespace Veldelor.RtuTerminal.Comm
         /// </summary>
         private Boolean YesOrNo()
         {
-            var read = Console.ReadLine();
-            if (read.Trim().ToLower().Equals("y"))
+            var answer = Console.ReadLine();
+            if (answer.Trim().ToLower().Equals("y"))
                 return true;
-            else if (read.Trim().ToLower().Equals("n"))
+            else if (answer.Trim().ToLower().Equals("n"))
                 return false;
             else
                 return YesOrNo();
@@ -637,12 +637,12 @@ namespace Veldelor.RtuTerminal.Comm
                     counter++;
                 }
 
-                var read = 0;
+                var choice = 0;
                 // Accepts only a number from 1 to the number of found units. counter ends one past
-                // the count, so the check is read < counter.
-                do { } while (!Int32.TryParse(Console.ReadLine(), out read) || (read >= counter || read < 1));
+                // the count, so the check is choice < counter.
+                do { } while (!Int32.TryParse(Console.ReadLine(), out choice) || (choice >= counter || choice < 1));
 
-                return mFoundPorts.ElementAt(read - 1).getPort();
+                return mFoundPorts.ElementAt(choice - 1).getPort();
             }
             return null;
         }
@@ -670,9 +670,9 @@ namespace Veldelor.RtuTerminal.Comm
             return sb.ToString();
         }
 
-        private string GetRTUInfo(PortBox pb)
+        private string GetRTUInfo(PortBox portBox)
         {
-            SerialPort port = pb.getPort();
+            SerialPort port = portBox.getPort();
 
             port.Open();
             try
@@ -714,12 +714,12 @@ namespace Veldelor.RtuTerminal.Comm
             // Runs on a pool thread. Only adding to the shared list needs mLck.
             e.Result = this.FindFirstInSmall(port, worker);
 
-            PortBox p = (PortBox)e.Result;
+            PortBox found = (PortBox)e.Result;
 
             lock (mLck)
             {
-                if (p != null)
-                    mFoundPorts.AddLast(p);
+                if (found != null)
+                    mFoundPorts.AddLast(found);
             }
         }
 
@@ -727,10 +727,10 @@ namespace Veldelor.RtuTerminal.Comm
         {
             // UserState is the try count boxed by ReportProgress. It always holds an Int32 from
             // FindFirstInSmall.
-            var addin = (Int32)e.UserState;
+            var tries = (Int32)e.UserState;
             lock (mLck) 
             {
-                mCounts += addin;
+                mCounts += tries;
             }
         }
 
@@ -747,20 +747,20 @@ namespace Veldelor.RtuTerminal.Comm
         /// </summary>
         void bw_Full_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            PortBox p = (PortBox)e.Result;
+            PortBox found = (PortBox)e.Result;
             lock (mLck)
             {
-                if (p != null)
-                    mFoundPorts.AddLast(p);
+                if (found != null)
+                    mFoundPorts.AddLast(found);
             }
         }
 
         void bw_Full_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            var addin = (Int32)e.UserState;
+            var tries = (Int32)e.UserState;
             lock (mLck)
             {
-                mCounts += addin;
+                mCounts += tries;
             }
         }
 
