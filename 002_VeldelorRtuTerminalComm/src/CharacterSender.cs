@@ -55,8 +55,7 @@ namespace Veldelor.RtuTerminal.Comm {
         /// Each received chunk rechecks finishing, since the reflector count drops as bytes go out.
         /// </summary>
         private FSM<IEnumerable<byte>>.StateFn CharacterReceive(IEnumerable<byte> data) {
-            bool retVal = this.TestFinish();
-            if (retVal) {
+            if (this.TestFinish()) {
                 return null;
             } else {
                 return this.CharacterReceive;

@@ -64,8 +64,7 @@ namespace Veldelor.RtuTerminal.Comm {
             var matches = Regex.Matches(lines, ANY_PROMPT, REGULAR_OPTIONS);
             if (matches.Count > 0) {
                 var match = Enumerable.OfType<Match>(matches).Last();
-                string retVal = lines.Substring(0, match.Index);
-                return retVal;
+                return lines.Substring(0, match.Index);
             }
             return lines;
         }

@@ -432,8 +432,7 @@ namespace Veldelor.RtuTerminal.Comm
                             {
                                 // The port is returned in its matching configuration. HardTest has
                                 // already closed it, and PortBox copies the settings from it.
-                                var returnPortBox = new PortBox(serialPort);
-                                return returnPortBox;
+                                return new PortBox(serialPort);
                             }
                         }
                         catch (Exception)
@@ -547,8 +546,7 @@ namespace Veldelor.RtuTerminal.Comm
 
                                             if (Regex.IsMatch(output, promptRegex, RegexOptions.IgnoreCase) && HardTest(serialPort))
                                             {
-                                                var returnPortBox = new PortBox(serialPort);
-                                                return returnPortBox;
+                                                return new PortBox(serialPort);
                                             }
                                         }
                                         catch (Exception) { }
@@ -783,7 +781,7 @@ namespace Veldelor.RtuTerminal.Comm
             while (!worker.CancellationPending)
             {
                 var c = (char)Console.Read();
-                ((BackgroundWorker)sender).ReportProgress(0, c);
+                worker.ReportProgress(0, c);
             }
         }
 
