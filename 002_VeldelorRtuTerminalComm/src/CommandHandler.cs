@@ -1242,7 +1242,7 @@ namespace Veldelor.RtuTerminal.Comm
                                                             int dataBits;
                                                             if (int.TryParse(arguments[3], out dataBits))
                                                             {
-                                                                this.ReceiveText(SerialFinder.ChangeDataBites(dataBits));
+                                                                this.ReceiveText(SerialFinder.ChangeDataBits(dataBits));
                                                             }
                                                             else
                                                             {

@@ -830,7 +830,7 @@ namespace Veldelor.RtuTerminal.Comm
         /// </summary>
         /// <param name="dataBits">New number of data bits (5, 6, 7, 8).</param>
         /// <returns>Sting if connection is active and if data bits was changed or not.</returns>
-        public string ChangeDataBites(Int32 dataBits) 
+        public string ChangeDataBits(Int32 dataBits) 
         {
             if (SerialComm == null) return "No serial connection used.";
 
