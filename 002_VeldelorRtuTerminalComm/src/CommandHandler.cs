@@ -589,16 +589,16 @@ namespace Veldelor.RtuTerminal.Comm
                                     // dir /w" runs "dir /w ".
                                     if (arguments.Length > 2 && int.TryParse(arguments[1], out timeOut))
                                     {
-                                        string massage = string.Empty;
+                                        string dosCommand = string.Empty;
                                         for (int i = 2; i < arguments.Length; i++)
                                         {
                                             // Words are joined with single spaces, so quoting is
                                             // lost and runs of spaces collapse into one.
-                                            massage = massage + arguments[i] + ' ';
+                                            dosCommand = dosCommand + arguments[i] + ' ';
                                         }
 
-                                        opFilter = new PromptArgumentCommand(string.Empty, false, massage, timeOut);
-                                        this.ReceiveText("Timeout set to: " + timeOut + "ms Command is: " + massage + Environment.NewLine);
+                                        opFilter = new PromptArgumentCommand(string.Empty, false, dosCommand, timeOut);
+                                        this.ReceiveText("Timeout set to: " + timeOut + "ms Command is: " + dosCommand + Environment.NewLine);
                                         break;
                                     }
 
@@ -613,14 +613,14 @@ namespace Veldelor.RtuTerminal.Comm
                                     // Every word after EXE becomes the command, with no timeout.
                                     if (arguments.Length > 1)
                                     {
-                                        string command2 = string.Empty;
+                                        string dosCommand = string.Empty;
                                         for (int i = 1; i < arguments.Length; i++)
                                         {
-                                            command2 = command2 + arguments[i] + ' ';
+                                            dosCommand = dosCommand + arguments[i] + ' ';
                                         }
 
-                                        opFilter = new PromptArgumentCommand(string.Empty, false, command2);
-                                        this.ReceiveText("Command is: " + command2 + Environment.NewLine);
+                                        opFilter = new PromptArgumentCommand(string.Empty, false, dosCommand);
+                                        this.ReceiveText("Command is: " + dosCommand + Environment.NewLine);
                                         break;
                                     }
 
@@ -634,16 +634,16 @@ namespace Veldelor.RtuTerminal.Comm
                                 {
                                     if (arguments.Length > 1)
                                     {
-                                        string command2 = string.Empty;
+                                        string dosCommand = string.Empty;
                                         for (int i = 1; i < arguments.Length; i++)
                                         {
-                                            command2 = command2 + arguments[i] + ' ';
+                                            dosCommand = dosCommand + arguments[i] + ' ';
                                         }
 
                                         // EXED passes true as the second constructor argument. The
                                         // help text calls this FORTH mode.
-                                        opFilter = new PromptArgumentCommand(string.Empty, true, command2, false);
-                                        this.ReceiveText("Command is: " + command2 + Environment.NewLine);
+                                        opFilter = new PromptArgumentCommand(string.Empty, true, dosCommand, false);
+                                        this.ReceiveText("Command is: " + dosCommand + Environment.NewLine);
                                         break;
                                     }
 
@@ -657,14 +657,14 @@ namespace Veldelor.RtuTerminal.Comm
                                     int timeOut;
                                     if (arguments.Length > 2 && int.TryParse(arguments[1], out timeOut))
                                     {
-                                        string massage = string.Empty;
+                                        string dosCommand = string.Empty;
                                         for (int i = 2; i < arguments.Length; i++)
                                         {
-                                            massage = massage + arguments[i] + ' ';
+                                            dosCommand = dosCommand + arguments[i] + ' ';
                                         }
 
-                                        opFilter = new PromptArgumentCommand(string.Empty, true, massage, timeOut, false);
-                                        this.ReceiveText("Timeout set to: " + timeOut + "ms Command is: " + massage + Environment.NewLine);
+                                        opFilter = new PromptArgumentCommand(string.Empty, true, dosCommand, timeOut, false);
+                                        this.ReceiveText("Timeout set to: " + timeOut + "ms Command is: " + dosCommand + Environment.NewLine);
                                         break;
                                     }
 
@@ -1049,26 +1049,26 @@ namespace Veldelor.RtuTerminal.Comm
                                 {
                                     if (arguments.Length > 1)
                                     {
-                                        var ser = CommHandler.Filters.OfType<SerialComm>().LastOrDefault();
+                                        var serial = CommHandler.Filters.OfType<SerialComm>().LastOrDefault();
                                         // The finder is pointed at the current serial link, or at
                                         // null, before each subcommand.
-                                        SerialFinder.SerialComm = ser;
+                                        SerialFinder.SerialComm = serial;
                                         switch (arguments[1].ToUpper())
                                         {
                                             case "USE":
                                                 // A new serial link is built only when none exists.
                                                 // It is rewired like TELNET USE, and TFTP and LF are
                                                 // switched off because a serial link has no host.
-                                                if (ser == null && arguments.Length == 2)
+                                                if (serial == null && arguments.Length == 2)
                                                 {
-                                                    var con = CommHandler.Filters.OfType<ConnectionFilter>().LastOrDefault();
+                                                    var conFilter = CommHandler.Filters.OfType<ConnectionFilter>().LastOrDefault();
 
-                                                    if (con != null)
+                                                    if (conFilter != null)
                                                     {
                                                         SerialFinder.SerialComm = new SerialComm(new System.IO.Ports.SerialPort());
-                                                        con.DownwardsFilter = SerialFinder.SerialComm;
-                                                        con.Disconnect();
-                                                        con.DownwardsFilter.UpwardsFilter = con.UpwardsFilter;
+                                                        conFilter.DownwardsFilter = SerialFinder.SerialComm;
+                                                        conFilter.Disconnect();
+                                                        conFilter.DownwardsFilter.UpwardsFilter = conFilter.UpwardsFilter;
                                                         this.TftpHost = null;
                                                         this.LfWithCR = false;
                                                     }
@@ -1205,10 +1205,10 @@ namespace Veldelor.RtuTerminal.Comm
                                             case "CHOOSE":
                                                 if (arguments.Length == 3)
                                                 {
-                                                    int choose;
-                                                    if (int.TryParse(arguments[2], out choose))
+                                                    int choice;
+                                                    if (int.TryParse(arguments[2], out choice))
                                                     {
-                                                        this.ReceiveText(SerialFinder.Choose(choose));
+                                                        this.ReceiveText(SerialFinder.Choose(choice));
                                                         break;
                                                     }
                                                     
@@ -2086,7 +2086,7 @@ namespace Veldelor.RtuTerminal.Comm
         /// <summary>
         /// A method that send the right error message about what's wrong.
         /// </summary>
-        /// <param name="commans">
+        /// <param name="commands">
         /// The command with the arguments.
         /// </param>
         /// <param name="expectedLength">
@@ -2098,18 +2098,18 @@ namespace Veldelor.RtuTerminal.Comm
         /// <returns>
         /// A question string.
         /// </returns>
-        private static string ErrorMessage(string[] commans, int expectedLength, int indexOfCommand)
+        private static string ErrorMessage(string[] commands, int expectedLength, int indexOfCommand)
         {
-            string[] speak = { "no", "one", "two", "three", "four", "five" };
+            string[] numberWords = { "no", "one", "two", "three", "four", "five" };
             StringBuilder error = new StringBuilder();
-            int lengt = commans.Length;
+            int length = commands.Length;
             // An exact count means the count was right and an argument failed to parse as an
             // integer. indexOfCommand marks which words form the command prefix that is echoed.
-            if (lengt == expectedLength)
+            if (length == expectedLength)
             {
                 for (int i = 0; i <= indexOfCommand; i++)
                 {
-                    error.Append(commans[i].ToUpper() + " ");
+                    error.Append(commands[i].ToUpper() + " ");
                 }
 
                 error.Append("must have an integer as ");
@@ -2128,27 +2128,27 @@ namespace Veldelor.RtuTerminal.Comm
 
                 error.AppendLine(" argument.");
             }
-            else if (commans.Length == indexOfCommand)
+            else if (commands.Length == indexOfCommand)
             {
                 error.Append("Too few arguments, ");
-                error.Append(commans[0].ToUpper() + " ");
+                error.Append(commands[0].ToUpper() + " ");
                 error.Append("takes ");
                 error.Append("at least ");
-                error.Append(speak[expectedLength - 1]);
+                error.Append(numberWords[expectedLength - 1]);
                 error.AppendLine((expectedLength - 1) > 1 ? " arguments." : " argument. ");
             }
-            else if (lengt > expectedLength)
+            else if (length > expectedLength)
             {
                 error.Append("Too many arguments, ");
                 for (int i = 0; i <= indexOfCommand; i++)
                 {
-                    error.Append(commans[i].ToUpper() + " ");
+                    error.Append(commands[i].ToUpper() + " ");
                 }
 
                 error.Append("takes ");
                 // The number is counted after the prefix words. For example, TELNET PORT with
                 // expectedLength 3 and index 1 expects "one" argument.
-                error.Append(speak[(expectedLength - 1) - indexOfCommand]);
+                error.Append(numberWords[(expectedLength - 1) - indexOfCommand]);
                 error.AppendLine(((expectedLength - 1) - indexOfCommand) > 1 ? " arguments." : " argument. ");
             }
             else
@@ -2156,19 +2156,19 @@ namespace Veldelor.RtuTerminal.Comm
                 error.Append("Too few arguments, ");
                 for (int i = 0; i <= indexOfCommand; i++)
                 {
-                    if (lengt > i)
+                    if (length > i)
                     {
-                        error.Append(commans[i].ToUpper() + " ");
+                        error.Append(commands[i].ToUpper() + " ");
                     }
                 }
 
                 error.Append("takes ");
-                error.Append(speak[(expectedLength - 1) - indexOfCommand]);
+                error.Append(numberWords[(expectedLength - 1) - indexOfCommand]);
                 error.AppendLine(((expectedLength - 1) - indexOfCommand) > 1 ? " arguments." : " argument. ");
             }
 
             // Help is given the whole line, so it describes the command and its first subcommand.
-            error.AppendLine(Help(commans));
+            error.AppendLine(Help(commands));
             error.AppendLine();
 
             return error.ToString();
