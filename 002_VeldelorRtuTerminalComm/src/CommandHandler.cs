@@ -1546,7 +1546,7 @@ namespace Veldelor.RtuTerminal.Comm
         }
         
         /// <summary>
-        /// GetNextDosNewline.
+        /// Goes nowhere, does nothing: waits for the operation queue to empty.
         /// </summary>
         /// <param name="ch">
         /// A <see cref="char"/> that will not be used.
