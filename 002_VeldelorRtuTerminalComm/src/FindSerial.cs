@@ -32,7 +32,7 @@ namespace Veldelor.RtuTerminal.Comm
         /// The prompt check: any received text containing FORTH, in any case, counts as a first
         /// hit. HardTest must then confirm it.
         /// </summary>
-        private string regex = ".*FORTH.*";
+        private string promptRegex = ".*FORTH.*";
         /// <summary>
         /// Needs three separate dd-dd-dddd dates in the reply to "dir". A file listing with at
         /// least three dated entries confirms the unit and filters out devices that only echo.
@@ -46,7 +46,7 @@ namespace Veldelor.RtuTerminal.Comm
         private int mNbrPorts;
         private LinkedList<BackgroundWorker> mBackgroundWorkers;
         /// <summary>
-        /// Guards list, mCounts and mBackgroundWorkers, which the worker threads and the console
+        /// Guards mFoundPorts, mCounts and mBackgroundWorkers, which the worker threads and the console
         /// thread share.
         /// </summary>
         private object mLck;
@@ -77,7 +77,7 @@ namespace Veldelor.RtuTerminal.Comm
             if(SerialComm != null) SerialComm.Disconnect();
 
             mBackgroundWorkers = new LinkedList<BackgroundWorker>();
-            list = new LinkedList<PortBox>();
+            mFoundPorts = new LinkedList<PortBox>();
             mCounts = 0;
             // Captured before the workers start so that Status divides by the number of ports
             // being scanned. With zero ports the percentage divides by zero.
@@ -116,7 +116,7 @@ namespace Veldelor.RtuTerminal.Comm
 
             // The first unit added wins. Workers finish in any order, so which port comes first
             // depends on timing rather than on the port name.
-            PortBox first = list.FirstOrDefault();
+            PortBox first = mFoundPorts.FirstOrDefault();
             if(first != null) 
             {
                 first.CopySettings(SerialComm);
@@ -126,7 +126,7 @@ namespace Veldelor.RtuTerminal.Comm
             return "No RTU found.";
         }
 
-        private LinkedList<PortBox> list;
+        private LinkedList<PortBox> mFoundPorts;
 
         /// <summary>
         /// Search all possible combinations of connection parameters even handshake parameters
@@ -165,7 +165,7 @@ namespace Veldelor.RtuTerminal.Comm
         public void SearchAll()
         {
             mBackgroundWorkers = new LinkedList<BackgroundWorker>();
-            list = new LinkedList<PortBox>();
+            mFoundPorts = new LinkedList<PortBox>();
             mCounts = 0;
             mNbrPorts = SerialPort.GetPortNames().Length;
 
@@ -208,7 +208,7 @@ namespace Veldelor.RtuTerminal.Comm
             String status = "0";
             lock (mLck)
                 status = "\r" + (mCounts / (16d * mNbrPorts)).ToString("P0") + 
-                    " Found RTU’s: " + (list == null ? 0 : list.Count);
+                    " Found RTU’s: " + (mFoundPorts == null ? 0 : mFoundPorts.Count);
             return status;
         }
 
@@ -226,9 +226,9 @@ namespace Veldelor.RtuTerminal.Comm
             
             lock (mLck)
             {
-                if (list != null)
+                if (mFoundPorts != null)
                     status = "\r" + (mCounts / (8640d * mNbrPorts)).ToString("P0") +
-                        " Found RTU’s: " + list.Count;
+                        " Found RTU’s: " + mFoundPorts.Count;
                 else
                     status = "You need to star searching before checking status.";
             }
@@ -271,20 +271,20 @@ namespace Veldelor.RtuTerminal.Comm
             if (SerialComm == null) return "You must activate serial connection by running the command SERIAL USE.";
             
             string result;
-            if(list == null)
+            if(mFoundPorts == null)
                 result = "You must do a search before you can choose a port.";
-            else if(nbr >= 1 && nbr <= list.Count) 
+            else if(nbr >= 1 && nbr <= mFoundPorts.Count) 
             {
                 SerialComm.Disconnect();
                 // The list is shared with workers under mLck, so it is read under the lock while a
                 // running search may still add to it.
                 lock (mLck)
-                    list.ElementAt(nbr - 1).CopySettings(SerialComm);
+                    mFoundPorts.ElementAt(nbr - 1).CopySettings(SerialComm);
                 SerialComm.Connect();
                 result = "RTU " + nbr + " is now connected.";
             }
             else
-                result = "Not in right span. Must be an integer between 1 and " + list.Count;
+                result = "Not in right span. Must be an integer between 1 and " + mFoundPorts.Count;
             return result;
         }
 
@@ -313,7 +313,7 @@ namespace Veldelor.RtuTerminal.Comm
                 Thread.Sleep(1000);
             }
 
-            if(list.Count == 0) 
+            if(mFoundPorts.Count == 0) 
             {
                 writer.WriteLine(Environment.NewLine + 
                     "No RTU:s was found do you want to do a full search. Warning it can take up till" + 
@@ -428,12 +428,11 @@ namespace Veldelor.RtuTerminal.Comm
                           
                             // HardTest runs only after a prompt match, because it costs up to a
                             // second more per try.
-                            if (Regex.IsMatch(output, regex, RegexOptions.IgnoreCase) && HardTest(serialPort))
+                            if (Regex.IsMatch(output, promptRegex, RegexOptions.IgnoreCase) && HardTest(serialPort))
                             {
                                 // The port is returned in its matching configuration. HardTest has
                                 // already closed it, and PortBox copies the settings from it.
-                                var returnPortBox = new PortBox(serialPort);
-                                return returnPortBox;
+                                return new PortBox(serialPort);
                             }
                         }
                         catch (Exception)
@@ -470,7 +469,7 @@ namespace Veldelor.RtuTerminal.Comm
         private bool HardTest(SerialPort port)
         {
             bool result = false;
-            int pReadTimeout = port.ReadTimeout;
+            int oldReadTimeout = port.ReadTimeout;
 
             try
             {
@@ -490,7 +489,7 @@ namespace Veldelor.RtuTerminal.Comm
             catch (Exception) 
             {}
 
-            port.ReadTimeout = pReadTimeout;
+            port.ReadTimeout = oldReadTimeout;
             port.Close();
             return result;
         }
@@ -545,10 +544,9 @@ namespace Veldelor.RtuTerminal.Comm
                                             var s = GetOutput(serialPort);
                                             var output = c + s;
 
-                                            if (Regex.IsMatch(output, regex, RegexOptions.IgnoreCase) && HardTest(serialPort))
+                                            if (Regex.IsMatch(output, promptRegex, RegexOptions.IgnoreCase) && HardTest(serialPort))
                                             {
-                                                var returnPortBox = new PortBox(serialPort);
-                                                return returnPortBox;
+                                                return new PortBox(serialPort);
                                             }
                                         }
                                         catch (Exception) { }
@@ -583,10 +581,10 @@ namespace Veldelor.RtuTerminal.Comm
         /// </summary>
         private Boolean YesOrNo()
         {
-            var read = Console.ReadLine();
-            if (read.Trim().ToLower().Equals("y"))
+            var answer = Console.ReadLine();
+            if (answer.Trim().ToLower().Equals("y"))
                 return true;
-            else if (read.Trim().ToLower().Equals("n"))
+            else if (answer.Trim().ToLower().Equals("n"))
                 return false;
             else
                 return YesOrNo();
@@ -629,20 +627,20 @@ namespace Veldelor.RtuTerminal.Comm
 
         private SerialPort ChosePort()
         {
-            if (list.Count != 0)
+            if (mFoundPorts.Count != 0)
             {
                 int counter = 1;
-                foreach (PortBox port in list)
+                foreach (PortBox port in mFoundPorts)
                 {
                     counter++;
                 }
 
-                var read = 0;
+                var choice = 0;
                 // Accepts only a number from 1 to the number of found units. counter ends one past
-                // the count, so the check is read < counter.
-                do { } while (!Int32.TryParse(Console.ReadLine(), out read) || (read >= counter || read < 1));
+                // the count, so the check is choice < counter.
+                do { } while (!Int32.TryParse(Console.ReadLine(), out choice) || (choice >= counter || choice < 1));
 
-                return list.ElementAt(read - 1).getPort();
+                return mFoundPorts.ElementAt(choice - 1).getPort();
             }
             return null;
         }
@@ -653,7 +651,7 @@ namespace Veldelor.RtuTerminal.Comm
             // A copy taken under mLck, as workers of a running search may still add to the list.
             PortBox[] ports;
             lock (mLck)
-                ports = list.ToArray();
+                ports = mFoundPorts.ToArray();
             if (ports.Length != 0)
             {
                 int counter = 1;
@@ -670,9 +668,9 @@ namespace Veldelor.RtuTerminal.Comm
             return sb.ToString();
         }
 
-        private string GetRTUInfo(PortBox pb)
+        private string GetRTUInfo(PortBox portBox)
         {
-            SerialPort port = pb.getPort();
+            SerialPort port = portBox.getPort();
 
             port.Open();
             try
@@ -714,12 +712,12 @@ namespace Veldelor.RtuTerminal.Comm
             // Runs on a pool thread. Only adding to the shared list needs mLck.
             e.Result = this.FindFirstInSmall(port, worker);
 
-            PortBox p = (PortBox)e.Result;
+            PortBox found = (PortBox)e.Result;
 
             lock (mLck)
             {
-                if (p != null)
-                    list.AddLast(p);
+                if (found != null)
+                    mFoundPorts.AddLast(found);
             }
         }
 
@@ -727,10 +725,10 @@ namespace Veldelor.RtuTerminal.Comm
         {
             // UserState is the try count boxed by ReportProgress. It always holds an Int32 from
             // FindFirstInSmall.
-            var addin = (Int32)e.UserState;
+            var tries = (Int32)e.UserState;
             lock (mLck) 
             {
-                mCounts += addin;
+                mCounts += tries;
             }
         }
 
@@ -747,20 +745,20 @@ namespace Veldelor.RtuTerminal.Comm
         /// </summary>
         void bw_Full_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            PortBox p = (PortBox)e.Result;
+            PortBox found = (PortBox)e.Result;
             lock (mLck)
             {
-                if (p != null)
-                    list.AddLast(p);
+                if (found != null)
+                    mFoundPorts.AddLast(found);
             }
         }
 
         void bw_Full_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            var addin = (Int32)e.UserState;
+            var tries = (Int32)e.UserState;
             lock (mLck)
             {
-                mCounts += addin;
+                mCounts += tries;
             }
         }
 
@@ -783,7 +781,7 @@ namespace Veldelor.RtuTerminal.Comm
             while (!worker.CancellationPending)
             {
                 var c = (char)Console.Read();
-                ((BackgroundWorker)sender).ReportProgress(0, c);
+                worker.ReportProgress(0, c);
             }
         }
 
@@ -832,7 +830,7 @@ namespace Veldelor.RtuTerminal.Comm
         /// </summary>
         /// <param name="dataBits">New number of data bits (5, 6, 7, 8).</param>
         /// <returns>Sting if connection is active and if data bits was changed or not.</returns>
-        public string ChangeDataBites(Int32 dataBits) 
+        public string ChangeDataBits(Int32 dataBits) 
         {
             if (SerialComm == null) return "No serial connection used.";
 

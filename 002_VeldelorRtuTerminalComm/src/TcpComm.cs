@@ -147,9 +147,9 @@ namespace Veldelor.RtuTerminal.Comm
             }
             catch (Exception e)
             {
-                ConnectionException se = new ConnectionException(CONNECTION_ERROR, e);
+                ConnectionException connectionException = new ConnectionException(CONNECTION_ERROR, e);
 
-                this.ReceiveError(new Comm.FilterException(se.Message, se, this, false));
+                this.ReceiveError(new FilterException(connectionException.Message, connectionException, this, false));
 
                 Connected = ConnectionState.Closed;
             }
@@ -184,9 +184,9 @@ namespace Veldelor.RtuTerminal.Comm
                 }
                 catch (Exception e)
                 {
-                    ConnectionException se = new ConnectionException(COMM_ERROR, e);
+                    ConnectionException connectionException = new ConnectionException(COMM_ERROR, e);
 
-                    this.ReceiveError(new FilterException(se.Message, se, this, true));
+                    this.ReceiveError(new FilterException(connectionException.Message, connectionException, this, true));
                 }
             }
         }
@@ -209,16 +209,16 @@ namespace Veldelor.RtuTerminal.Comm
                 {
                     ConnectionException e = new ConnectionException(CONNECTION_CLOSED, null);
 
-                    this.ReceiveError(new Comm.FilterException(CONNECTION_CLOSED, e, this, false));
+                    this.ReceiveError(new FilterException(CONNECTION_CLOSED, e, this, false));
 
                     this.Connected = ConnectionState.Closed;
                 }
             }
             catch (Exception e)
             {
-                ConnectionException se = new ConnectionException(COMM_ERROR, e);
+                ConnectionException connectionException = new ConnectionException(COMM_ERROR, e);
 
-                this.ReceiveError(new Comm.FilterException(se.Message, se, this, false));
+                this.ReceiveError(new FilterException(connectionException.Message, connectionException, this, false));
             }
             // Data is returned unchanged whether or not the send worked.
             return data;
