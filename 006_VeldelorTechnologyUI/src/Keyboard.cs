@@ -43,8 +43,7 @@ namespace Veldelor.Technology.UI
         /// </summary>
         public static int GetCount(long lParam)
         {
-            ushort x = (ushort) lParam;
-            return x;
+            return (ushort) lParam;
         }
 
         /// <summary>

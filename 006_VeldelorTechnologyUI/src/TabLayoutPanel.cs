@@ -51,9 +51,9 @@ namespace Veldelor.Technology.UI
         {
             base.OnPaint(e);
 
-            if (mNeedsLayout == true)
+            if (mNeedsLayout)
             {
-                if (mPerformingLayout != true)
+                if (!mPerformingLayout)
                 {
                     mPerformingLayout = true;
                     // Starts at one row height, so with no buttons the strip stays 20 pixels high.
@@ -135,8 +135,7 @@ namespace Veldelor.Technology.UI
         protected override void OnMouseDown(MouseEventArgs e)
         {
             mMouseDownLocation = e.Location;
-            var location = new Point(e.X, e.Y);
-            var page = FindPage(location);
+            var page = FindPage(e.Location);
             this.mMouseDownButton = null;
             if (page != null)
             {

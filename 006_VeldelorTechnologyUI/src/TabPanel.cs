@@ -423,7 +423,7 @@ namespace Veldelor.Technology.UI
             // Locked pages are never offered for moving.
             if ((page != null) && (!page.Locked))
             {
-                OnMovePanel((ValueEventArgs<TabPanelPage>)page);
+                OnMovePanel(page);
             }
         }
 
