@@ -131,10 +131,8 @@ namespace Veldelor.Technology.UI
         }
 
         TabPanelPageButton mMouseDownButton = null;
-        Point mMouseDownLocation;
         protected override void OnMouseDown(MouseEventArgs e)
         {
-            mMouseDownLocation = e.Location;
             var page = FindPage(e.Location);
             this.mMouseDownButton = null;
             if (page != null)

@@ -265,8 +265,6 @@ namespace Veldelor.Technology.UI
                 var cntrl = Keyboard.IsKeyDown(Keys.ControlKey);
                 var tabKey = Keyboard.IsKeyDown(Keys.Tab);
                 var wParam = msg.WParam.ToInt32() & 0xFFFF;
-                Keyboard.IsKeyDown(Keys.F4);
-                Keyboard.IsKeyDown(Keys.Right);
 
                 // Pressing Ctrl resets the cycle and records the current tab. Releasing Ctrl
                 // records the tab the cycle landed on. The key is consumed either way.
