@@ -29,13 +29,12 @@ namespace Veldelor.Technology.UI
 
         public static bool IsKeyDown(Keys key)
         {
-            // Mask 1 is KeyStates.Down, and mask 2 below is KeyStates.Toggled.
-            return (1 == (((int) GetKeyState(key)) & 1));
+            return ((GetKeyState(key) & KeyStates.Down) == KeyStates.Down);
         }
 
         public static bool IsKeyToggled(Keys key)
         {
-            return (2 == (((int) GetKeyState(key)) & 2));
+            return ((GetKeyState(key) & KeyStates.Toggled) == KeyStates.Toggled);
         }
 
         /// <summary>
