@@ -14,17 +14,17 @@ namespace Veldelor.Technology.UI
         /// </summary>
         private static KeyStates GetKeyState(Keys key)
         {
-            KeyStates down = KeyStates.None;
+            KeyStates states = KeyStates.None;
             var keyState = GetKeyState((int) key);
             if ((keyState & 0x8000) == 0x8000)
             {
-                down |= KeyStates.Down;
+                states |= KeyStates.Down;
             }
             if ((keyState & 1) == 1)
             {
-                down |= KeyStates.Toggled;
+                states |= KeyStates.Toggled;
             }
-            return down;
+            return states;
         }
 
         public static bool IsKeyDown(Keys key)
