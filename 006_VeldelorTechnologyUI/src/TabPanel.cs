@@ -318,7 +318,7 @@ namespace Veldelor.Technology.UI
 
         private TabPanelPage GetSelectedTabPage()
         {
-            return mAllPages.FirstOrDefault(btn => btn.Checked);
+            return mAllPages.FirstOrDefault(page => page.Checked);
         }
 
         public TabPanelPage[] Tabs
@@ -352,11 +352,11 @@ namespace Veldelor.Technology.UI
                     // Other pages are unchecked only when the new page is shown in the tab panel.
                     if (value.IsShownInTabPanel)
                     {
-                        foreach (TabPanelPage btn in mAllPages)
+                        foreach (TabPanelPage page in mAllPages)
                         {
-                            if (btn != value)
+                            if (page != value)
                             {
-                                btn.Checked = false;
+                                page.Checked = false;
                             }
                         }
                         // While Ctrl is held the MRU list is not updated here, so Ctrl+Tab walks
@@ -408,10 +408,10 @@ namespace Veldelor.Technology.UI
         private void btnClose_Click(object sender, EventArgs e)
         {
             // Closes the selected tab unless it is locked.
-            var TabToRemove = SelectedTab;
-            if ((TabToRemove != null) && (!TabToRemove.Locked))
+            var tabToRemove = SelectedTab;
+            if ((tabToRemove != null) && (!tabToRemove.Locked))
             {
-                CloseTab(TabToRemove, true);
+                CloseTab(tabToRemove, true);
             }
         }
 
