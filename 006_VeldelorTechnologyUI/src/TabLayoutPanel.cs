@@ -133,33 +133,33 @@ namespace Veldelor.Technology.UI
         TabPanelPageButton mMouseDownButton = null;
         protected override void OnMouseDown(MouseEventArgs e)
         {
-            var page = FindPage(e.Location);
+            var button = FindButton(e.Location);
             this.mMouseDownButton = null;
-            if (page != null)
+            if (button != null)
             {
                     // A click on the close box closes the page for any mouse button and starts no
                     // drag. A locked page's button has no close box.
-                    if(page.CloseRect.Contains(e.Location))
+                    if(button.CloseRect.Contains(e.Location))
                     {
-                        page.ParentPage.Close(true);
+                        button.ParentPage.Close(true);
                         return;
                     }
                 if (e.Button == MouseButtons.Left)
                 {
                     // Remembered so a drag can either reorder the tab on release or tear it off
                     // into a window.
-                    mMouseDownButton = page;
-                    if (page.ParentPage != null)
+                    mMouseDownButton = button;
+                    if (button.ParentPage != null)
                     {
-                        TabsParent.SelectedTab = page.ParentPage;
+                        TabsParent.SelectedTab = button.ParentPage;
                     }
                 }
                 else if (e.Button == MouseButtons.Middle)
                 {
                     // Middle click closes the tab unless its page is locked.
-                    if (!page.ParentPage.Locked)
+                    if (!button.ParentPage.Locked)
                     {
-                        page.ParentPage.Close(true);
+                        button.ParentPage.Close(true);
                     }
                 }
             }
@@ -168,20 +168,20 @@ namespace Veldelor.Technology.UI
         }
 
         /// <summary>
-        /// Find the page that is located at a particular location
+        /// Find the tab button that is located at a particular location
         /// </summary>
-        private TabPanelPageButton FindPage(Point location)
+        private TabPanelPageButton FindButton(Point location)
         {
-            TabPanelPageButton page = null;
-            foreach (var rect in this.Rectangles)
+            TabPanelPageButton button = null;
+            foreach (var entry in this.Rectangles)
             {
-                if (rect.Value.Contains(location))
+                if (entry.Value.Contains(location))
                 {
-                    page = rect.Key;
+                    button = entry.Key;
                     break;
                 }
             }
-            return page;
+            return button;
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
@@ -213,7 +213,7 @@ namespace Veldelor.Technology.UI
             {
                 // Releasing over another tab moves the dragged one to that tab's index; releasing
                 // on empty space, or on a tab removed since the last paint, moves it to the end.
-                var newTarget = FindPage(e.Location);
+                var newTarget = FindButton(e.Location);
                 if (newTarget != this.mMouseDownButton)
                 {
                     int newTargetIndex = -1;
