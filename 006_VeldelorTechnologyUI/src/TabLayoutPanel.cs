@@ -107,22 +107,22 @@ namespace Veldelor.Technology.UI
                     // until the next layout.
                     if (Rectangles.TryGetValue(button, out rect))
                     {
-                        Color fore_color;
-                        Brush fore_brush;
-                        Color back_color;
+                        Color foreColor;
+                        Brush foreBrush;
+                        Color backColor;
                         if (button.ParentPage.Checked)
                         {
-                            fore_color = TabsParent.CheckedForeColor;
-                            fore_brush = checkedBrush;
-                            back_color = TabsParent.CheckedBackColor;
+                            foreColor = TabsParent.CheckedForeColor;
+                            foreBrush = checkedBrush;
+                            backColor = TabsParent.CheckedBackColor;
                         }
                         else
                         {
-                            fore_color = TabsParent.UncheckedForeColor;
-                            fore_brush = uncheckedBrush;
-                            back_color = TabsParent.UncheckedBackColor;
+                            foreColor = TabsParent.UncheckedForeColor;
+                            foreBrush = uncheckedBrush;
+                            backColor = TabsParent.UncheckedBackColor;
                         }
-                        button.Paint(e.Graphics, fore_brush, rect, Font, fore_color, back_color, TabsParent.CanvasColor);
+                        button.Paint(e.Graphics, foreBrush, rect, Font, foreColor, backColor, TabsParent.CanvasColor);
                     }
                 }
                 checkedBrush.Dispose();
