@@ -99,7 +99,7 @@ namespace Veldelor.Technology.UI
                 // Transfer of page from TabPanel to a TabForm.
                 this.mTriggerCloseOnFormClose = true;
                 // The size is read before CloseInTabPanel removes the page and its parent.
-                Size SaveSize = Page.Parent.Size;
+                Size savedSize = Page.Parent.Size;
                 CloseInTabPanel();
                 Page.Visible = true;
                 Form displayForm = new Form();
@@ -107,7 +107,7 @@ namespace Veldelor.Technology.UI
                 {
                     displayForm.Icon = this.Icon;
                 }
-                Page.Size = SaveSize;
+                Page.Size = savedSize;
                 Page.Dock = DockStyle.Fill;
                 displayForm.Controls.Add(Page);
                 displayForm.AutoSizeMode = AutoSizeMode.GrowOnly;
@@ -120,7 +120,7 @@ namespace Veldelor.Technology.UI
                 }
                 else
                 {
-                    displayForm.ClientSize = SaveSize;
+                    displayForm.ClientSize = savedSize;
                 }
                 displayForm.Text = this.Text;
                 displayForm.ShowInTaskbar = false;
@@ -223,17 +223,17 @@ namespace Veldelor.Technology.UI
 
         private void TabForm_Resize(object sender, EventArgs e)
         {
-           Form displayerForm = (Form)sender;
+            Form displayForm = (Form)sender;
             // Minimizing a floating window docks the page back; other resizes record the size for
             // the next tear-off.
-            if (displayerForm.WindowState == System.Windows.Forms.FormWindowState.Minimized)
+            if (displayForm.WindowState == System.Windows.Forms.FormWindowState.Minimized)
             {
                 DisplayInTabPanel();
                 ActivateParent();
             }
-            else if (!displayerForm.ClientSize.IsEmpty)
+            else if (!displayForm.ClientSize.IsEmpty)
             {
-                this.LastFormSize = displayerForm.ClientSize;
+                this.LastFormSize = displayForm.ClientSize;
             }
         }
 
