@@ -21,8 +21,8 @@ namespace Veldelor.Technology.UI
         /// <summary>
         /// Appends one child index, for example 1.2 with 5 gives 1.2.5. A null parent throws.
         /// </summary>
-        public VirtualTreeNodeAddress(VirtualTreeNodeAddress addresses, int address)
-            : this(addresses.Addresses.Concat(new[] { address }).ToArray())
+        public VirtualTreeNodeAddress(VirtualTreeNodeAddress parent, int address)
+            : this(parent.Addresses.Concat(new[] { address }).ToArray())
         {
         }
 
@@ -99,10 +99,10 @@ namespace Veldelor.Technology.UI
         {
             if (obj is VirtualTreeNodeAddress)
             {
-                var myObj = (VirtualTreeNodeAddress) obj;
+                var other = (VirtualTreeNodeAddress) obj;
                 // A count mismatch returns false before the element-by-element comparison.
-                return myObj.Addresses.Count.Equals(this.Addresses.Count)
-                           ? myObj.Addresses.SequenceEqual(this.Addresses)
+                return other.Addresses.Count.Equals(this.Addresses.Count)
+                           ? other.Addresses.SequenceEqual(this.Addresses)
                            : false;
             }
 
