@@ -9,24 +9,24 @@ namespace Veldelor.Technology.UI.ComponentModel
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
     public class FileNameFilterAttribute : Attribute
     {
-        private string descriptionString;
-        private string extensionString;
+        private string mDescription;
+        private string mExtension;
 
         public FileNameFilterAttribute(string extension, string description)
         {
-            this.extensionString = extension;
-            this.descriptionString = description;
+            this.mExtension = extension;
+            this.mDescription = description;
         }
 
         public string Extension
         {
             get
             {
-                return this.extensionString;
+                return this.mExtension;
             }
             private set
             {
-                this.extensionString = value;
+                this.mExtension = value;
             }
         }
 
@@ -34,11 +34,11 @@ namespace Veldelor.Technology.UI.ComponentModel
         {
             get
             {
-                return this.descriptionString;
+                return this.mDescription;
             }
             private set
             {
-                this.descriptionString = value;
+                this.mDescription = value;
             }
         }
     }
