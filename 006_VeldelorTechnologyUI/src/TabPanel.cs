@@ -262,8 +262,8 @@ namespace Veldelor.Technology.UI
             // base class.
             if (msg.Msg == 0x100 || msg.Msg == 0x101)
             {
-                var cntrl = Keyboard.IsKeyDown(Keys.ControlKey);
-                var tabKey = Keyboard.IsKeyDown(Keys.Tab);
+                var ctrlDown = Keyboard.IsKeyDown(Keys.ControlKey);
+                var tabDown = Keyboard.IsKeyDown(Keys.Tab);
                 var wParam = msg.WParam.ToInt32() & 0xFFFF;
 
                 // Pressing Ctrl resets the cycle and records the current tab. Releasing Ctrl
@@ -282,7 +282,7 @@ namespace Veldelor.Technology.UI
                     }
                     return true;
                 }
-                else if ((cntrl) && (tabKey))
+                else if ((ctrlDown) && (tabDown))
                 {
                     if (mTabsMRU.Count > 0)
                     {
