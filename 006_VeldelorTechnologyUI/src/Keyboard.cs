@@ -14,28 +14,27 @@ namespace Veldelor.Technology.UI
         /// </summary>
         private static KeyStates GetKeyState(Keys key)
         {
-            KeyStates down = KeyStates.None;
+            KeyStates states = KeyStates.None;
             var keyState = GetKeyState((int) key);
             if ((keyState & 0x8000) == 0x8000)
             {
-                down |= KeyStates.Down;
+                states |= KeyStates.Down;
             }
             if ((keyState & 1) == 1)
             {
-                down |= KeyStates.Toggled;
+                states |= KeyStates.Toggled;
             }
-            return down;
+            return states;
         }
 
         public static bool IsKeyDown(Keys key)
         {
-            // Mask 1 is KeyStates.Down, and mask 2 below is KeyStates.Toggled.
-            return (1 == (((int) GetKeyState(key)) & 1));
+            return ((GetKeyState(key) & KeyStates.Down) == KeyStates.Down);
         }
 
         public static bool IsKeyToggled(Keys key)
         {
-            return (2 == (((int) GetKeyState(key)) & 2));
+            return ((GetKeyState(key) & KeyStates.Toggled) == KeyStates.Toggled);
         }
 
         /// <summary>
@@ -43,8 +42,7 @@ namespace Veldelor.Technology.UI
         /// </summary>
         public static int GetCount(long lParam)
         {
-            ushort x = (ushort) lParam;
-            return x;
+            return (ushort) lParam;
         }
 
         /// <summary>

@@ -51,9 +51,9 @@ namespace Veldelor.Technology.UI
         {
             base.OnPaint(e);
 
-            if (mNeedsLayout == true)
+            if (mNeedsLayout)
             {
-                if (mPerformingLayout != true)
+                if (!mPerformingLayout)
                 {
                     mPerformingLayout = true;
                     // Starts at one row height, so with no buttons the strip stays 20 pixels high.
@@ -107,22 +107,22 @@ namespace Veldelor.Technology.UI
                     // until the next layout.
                     if (Rectangles.TryGetValue(button, out rect))
                     {
-                        Color fore_color;
-                        Brush fore_brush;
-                        Color back_color;
+                        Color foreColor;
+                        Brush foreBrush;
+                        Color backColor;
                         if (button.ParentPage.Checked)
                         {
-                            fore_color = TabsParent.CheckedForeColor;
-                            fore_brush = checkedBrush;
-                            back_color = TabsParent.CheckedBackColor;
+                            foreColor = TabsParent.CheckedForeColor;
+                            foreBrush = checkedBrush;
+                            backColor = TabsParent.CheckedBackColor;
                         }
                         else
                         {
-                            fore_color = TabsParent.UncheckedForeColor;
-                            fore_brush = uncheckedBrush;
-                            back_color = TabsParent.UncheckedBackColor;
+                            foreColor = TabsParent.UncheckedForeColor;
+                            foreBrush = uncheckedBrush;
+                            backColor = TabsParent.UncheckedBackColor;
                         }
-                        button.Paint(e.Graphics, fore_brush, rect, Font, fore_color, back_color, TabsParent.CanvasColor);
+                        button.Paint(e.Graphics, foreBrush, rect, Font, foreColor, backColor, TabsParent.CanvasColor);
                     }
                 }
                 checkedBrush.Dispose();
@@ -131,38 +131,35 @@ namespace Veldelor.Technology.UI
         }
 
         TabPanelPageButton mMouseDownButton = null;
-        Point mMouseDownLocation;
         protected override void OnMouseDown(MouseEventArgs e)
         {
-            mMouseDownLocation = e.Location;
-            var location = new Point(e.X, e.Y);
-            var page = FindPage(location);
+            var button = FindButton(e.Location);
             this.mMouseDownButton = null;
-            if (page != null)
+            if (button != null)
             {
                     // A click on the close box closes the page for any mouse button and starts no
                     // drag. A locked page's button has no close box.
-                    if(page.CloseRect.Contains(e.Location))
+                    if(button.CloseRect.Contains(e.Location))
                     {
-                        page.ParentPage.Close(true);
+                        button.ParentPage.Close(true);
                         return;
                     }
                 if (e.Button == MouseButtons.Left)
                 {
                     // Remembered so a drag can either reorder the tab on release or tear it off
                     // into a window.
-                    mMouseDownButton = page;
-                    if (page.ParentPage != null)
+                    mMouseDownButton = button;
+                    if (button.ParentPage != null)
                     {
-                        TabsParent.SelectedTab = page.ParentPage;
+                        TabsParent.SelectedTab = button.ParentPage;
                     }
                 }
                 else if (e.Button == MouseButtons.Middle)
                 {
                     // Middle click closes the tab unless its page is locked.
-                    if (!page.ParentPage.Locked)
+                    if (!button.ParentPage.Locked)
                     {
-                        page.ParentPage.Close(true);
+                        button.ParentPage.Close(true);
                     }
                 }
             }
@@ -171,20 +168,20 @@ namespace Veldelor.Technology.UI
         }
 
         /// <summary>
-        /// Find the page that is located at a particular location
+        /// Find the tab button that is located at a particular location
         /// </summary>
-        private TabPanelPageButton FindPage(Point location)
+        private TabPanelPageButton FindButton(Point location)
         {
-            TabPanelPageButton page = null;
-            foreach (var rect in this.Rectangles)
+            TabPanelPageButton button = null;
+            foreach (var entry in this.Rectangles)
             {
-                if (rect.Value.Contains(location))
+                if (entry.Value.Contains(location))
                 {
-                    page = rect.Key;
+                    button = entry.Key;
                     break;
                 }
             }
-            return page;
+            return button;
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
@@ -216,7 +213,7 @@ namespace Veldelor.Technology.UI
             {
                 // Releasing over another tab moves the dragged one to that tab's index; releasing
                 // on empty space, or on a tab removed since the last paint, moves it to the end.
-                var newTarget = FindPage(e.Location);
+                var newTarget = FindButton(e.Location);
                 if (newTarget != this.mMouseDownButton)
                 {
                     int newTargetIndex = -1;

@@ -262,11 +262,9 @@ namespace Veldelor.Technology.UI
             // base class.
             if (msg.Msg == 0x100 || msg.Msg == 0x101)
             {
-                var cntrl = Keyboard.IsKeyDown(Keys.ControlKey);
-                var tabKey = Keyboard.IsKeyDown(Keys.Tab);
+                var ctrlDown = Keyboard.IsKeyDown(Keys.ControlKey);
+                var tabDown = Keyboard.IsKeyDown(Keys.Tab);
                 var wParam = msg.WParam.ToInt32() & 0xFFFF;
-                Keyboard.IsKeyDown(Keys.F4);
-                Keyboard.IsKeyDown(Keys.Right);
 
                 // Pressing Ctrl resets the cycle and records the current tab. Releasing Ctrl
                 // records the tab the cycle landed on. The key is consumed either way.
@@ -284,7 +282,7 @@ namespace Veldelor.Technology.UI
                     }
                     return true;
                 }
-                else if ((cntrl) && (tabKey))
+                else if ((ctrlDown) && (tabDown))
                 {
                     if (mTabsMRU.Count > 0)
                     {
@@ -320,7 +318,7 @@ namespace Veldelor.Technology.UI
 
         private TabPanelPage GetSelectedTabPage()
         {
-            return mAllPages.FirstOrDefault(btn => btn.Checked);
+            return mAllPages.FirstOrDefault(page => page.Checked);
         }
 
         public TabPanelPage[] Tabs
@@ -354,11 +352,11 @@ namespace Veldelor.Technology.UI
                     // Other pages are unchecked only when the new page is shown in the tab panel.
                     if (value.IsShownInTabPanel)
                     {
-                        foreach (TabPanelPage btn in mAllPages)
+                        foreach (TabPanelPage page in mAllPages)
                         {
-                            if (btn != value)
+                            if (page != value)
                             {
-                                btn.Checked = false;
+                                page.Checked = false;
                             }
                         }
                         // While Ctrl is held the MRU list is not updated here, so Ctrl+Tab walks
@@ -410,10 +408,10 @@ namespace Veldelor.Technology.UI
         private void btnClose_Click(object sender, EventArgs e)
         {
             // Closes the selected tab unless it is locked.
-            var TabToRemove = SelectedTab;
-            if ((TabToRemove != null) && (!TabToRemove.Locked))
+            var tabToRemove = SelectedTab;
+            if ((tabToRemove != null) && (!tabToRemove.Locked))
             {
-                CloseTab(TabToRemove, true);
+                CloseTab(tabToRemove, true);
             }
         }
 
@@ -423,7 +421,7 @@ namespace Veldelor.Technology.UI
             // Locked pages are never offered for moving.
             if ((page != null) && (!page.Locked))
             {
-                OnMovePanel((ValueEventArgs<TabPanelPage>)page);
+                OnMovePanel(page);
             }
         }
 
