@@ -71,10 +71,10 @@ namespace Veldelor.RtuTerminal.Comm.Dos
                 ResetReceiveState(null);
                 return;
             }
-            String diretory = mDirectories.Peek();
+            String directory = mDirectories.Peek();
             // The queue head is removed only after rd completes, so DelFiles and DelDirectory both
             // act on the same directory.
-            PromptArgumentCommand cmd = new PromptArgumentCommand(Identifier, true, "rd", new string[] { diretory });
+            PromptArgumentCommand cmd = new PromptArgumentCommand(Identifier, true, "rd", new string[] { directory });
             OriginalFilter.UpwardsFilter = cmd;
             DownwardsFilter = cmd;
             cmd.Completed += new EventHandler(Rd_Completed);
@@ -109,9 +109,9 @@ namespace Veldelor.RtuTerminal.Comm.Dos
                               orderby str.Length
                               select str;
 
-            var pathsRevered = pathsSorted.Reverse();
+            var pathsReversed = pathsSorted.Reverse();
 
-            foreach (String path in pathsRevered) {
+            foreach (String path in pathsReversed) {
                 mDirectories.Enqueue(path);
             }
 
