@@ -59,9 +59,9 @@ namespace Veldelor.RtuTerminal.Comm.Design {
         /// Compares the leading letters first, then the first run of digits as an integer.
         /// </summary>
         private static int CompareNames(string a, string b) {
-            string anames = mNameSearch.Match(a).Value;
-            string bnames = mNameSearch.Match(b).Value;
-            int retVal = anames.CompareTo(bnames);
+            string aName = mNameSearch.Match(a).Value;
+            string bName = mNameSearch.Match(b).Value;
+            int retVal = aName.CompareTo(bName);
             if (retVal == 0) {
                 // int.Parse throws when a name with the same prefix has no digits.
                 int an = int.Parse(mNumberSearch.Match(a).Value);

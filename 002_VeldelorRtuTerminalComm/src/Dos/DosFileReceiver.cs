@@ -39,18 +39,18 @@ namespace Veldelor.RtuTerminal.Comm.Dos {
         protected override void DoOperation() {
             this.BytesCopied = 0;
 
-            PromptArgumentCommand pob = new PromptArgumentCommand("CLRWD", true, "CLRWD");
-            pob.DownwardsFilter = this.DownwardsFilter;
-            pob.UpwardsFilter = this;
-            pob.Completed += new EventHandler(clrwd_Completed);
-            pob.Run();
+            PromptArgumentCommand clrwdCommand = new PromptArgumentCommand("CLRWD", true, "CLRWD");
+            clrwdCommand.DownwardsFilter = this.DownwardsFilter;
+            clrwdCommand.UpwardsFilter = this;
+            clrwdCommand.Completed += new EventHandler(clrwd_Completed);
+            clrwdCommand.Run();
         }
 
         private void clrwd_Completed(object sender, EventArgs e) {
             this.DownwardsFilter = this.OriginalFilter;
-            BufferFilter reflector = new BufferFilter();
-            reflector.DownwardsFilter = this.DownwardsFilter;
-            reflector.UpwardsFilter = this;
+            BufferFilter bufferFilter = new BufferFilter();
+            bufferFilter.DownwardsFilter = this.DownwardsFilter;
+            bufferFilter.UpwardsFilter = this;
             // The first receive state is WaitForDirectory; the carriage return makes the unit
             // print a fresh prompt to match.
             this.ResetReceiveState(this.WaitForDirectory);

@@ -67,17 +67,17 @@ namespace Veldelor.RtuTerminal.Comm.RtuFolders {
         }
 
         private void SendDir(string path) {
-            PromptArgumentCommand ra = new PromptArgumentCommand(DIR_COMMAND, true, string.Format(DIR_COMMAND, path));
-            this.DownwardsFilter = ra;
+            PromptArgumentCommand dirCommand = new PromptArgumentCommand(DIR_COMMAND, true, string.Format(DIR_COMMAND, path));
+            this.DownwardsFilter = dirCommand;
             // The dir command talks straight to the original filter, skipping any earlier command.
-            ra.DownwardsFilter = this.OriginalFilter;
-            ra.Completed += new EventHandler(dirCommand_Completed);
-            ra.Run();
+            dirCommand.DownwardsFilter = this.OriginalFilter;
+            dirCommand.Completed += new EventHandler(dirCommand_Completed);
+            dirCommand.Run();
         }
 
         private void dirCommand_Completed(object sender, EventArgs e) {
-            PromptArgumentCommand b = (PromptArgumentCommand)sender;
-            this.ReadDirectoryStructure(b.ResponseBytes);
+            PromptArgumentCommand dirCommand = (PromptArgumentCommand)sender;
+            this.ReadDirectoryStructure(dirCommand.ResponseBytes);
             this.GetNextDirectory();
         }
 
@@ -125,17 +125,17 @@ namespace Veldelor.RtuTerminal.Comm.RtuFolders {
                     int size;
                     // A size that fails to parse, including one over int range, is left as 0.
                     int.TryParse(new string((from ch in m.Groups["Size"].Value where (ch != ',') select ch).ToArray()), out size);
-                    var pdt = GetDateTime(m);
-                    RtuFile fd = new RtuFile(m.Groups["Name"].Value, path, m.Groups["Ext"].Value, size, pdt);
-                    files.Add(fd);
+                    var date = GetDateTime(m);
+                    RtuFile file = new RtuFile(m.Groups["Name"].Value, path, m.Groups["Ext"].Value, size, date);
+                    files.Add(file);
                 }
                 var dirMatches = mDirItemMatcher.Matches(info);
                 foreach (Match m in dirMatches) {
                     var name = m.Groups["Name"].Value;
                     var fullPath = path + name;
-                    var pdt = GetDateTime(m);
-                    RtuDirectory dr = new RtuDirectory(name, fullPath, pdt);
-                    directories.Add(dr);
+                    var date = GetDateTime(m);
+                    RtuDirectory directory = new RtuDirectory(name, fullPath, date);
+                    directories.Add(directory);
                 }
                 return path;
             }
