@@ -113,13 +113,13 @@ namespace Veldelor.RtuTerminal.Comm.Dos
       // target, for example "C:\\dst\\" plus source "Long Folder" gives "C:\\dst\\LONGFO~1".
       DirectoryInfo sourceDirectoryInfo =
         new DirectoryInfo(SourcePath);
-      string DOSLongPathName;
+      string dosShortPathName;
       if (sourceDirectoryInfo.Exists)
       {
-        DOSLongPathName = PathConversion.GetPathShortName(sourceDirectoryInfo.FullName);
+        dosShortPathName = PathConversion.GetPathShortName(sourceDirectoryInfo.FullName);
         FillDirectoryLists(
           sourceDirectoryInfo,
-          TargetPath.TrimEnd(new char[] { '\\' }) + @"\" + Path.GetFileName(DOSLongPathName),
+          TargetPath.TrimEnd(new char[] { '\\' }) + @"\" + Path.GetFileName(dosShortPathName),
           directories,
           files
         );
@@ -190,13 +190,13 @@ namespace Veldelor.RtuTerminal.Comm.Dos
         if (File.Exists(pair.Key))
         {
             long fileSize = (new FileInfo(pair.Key)).Length;
-            FileHandler xmodem =
+            FileHandler fileHandler =
               new FileHandler(pair.Key, fileSize, pair.Value, true, TftpHost, TftpPort);
-            xmodem.DownwardsFilter = OriginalFilter;
-            xmodem.Completed += new EventHandler(cp_Completed);
-            xmodem.ProgressChanged += new ProgressChangedEventHandler(cp_Progress);
-            xmodem.Cancelled += new EventHandler<Veldelor.Technology.ValueEventArgs<OperationCancelledReason>>(op_Cancelled);
-            xmodem.Run();
+            fileHandler.DownwardsFilter = OriginalFilter;
+            fileHandler.Completed += new EventHandler(cp_Completed);
+            fileHandler.ProgressChanged += new ProgressChangedEventHandler(cp_Progress);
+            fileHandler.Cancelled += new EventHandler<Veldelor.Technology.ValueEventArgs<OperationCancelledReason>>(op_Cancelled);
+            fileHandler.Run();
         }
         else
         {

@@ -35,7 +35,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos
     private Queue<String> mCommandParts;
     private Action mNextPromptAction;
     private List<byte> mResponse;
-    private BufferFilter mReflect;
+    private BufferFilter mBufferFilter;
 
     /// <summary>
     /// This constructor passes a null command, so CheckPrompt ends the run as soon as a prompt is
@@ -173,12 +173,12 @@ namespace Veldelor.RtuTerminal.Comm.Dos
     /// </summary>
     protected override void DoOperation()
     {
-      mReflect = new BufferFilter();
+      mBufferFilter = new BufferFilter();
       mResponse.Clear();
-      mReflect.DownwardsFilter = DownwardsFilter;
+      mBufferFilter.DownwardsFilter = DownwardsFilter;
       // The buffer filter is put in front of the current downwards filter so replies are collected
       // here; each way the run ends restores OriginalFilter.
-      DownwardsFilter = mReflect;
+      DownwardsFilter = mBufferFilter;
       ClearReceiveBuffer();
       PassThroughSend = true;
       ResetReceiveState(CheckPrompt);
@@ -394,7 +394,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos
       if (Arguments.Count() > 0)
       {
         args += Arguments.Aggregate(
-          "", (current, accumulate) => current + " " + accumulate);
+          "", (aggr, part) => aggr + " " + part);
       }
       return "Executing " + args;
     }
