@@ -76,7 +76,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos {
                 return this.WaitForTransferSendStreamName;
             }
             else if (mode == APPModeEnum.Forth) {
-                this.Cancel(new OperationCancelledReason(CancelReason.InvalidResponse, "The prompt syntax was not correct."));
+                this.Cancel(new OperationCancelledReason(CancelReason.InvalidResponse, PromptArgumentCommand.PROMPT_ERROR));
             }
             return this.WaitForDirectory;
         }
@@ -96,8 +96,8 @@ namespace Veldelor.RtuTerminal.Comm.Dos {
             this.DownwardsFilter = this.OriginalFilter;
             List<byte> abort = new List<byte>();
             // Fifty 0x18 bytes are sent so the unit leaves the transfer even if some are lost.
-            for (int i = 0; i < 50; i++) {
-                abort.Add(((byte)('\x0018')));
+            for (int i = 0; i < XModemFilter.CANCEL_BYTES; i++) {
+                abort.Add(XModemFilter.CAN);
             }
             try {
                 // The file may not be open yet when cancel comes before the prompt; that failure

@@ -126,9 +126,9 @@ namespace Veldelor.RtuTerminal.Comm.Dos
             List<byte> cancels = new List<byte>();
             // Byte 24 is sent 50 times so that a transfer in any XModem phase sees the cancel, and
             // the CR afterwards brings back a prompt.
-            for (int i = 0; i < 50; i++)
+            for (int i = 0; i < XModemFilter.CANCEL_BYTES; i++)
             {
-                cancels.Add(24);
+                cancels.Add(XModemFilter.CAN);
             }
             SendDataDown(cancels);
             SendCR();
