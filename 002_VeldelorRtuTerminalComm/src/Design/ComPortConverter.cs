@@ -18,7 +18,7 @@ namespace Veldelor.RtuTerminal.Comm.Design {
         public static readonly Regex mNumberSearch = new Regex(NUMBER_SEARCH_PATTERN);
 
         public override StandardValuesCollection GetStandardValues(ITypeDescriptorContext context) {
-            var names = SerialPort.GetPortNames().ToArray();
+            var names = SerialPort.GetPortNames();
             
             // The custom comparer orders COM2 before COM10, where plain string order would not.
             var coll = names.OrderBy(name => name, mComparer);

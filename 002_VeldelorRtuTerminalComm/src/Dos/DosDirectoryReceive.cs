@@ -116,7 +116,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos
 		{
 			// Target paths are built by plain concatenation, so baseTargetPath must already end
 			// with a separator; Browser_Completed and the recursive call pass one that does.
-			string targetPath = (baseTargetPath + directory.Name);
+			string targetPath = baseTargetPath + directory.Name;
 			
 			directories.Add(baseTargetPath + directory.Name);
 			

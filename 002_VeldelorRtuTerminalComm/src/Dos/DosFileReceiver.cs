@@ -158,7 +158,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos {
                 this.mDestinationFile.Write(data.ToArray(), 0, data.Count());
                 this.mDestinationFile.Flush();
                 //Send ack.
-                this.SendDataDown(new byte[] { (byte)1 });
+                this.SendDataDown(new byte[] { 1 });
                 this.FlushSender();
                 this.BytesCopied += data.Count();
                 // Progress is reported against the size given at construction, which can differ

@@ -142,12 +142,12 @@ namespace Veldelor.RtuTerminal.Comm.RtuFolders {
             return null;
         }
 
-        private static DateTime GetDateTime(System.Text.RegularExpressions.Match match) {
+        private static DateTime GetDateTime(Match match) {
             var ap = GetPart(match, "AP");
             // The a or p marker becomes "AM" or "PM", e.g. "09-14-98 3:05p" builds "98-09-14 3:05
             // PM".
             ap = (ap.Length > 0 ? ap + "M" : "").ToUpper();
-            string fullDateTime = string.Format("{0}-{1}-{2} {3}:{4} {5}", GetPart(match, "YY"), GetPart(match, "MM"), GetPart(match, "DD"), GetPart(match, "HH"), GetPart(match, "mm"), ap.ToUpper());
+            string fullDateTime = string.Format("{0}-{1}-{2} {3}:{4} {5}", GetPart(match, "YY"), GetPart(match, "MM"), GetPart(match, "DD"), GetPart(match, "HH"), GetPart(match, "mm"), ap);
             DateTime returnDateTime;
             // A parse failure leaves DateTime.MinValue; the result depends on the current culture.
             DateTime.TryParse(fullDateTime, out returnDateTime);
