@@ -33,8 +33,7 @@ namespace Veldelor.RtuTerminal.Comm.Design
             if (value != null) {
                 // Resolves the text through DNS, so this call blocks on lookups and throws when
                 // the host cannot be resolved.
-                IPHostEntry ipHostEntry = Dns.GetHostEntry(value.ToString());
-                return ipHostEntry;
+                return Dns.GetHostEntry(value.ToString());
             } else {
                 return null;
             }

@@ -13,8 +13,6 @@ namespace Veldelor.RtuTerminal.Comm.Dos
         /// </summary>
         public FileHandler(string localFile, long sourceSize, string remoteFile, bool sendToRTU, string tftpHost, int tftpPort) : base("")
         {
-            SourceSize = sourceSize;
-            
             // Correct for missing paths and filenames
             if(sendToRTU)
             {

@@ -318,7 +318,6 @@ namespace Veldelor.RtuTerminal.Comm.Dos
       // output and forgets the buffer.
       mNextPromptAction = RemoveBuffer;
 
-      string commandString = GetCompleteCommand();
       string bufferString = String.Format(FORTH_DOS_CMD_PATTERN, BUFFER_NAME);
       SendData(GetEncodedBytes(bufferString));
 
