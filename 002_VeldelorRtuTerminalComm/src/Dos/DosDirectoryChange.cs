@@ -45,7 +45,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos
             changePath.DownwardsFilter = this.OriginalFilter;
             this.DownwardsFilter = changePath;
 
-            changePath.Cancelled += new EventHandler<Technology.ValueEventArgs<Veldelor.RtuTerminal.Comm.OperationCancelledReason>>(op_Cancelled);
+            changePath.Cancelled += new EventHandler<Technology.ValueEventArgs<OperationCancelledReason>>(op_Cancelled);
 
             changePath.Run();
         }
@@ -66,7 +66,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos
             changePath = new PromptArgumentCommand("cd", false, "cd", NewPath);
 
             changePath.Completed += new EventHandler(changeDir_Completed);
-            changePath.Cancelled += new EventHandler<Technology.ValueEventArgs<Veldelor.RtuTerminal.Comm.OperationCancelledReason>>(op_Cancelled);
+            changePath.Cancelled += new EventHandler<Technology.ValueEventArgs<OperationCancelledReason>>(op_Cancelled);
 
             changePath.DownwardsFilter = this.OriginalFilter;
             this.DownwardsFilter = changePath;

@@ -23,7 +23,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos {
                 operation.DownwardsFilter = this.DownwardsFilter;
                 this.DownwardsFilter = operation;
                 operation.Completed += new System.EventHandler(this.clear_Completed);
-                operation.Cancelled += new System.EventHandler<Veldelor.Technology.ValueEventArgs<Veldelor.RtuTerminal.Comm.OperationCancelledReason>>(this.op_Cancelled);
+                operation.Cancelled += new System.EventHandler<Veldelor.Technology.ValueEventArgs<OperationCancelledReason>>(this.op_Cancelled);
                 operation.Run();
             }
             else {
@@ -40,7 +40,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos {
             this.OriginalFilter.UpwardsFilter = setPath;
             this.DownwardsFilter = setPath;
             setPath.Completed += new System.EventHandler(this.cd_Completed);
-            setPath.Cancelled += new System.EventHandler<Veldelor.Technology.ValueEventArgs<Veldelor.RtuTerminal.Comm.OperationCancelledReason>>(this.op_Cancelled);
+            setPath.Cancelled += new System.EventHandler<Veldelor.Technology.ValueEventArgs<OperationCancelledReason>>(this.op_Cancelled);
             setPath.Run();
         }
 
@@ -54,7 +54,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos {
             this.OriginalFilter.UpwardsFilter = removeDir;
             this.DownwardsFilter = removeDir;
             removeDir.Completed += new System.EventHandler(this.rd_Completed);
-            removeDir.Cancelled += new System.EventHandler<Veldelor.Technology.ValueEventArgs<Veldelor.RtuTerminal.Comm.OperationCancelledReason>>(this.op_Cancelled);
+            removeDir.Cancelled += new System.EventHandler<Veldelor.Technology.ValueEventArgs<OperationCancelledReason>>(this.op_Cancelled);
             removeDir.Run();
         }
 
