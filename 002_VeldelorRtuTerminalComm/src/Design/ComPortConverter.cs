@@ -21,9 +21,9 @@ namespace Veldelor.RtuTerminal.Comm.Design {
             var names = SerialPort.GetPortNames();
             
             // The custom comparer orders COM2 before COM10, where plain string order would not.
-            var coll = names.OrderBy(name => name, mComparer);
+            var sortedNames = names.OrderBy(name => name, mComparer);
             
-            System.Collections.Generic.List<string> values = coll.ToList();
+            System.Collections.Generic.List<string> values = sortedNames.ToList();
 
             return new StandardValuesCollection(values);
         }

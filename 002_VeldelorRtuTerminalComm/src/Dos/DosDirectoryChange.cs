@@ -28,7 +28,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos
         /// </summary>
         protected override void DoOperation()
         {
-            PromptArgumentCommand changePath;
+            PromptArgumentCommand changeDrive;
 
             // Receive state is set for the length of the two commands and reset in
             // changeDir_Completed.
@@ -36,18 +36,18 @@ namespace Veldelor.RtuTerminal.Comm.Dos
 
             // First command switches drive; GetPathRoot gives the root, for example "C:\" becomes
             // "C:" after trimming.
-            changePath = new PromptArgumentCommand("changeDrive", false, System.IO.Path.GetPathRoot(NewPath).TrimEnd('\\'));
+            changeDrive = new PromptArgumentCommand("changeDrive", false, System.IO.Path.GetPathRoot(NewPath).TrimEnd('\\'));
 
-            changePath.Completed += new EventHandler(changeDrive_Completed);
+            changeDrive.Completed += new EventHandler(changeDrive_Completed);
 
             // Each command sits between this operation and the filter below it, so its traffic
             // goes down the chain.
-            changePath.DownwardsFilter = this.OriginalFilter;
-            this.DownwardsFilter = changePath;
+            changeDrive.DownwardsFilter = this.OriginalFilter;
+            this.DownwardsFilter = changeDrive;
 
-            changePath.Cancelled += new EventHandler<Technology.ValueEventArgs<OperationCancelledReason>>(op_Cancelled);
+            changeDrive.Cancelled += new EventHandler<Technology.ValueEventArgs<OperationCancelledReason>>(op_Cancelled);
 
-            changePath.Run();
+            changeDrive.Run();
         }
 
         void op_Cancelled(object sender, Technology.ValueEventArgs<OperationCancelledReason> e)

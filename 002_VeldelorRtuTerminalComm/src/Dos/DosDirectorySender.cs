@@ -132,13 +132,13 @@ namespace Veldelor.RtuTerminal.Comm.Dos
 
       // Pick all "leaf" directories, i.e. the directories that are not
       // the parent of any other directory in the list.
-      var flatListOfNames = from name in directories
+      var leafDirectories = from name in directories
                             where (from otherName in directories
                                    where otherName.Value.Contains(name.Value + @"\")
                                    && !otherName.Equals(name.Value)
                                    select otherName).Count() == 0
                             select name.Value;
-      foreach (var directory in flatListOfNames)
+      foreach (var directory in leafDirectories)
       {
         mDirectoriesToCreate.Add(directory);
       }
