@@ -18,12 +18,12 @@ namespace Veldelor.RtuTerminal.Comm.Design {
         public static readonly Regex mNumberSearch = new Regex(NUMBER_SEARCH_PATTERN);
 
         public override StandardValuesCollection GetStandardValues(ITypeDescriptorContext context) {
-            var names = SerialPort.GetPortNames().ToArray();
+            var names = SerialPort.GetPortNames();
             
             // The custom comparer orders COM2 before COM10, where plain string order would not.
-            var coll = names.OrderBy(name => name, mComparer);
+            var sortedNames = names.OrderBy(name => name, mComparer);
             
-            System.Collections.Generic.List<string> values = coll.ToList();
+            System.Collections.Generic.List<string> values = sortedNames.ToList();
 
             return new StandardValuesCollection(values);
         }
@@ -59,9 +59,9 @@ namespace Veldelor.RtuTerminal.Comm.Design {
         /// Compares the leading letters first, then the first run of digits as an integer.
         /// </summary>
         private static int CompareNames(string a, string b) {
-            string anames = mNameSearch.Match(a).Value;
-            string bnames = mNameSearch.Match(b).Value;
-            int retVal = anames.CompareTo(bnames);
+            string aName = mNameSearch.Match(a).Value;
+            string bName = mNameSearch.Match(b).Value;
+            int retVal = aName.CompareTo(bName);
             if (retVal == 0) {
                 // int.Parse throws when a name with the same prefix has no digits.
                 int an = int.Parse(mNumberSearch.Match(a).Value);

@@ -39,18 +39,18 @@ namespace Veldelor.RtuTerminal.Comm.Dos {
         protected override void DoOperation() {
             this.BytesCopied = 0;
 
-            PromptArgumentCommand pob = new PromptArgumentCommand("CLRWD", true, "CLRWD");
-            pob.DownwardsFilter = this.DownwardsFilter;
-            pob.UpwardsFilter = this;
-            pob.Completed += new EventHandler(clrwd_Completed);
-            pob.Run();
+            PromptArgumentCommand clrwdCommand = new PromptArgumentCommand("CLRWD", true, "CLRWD");
+            clrwdCommand.DownwardsFilter = this.DownwardsFilter;
+            clrwdCommand.UpwardsFilter = this;
+            clrwdCommand.Completed += new EventHandler(clrwd_Completed);
+            clrwdCommand.Run();
         }
 
         private void clrwd_Completed(object sender, EventArgs e) {
             this.DownwardsFilter = this.OriginalFilter;
-            BufferFilter reflector = new BufferFilter();
-            reflector.DownwardsFilter = this.DownwardsFilter;
-            reflector.UpwardsFilter = this;
+            BufferFilter bufferFilter = new BufferFilter();
+            bufferFilter.DownwardsFilter = this.DownwardsFilter;
+            bufferFilter.UpwardsFilter = this;
             // The first receive state is WaitForDirectory; the carriage return makes the unit
             // print a fresh prompt to match.
             this.ResetReceiveState(this.WaitForDirectory);
@@ -76,7 +76,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos {
                 return this.WaitForTransferSendStreamName;
             }
             else if (mode == APPModeEnum.Forth) {
-                this.Cancel(new OperationCancelledReason(CancelReason.InvalidResponse, "The prompt syntax was not correct."));
+                this.Cancel(new OperationCancelledReason(CancelReason.InvalidResponse, PromptArgumentCommand.PROMPT_ERROR));
             }
             return this.WaitForDirectory;
         }
@@ -96,8 +96,8 @@ namespace Veldelor.RtuTerminal.Comm.Dos {
             this.DownwardsFilter = this.OriginalFilter;
             List<byte> abort = new List<byte>();
             // Fifty 0x18 bytes are sent so the unit leaves the transfer even if some are lost.
-            for (int i = 0; i < 50; i++) {
-                abort.Add(((byte)('\x0018')));
+            for (int i = 0; i < XModemFilter.CANCEL_BYTES; i++) {
+                abort.Add(XModemFilter.CAN);
             }
             try {
                 // The file may not be open yet when cancel comes before the prompt; that failure
@@ -158,7 +158,7 @@ namespace Veldelor.RtuTerminal.Comm.Dos {
                 this.mDestinationFile.Write(data.ToArray(), 0, data.Count());
                 this.mDestinationFile.Flush();
                 //Send ack.
-                this.SendDataDown(new byte[] { (byte)1 });
+                this.SendDataDown(new byte[] { 1 });
                 this.FlushSender();
                 this.BytesCopied += data.Count();
                 // Progress is reported against the size given at construction, which can differ
