@@ -3613,7 +3613,7 @@ namespace Veldelor.RtuTerminal.Controls
         /// <param name="matchPath">
         /// The match path.
         /// </param>
-        private void RefreshRTUFieSystem(RtuDirectory rootDir, string matchPath)
+        private void RefreshRTUFileSystem(RtuDirectory rootDir, string matchPath)
         {
             this.mRTUFileSystem = new FileSystem();
 
@@ -4589,7 +4589,7 @@ namespace Veldelor.RtuTerminal.Controls
             // The next operation therefore sees the new listing.
             this.EndInvoke(this.BeginInvoke((Action)(() =>
                 {
-                    this.RefreshRTUFieSystem(folderBrowser.RootDirectory, folderBrowser.Identifier);
+                    this.RefreshRTUFileSystem(folderBrowser.RootDirectory, folderBrowser.Identifier);
                 })));
         }
 

@@ -264,7 +264,7 @@ namespace Veldelor.Tests.Gui
             {
                 Rtu(window, @"C:\", "[DATA]");
 
-                window.Call("RefreshRTUFieSystem", null, null);
+                window.Call("RefreshRTUFileSystem", null, null);
 
                 Assert.Empty(Rows(window, "fbRTU"));
             }
