@@ -173,7 +173,7 @@ namespace Veldelor.RtuTerminal.Controls
         /// <summary>
         /// The thread that runs redirection.
         /// </summary>
-        private Thread mRedirectReader;
+        private Thread mRedirectThread;
 
         #endregion
 
@@ -1640,8 +1640,8 @@ namespace Veldelor.RtuTerminal.Controls
             // The redirect thread is started here and runs until Dispose aborts it. It is not a
             // background thread, so the abort in Dispose is what lets the process end once the
             // form is gone.
-            this.mRedirectReader = new Thread(new ThreadStart(this.SendCommandCharacters));
-            this.mRedirectReader.Start();
+            this.mRedirectThread = new Thread(new ThreadStart(this.SendCommandCharacters));
+            this.mRedirectThread.Start();
         }
 
         /// <summary>
@@ -2496,7 +2496,7 @@ namespace Veldelor.RtuTerminal.Controls
             {
                 // Abort stops the redirect thread, which would otherwise loop for the life of the
                 // process. A failure is ignored because the form is already being disposed.
-                this.mRedirectReader.Abort();
+                this.mRedirectThread.Abort();
             }
             catch (Exception)
             {

@@ -35,7 +35,7 @@ namespace Veldelor.Tests.Gui
 
                 Assert.True(window.Ended);
                 Assert.True(File.Exists(window.ConfigPath));
-                Assert.True(MainWindow.WaitFor(() => !window.Get<Thread>("mRedirectReader").IsAlive));
+                Assert.True(MainWindow.WaitFor(() => !window.Get<Thread>("mRedirectThread").IsAlive));
             }
         }
     }
