@@ -201,7 +201,7 @@ namespace Veldelor.RtuTerminal.Controls
         private System.Windows.Forms.ToolStripTextBox tstRtuDirectoryName;
         private System.Windows.Forms.ToolStripMenuItem tsmRtuCreateDirectory;
         private System.Windows.Forms.ToolStripButton tsbOperations;
-        private System.Windows.Forms.ToolStripMenuItem mnuPrefences;
+        private System.Windows.Forms.ToolStripMenuItem mnuPreferences;
         private System.Windows.Forms.ToolStripMenuItem mnuSaveConfig;
         private System.Windows.Forms.ToolStripMenuItem mnuOpenConfig;
         private System.Windows.Forms.ToolStripMenuItem mnuDefaults;
@@ -229,7 +229,7 @@ namespace Veldelor.RtuTerminal.Controls
         private System.Windows.Forms.SplitContainer scGUI;
         private System.Windows.Forms.FlowLayoutPanel pnlHardware;
         private System.Windows.Forms.ToolStripButton btnTrace;
-        private System.Windows.Forms.ToolStripMenuItem mnu;
+        private System.Windows.Forms.ToolStripMenuItem mnuMacros;
         private System.Windows.Forms.ToolStripMenuItem mnuMacrosEdit;
         private System.Windows.Forms.ToolStripSeparator tssMacrosTop;
         private System.Windows.Forms.ToolStripSeparator tssMacrosBottom;
@@ -443,14 +443,14 @@ namespace Veldelor.RtuTerminal.Controls
         /// </summary>
         private void RefreshMRUMacrosMenu()
         {
-            var enumerable = this.mnu.DropDownItems.OfType<ToolStripItem>();
+            var enumerable = this.mnuMacros.DropDownItems.OfType<ToolStripItem>();
             // Items are removed from the end until the MRU separator is last. This relies on
             // tssMRUFiles always being in the menu; if it were gone, the loop would empty the menu
             // and Last would throw. Recently used macro file items must therefore always be placed
             // after that separator.
             while (enumerable.Last() != this.tssMRUFiles)
             {
-                this.mnu.DropDownItems.Remove(enumerable.Last());
+                this.mnuMacros.DropDownItems.Remove(enumerable.Last());
             }
 
             foreach (string fileName in this.Terminal.MRUMacroFiles)
@@ -458,7 +458,7 @@ namespace Veldelor.RtuTerminal.Controls
                 var menuItem = new ToolStripMenuItem(Path.GetFileName(fileName));
                 menuItem.Tag = fileName;
                 menuItem.Click += this.MacrosFile_Click;
-                this.mnu.DropDownItems.Add(menuItem);
+                this.mnuMacros.DropDownItems.Add(menuItem);
             }
         }
 
@@ -490,12 +490,12 @@ namespace Veldelor.RtuTerminal.Controls
             // removes bottom minus top minus one items from just below the top separator. For
             // example, with top at 1 and bottom at 5, three items are removed, each time at index
             // 2.
-            int topIndex = this.mnu.DropDownItems.IndexOf(this.tssMacrosTop);
-            int bottomIndex = this.mnu.DropDownItems.IndexOf(this.tssMacrosBottom);
+            int topIndex = this.mnuMacros.DropDownItems.IndexOf(this.tssMacrosTop);
+            int bottomIndex = this.mnuMacros.DropDownItems.IndexOf(this.tssMacrosBottom);
             int removeCount = bottomIndex - topIndex - 1;
             for (int i = 0; i < removeCount; i++)
             {
-                this.mnu.DropDownItems.RemoveAt(topIndex + 1);
+                this.mnuMacros.DropDownItems.RemoveAt(topIndex + 1);
             }
 
             foreach (Macro macro in this.Macros)
@@ -509,7 +509,7 @@ namespace Veldelor.RtuTerminal.Controls
                 menuItem.Click += this.mnuMacro_Click;
                 // Each macro is inserted just below the top separator, so the menu lists macros in
                 // reverse list order.
-                this.mnu.DropDownItems.Insert(topIndex + 1, menuItem);
+                this.mnuMacros.DropDownItems.Insert(topIndex + 1, menuItem);
             }
 
             this.RefreshMRUMacrosMenu();
@@ -986,13 +986,13 @@ namespace Veldelor.RtuTerminal.Controls
         /// </param>
         private void mnuPreferences_DropDownOpening(object sender, EventArgs e)
         {
-            int hwSeparatorIndex = this.mnuPrefences.DropDownItems.IndexOf(this.tssPreferences);
+            int hwSeparatorIndex = this.mnuPreferences.DropDownItems.IndexOf(this.tssPreferences);
             // Items between the two separators are removed first. Then one item is added per
             // connection filter, each inserted just above the hardware separator, so the list
             // keeps the handler's order.
-            while (this.mnuPrefences.DropDownItems[hwSeparatorIndex + 1] != this.tssHardware)
+            while (this.mnuPreferences.DropDownItems[hwSeparatorIndex + 1] != this.tssHardware)
             {
-                this.mnuPrefences.DropDownItems.RemoveAt(hwSeparatorIndex + 1);
+                this.mnuPreferences.DropDownItems.RemoveAt(hwSeparatorIndex + 1);
             }
 
             foreach (ConnectionFilter connection in this.CommHandler.Filters.OfType<ConnectionFilter>())
@@ -1001,7 +1001,7 @@ namespace Veldelor.RtuTerminal.Controls
                 item.Tag = connection;
                 item.Click += this.mnuConnectionFilter_Click;
                 item.Image = this.mnuHardwareTemplate.Image;
-                this.mnuPrefences.DropDownItems.Insert(this.mnuPrefences.DropDownItems.IndexOf(this.tssHardware), item);
+                this.mnuPreferences.DropDownItems.Insert(this.mnuPreferences.DropDownItems.IndexOf(this.tssHardware), item);
             }
         }
 
@@ -2525,7 +2525,7 @@ namespace Veldelor.RtuTerminal.Controls
             this.mnuEdit = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuCopy = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuPaste = new System.Windows.Forms.ToolStripMenuItem();
-            this.mnuPrefences = new System.Windows.Forms.ToolStripMenuItem();
+            this.mnuPreferences = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuAppearance = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuExtraInfoConfig = new System.Windows.Forms.ToolStripMenuItem();
             this.tssPreferences = new System.Windows.Forms.ToolStripSeparator();
@@ -2538,7 +2538,7 @@ namespace Veldelor.RtuTerminal.Controls
             this.toolStripSeparator2 = new System.Windows.Forms.ToolStripSeparator();
             this.mnuDefaultAll = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuHardwareTemplate = new System.Windows.Forms.ToolStripMenuItem();
-            this.mnu = new System.Windows.Forms.ToolStripMenuItem();
+            this.mnuMacros = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuMacrosEdit = new System.Windows.Forms.ToolStripMenuItem();
             this.tssMacrosTop = new System.Windows.Forms.ToolStripSeparator();
             this.tssMacrosBottom = new System.Windows.Forms.ToolStripSeparator();
@@ -2604,8 +2604,8 @@ namespace Veldelor.RtuTerminal.Controls
             this.mnsMain.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.mnuFile,
             this.mnuEdit,
-            this.mnuPrefences,
-            this.mnu,
+            this.mnuPreferences,
+            this.mnuMacros,
             this.mnuOperations,
             this.mnuTools,
             this.mnuHelp});
@@ -2674,19 +2674,19 @@ namespace Veldelor.RtuTerminal.Controls
             this.mnuPaste.Text = "Paste";
             this.mnuPaste.Click += new System.EventHandler(this.mnuPaste_Click);
             // 
-            // mnuPrefences
+            // mnuPreferences
             // 
-            this.mnuPrefences.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.mnuPreferences.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.mnuAppearance,
             this.mnuExtraInfoConfig,
             this.tssPreferences,
             this.tssHardware,
             this.mnuDefaults,
             this.mnuHardwareTemplate});
-            this.mnuPrefences.Name = "mnuPrefences";
-            this.mnuPrefences.Size = new System.Drawing.Size(80, 20);
-            this.mnuPrefences.Text = "Preferences";
-            this.mnuPrefences.DropDownOpening += new System.EventHandler(this.mnuPreferences_DropDownOpening);
+            this.mnuPreferences.Name = "mnuPreferences";
+            this.mnuPreferences.Size = new System.Drawing.Size(80, 20);
+            this.mnuPreferences.Text = "Preferences";
+            this.mnuPreferences.DropDownOpening += new System.EventHandler(this.mnuPreferences_DropDownOpening);
             // 
             // mnuAppearance
             // 
@@ -2774,18 +2774,18 @@ namespace Veldelor.RtuTerminal.Controls
             this.mnuHardwareTemplate.Text = "Hardware template";
             this.mnuHardwareTemplate.Visible = false;
             // 
-            // mnu
+            // mnuMacros
             // 
-            this.mnu.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.mnuMacros.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.mnuMacrosEdit,
             this.tssMacrosTop,
             this.tssMacrosBottom,
             this.mnuMacrosExport,
             this.mnuMacrosImport,
             this.tssMRUFiles});
-            this.mnu.Name = "mnu";
-            this.mnu.Size = new System.Drawing.Size(58, 20);
-            this.mnu.Text = "Macros";
+            this.mnuMacros.Name = "mnuMacros";
+            this.mnuMacros.Size = new System.Drawing.Size(58, 20);
+            this.mnuMacros.Text = "Macros";
             // 
             // mnuMacrosEdit
             // 

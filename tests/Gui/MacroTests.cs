@@ -53,7 +53,7 @@ namespace Veldelor.Tests.Gui
 
         private static ToolStripItem MenuItem(MainWindow window, string text)
         {
-            return window.Get<ToolStripMenuItem>("mnu").DropDownItems.Cast<ToolStripItem>().Single(item => item.Text == text);
+            return window.Get<ToolStripMenuItem>("mnuMacros").DropDownItems.Cast<ToolStripItem>().Single(item => item.Text == text);
         }
     }
 }
