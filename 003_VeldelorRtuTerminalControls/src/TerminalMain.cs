@@ -3330,11 +3330,11 @@ namespace Veldelor.RtuTerminal.Controls
                 // Queue directories.
                 foreach (DirectoryObject dirObj in this.fbRTU.SelectedDirectories)
                 {
-                    var cHandler = new DosDirectoryReceive(
+                    var dirReceiver = new DosDirectoryReceive(
                         dirObj.FullName, dirObj.FullName, dirPath, this.Terminal.TFTPHost, this.Terminal.TFTPPort);
-                    cHandler.ProgressChanged += this.DirReceive_ProgressChanged;
-                    cHandler.Completed += this.DirReceive_Completed;
-                    this.CommHandler.EnqueueOperation(cHandler);
+                    dirReceiver.ProgressChanged += this.DirReceive_ProgressChanged;
+                    dirReceiver.Completed += this.DirReceive_Completed;
+                    this.CommHandler.EnqueueOperation(dirReceiver);
                 }
 
                 this.CommHandler.DoOperations();
@@ -3365,8 +3365,8 @@ namespace Veldelor.RtuTerminal.Controls
             {
                 // The local destination is the target folder plus the RTU file's name. For
                 // example, "C:\IN\" and "CFG.DAT" give "C:\IN\CFG.DAT".
-                FileHandler cHandler = this.CreateFileReceiver(fileObj.FullName, basePath + fileObj.Name, fileObj.Size);
-                this.CommHandler.EnqueueOperation(cHandler);
+                FileHandler fileReceiver = this.CreateFileReceiver(fileObj.FullName, basePath + fileObj.Name, fileObj.Size);
+                this.CommHandler.EnqueueOperation(fileReceiver);
             }
         }
 
@@ -3383,16 +3383,16 @@ namespace Veldelor.RtuTerminal.Controls
                     // The RTU side therefore receives names that fit that format.
                     string appendDirName = this.GetAppendDirectoryName(this.fbRTU, true);
                     string srcShort = Veldelor.RtuTerminal.Comm.Dos.PathConversion.GetPathShortName(file.FullName);
-                    FileHandler cHandler = this.CreateFileSender(file, appendDirName + Path.GetFileName(srcShort));
-                    this.CommHandler.EnqueueOperation(cHandler);
+                    FileHandler fileSender = this.CreateFileSender(file, appendDirName + Path.GetFileName(srcShort));
+                    this.CommHandler.EnqueueOperation(fileSender);
                 }
 
                 foreach (DirectoryObject dir in this.fbPC.SelectedDirectories)
                 {
                     // Selected directories go to the RTU pane's CurrentPath, not to the folder
                     // built for the files above.
-                    DosDirectorySender cHandler = this.CreateCopyDirectory(dir.FullName, this.fbRTU.CurrentPath);
-                    this.CommHandler.EnqueueOperation(cHandler);
+                    DosDirectorySender dirSender = this.CreateCopyDirectory(dir.FullName, this.fbRTU.CurrentPath);
+                    this.CommHandler.EnqueueOperation(dirSender);
                 }
             }
             catch (InvalidOperationException)
@@ -3425,11 +3425,11 @@ namespace Veldelor.RtuTerminal.Controls
         /// </returns>
         private DosDirectorySender CreateCopyDirectory(string sourcePath, string targetPath)
         {
-            var cHandler = new DosDirectorySender(
+            var dirSender = new DosDirectorySender(
                 sourcePath, sourcePath, targetPath, this.Terminal.TFTPHost, this.Terminal.TFTPPort);
-            cHandler.Initialized += new EventHandler(this.DirSender_Initialized);
-            cHandler.ProgressChanged += new ProgressChangedEventHandler(this.DirSender_Progress);
-            return cHandler;
+            dirSender.Initialized += new EventHandler(this.DirSender_Initialized);
+            dirSender.ProgressChanged += new ProgressChangedEventHandler(this.DirSender_Progress);
+            return dirSender;
         }
 
         /// <summary>
@@ -3480,17 +3480,17 @@ namespace Veldelor.RtuTerminal.Controls
             if (File.Exists(sourceName))
             {
                 long fileSize = new FileInfo(sourceName).Length;
-                var cHandler = new FileHandler(
+                var fileSender = new FileHandler(
                     sourceName, fileSize, targetName, true, this.Terminal.TFTPHost, this.Terminal.TFTPPort);
 
                 // Add event for progress report form updating.
-                cHandler.Initialized += new EventHandler(FileSender_Initialized);
-                cHandler.ProgressChanged += new ProgressChangedEventHandler(FileSender_Progress);
-                cHandler.Completed += new EventHandler(FileSender_Complete);
+                fileSender.Initialized += new EventHandler(FileSender_Initialized);
+                fileSender.ProgressChanged += new ProgressChangedEventHandler(FileSender_Progress);
+                fileSender.Completed += new EventHandler(FileSender_Complete);
 
                 // Record the local file
                 this.fbPC.UpdateRowColor(sourceName, Color.Gray);
-                return cHandler;
+                return fileSender;
             }
 
             throw new FileNotFoundException(
@@ -3521,17 +3521,17 @@ namespace Veldelor.RtuTerminal.Controls
             }
 
             // For receive the source is what we're targeting, and vice versa...
-            var cHandler = new FileHandler(
+            var fileReceiver = new FileHandler(
                 destinationName, expectedSourceSize, sourceName, false, this.Terminal.TFTPHost, this.Terminal.TFTPPort);
 
             // Add event for progress report form updating.
-            cHandler.Initialized += new EventHandler(this.FileReceiver_Initialized);
-            cHandler.ProgressChanged += new ProgressChangedEventHandler(this.FileReceiver_Progress);
-            cHandler.Completed += new EventHandler(this.FileReceiver_Completed);
+            fileReceiver.Initialized += new EventHandler(this.FileReceiver_Initialized);
+            fileReceiver.ProgressChanged += new ProgressChangedEventHandler(this.FileReceiver_Progress);
+            fileReceiver.Completed += new EventHandler(this.FileReceiver_Completed);
 
             // Record the RTU File
             this.fbRTU.UpdateRowColor(sourceName, Color.Gray);            
-            return cHandler;
+            return fileReceiver;
         }
 
         /// <summary>
@@ -3667,18 +3667,18 @@ namespace Veldelor.RtuTerminal.Controls
         /// </summary>
         private void UpdateVisiblePCItems()
         {
-            foreach (FileHandler cHandler in
+            foreach (FileHandler fileSender in
                 this.CommHandler.Operations.OfType<FileHandler>().Where(fh => fh.SendToRTU))
             {
                 // Queued sends are shown in gray again after the listing is rebuilt, because
                 // re-listing drops row colours.
-                this.fbPC.UpdateRowColor(cHandler.LocalFile, Color.Gray);
+                this.fbPC.UpdateRowColor(fileSender.LocalFile, Color.Gray);
             }
 
-            foreach (DosDirectorySender cHandler in
+            foreach (DosDirectorySender dirSender in
                 this.CommHandler.Operations.OfType<DosDirectorySender>())
             {
-                this.fbPC.UpdateRowColor(cHandler.SourcePath, Color.Gray);
+                this.fbPC.UpdateRowColor(dirSender.SourcePath, Color.Gray);
             }
         }
 
@@ -3687,10 +3687,10 @@ namespace Veldelor.RtuTerminal.Controls
         /// </summary>
         private void UpdateVisibleRTUItems()
         {
-            foreach (DosFileReceiver cHandler in
+            foreach (DosFileReceiver fileReceiver in
                 this.CommHandler.Operations.OfType<DosFileReceiver>())
             {
-                this.fbRTU.UpdateRowColor(cHandler.Identifier, Color.Gray);
+                this.fbRTU.UpdateRowColor(fileReceiver.Identifier, Color.Gray);
             }
         }
 
@@ -3975,16 +3975,16 @@ namespace Veldelor.RtuTerminal.Controls
             {
                 // Removals are queued before the saved marks are dropped. The marks go even if the
                 // RTU later reports a failure.
-                var cHandler = new DosDirectoryRemove(dirObj.Name, dirObj.FullName, true);
+                var dirRemove = new DosDirectoryRemove(dirObj.Name, dirObj.FullName, true);
                 RemoveSavedCheckedPath(dirObj.FullName, this.fbRTU);
-                this.CommHandler.EnqueueOperation(cHandler);
+                this.CommHandler.EnqueueOperation(dirRemove);
             }
 
             foreach (FileObject fObj in this.fbRTU.SelectedFiles)
             {
-                var cHandler = new DosPatternDelete(null, fObj.FullName);
+                var patternDelete = new DosPatternDelete(null, fObj.FullName);
                 RemoveSavedCheckedPath(fObj.FullName, this.fbRTU);
-                this.CommHandler.EnqueueOperation(cHandler);
+                this.CommHandler.EnqueueOperation(patternDelete);
             }
 
             // make sure file browser remains intact
@@ -4026,9 +4026,9 @@ namespace Veldelor.RtuTerminal.Controls
             TextBoxDialog dialog = CreateNewFolderDialog();
             if (dialog.ShowDialog() == DialogResult.OK)
             {
-                var cHandler = new DosDirectoryCreateStructure(
+                var createDirectory = new DosDirectoryCreateStructure(
                     null, this.GetAppendDirectoryName(this.fbRTU, false) + dialog.Value);
-                this.CommHandler.EnqueueOperation(cHandler);
+                this.CommHandler.EnqueueOperation(createDirectory);
                 this.EnqueueFolderBrowser();
 
                 // start copying
