@@ -33,10 +33,10 @@ namespace Veldelor.RtuTerminal.Controls
         {
             Name = reader.GetAttribute("name");
             Shortcut = (Keys)Enum.Parse(typeof(Keys), reader.GetAttribute("shortcut"));
-            bool bl;
+            bool useCommandHandler;
             // A missing or unparseable useCmdHandler attribute leaves UseCommandHandler false.
-            bool.TryParse(reader.GetAttribute("useCmdHandler") != null ? reader.GetAttribute("useCmdHandler") : bool.FalseString, out bl);
-            UseCommandHandler = bl;
+            bool.TryParse(reader.GetAttribute("useCmdHandler") != null ? reader.GetAttribute("useCmdHandler") : bool.FalseString, out useCommandHandler);
+            UseCommandHandler = useCommandHandler;
             // Attributes must be read before this point, because reading the content moves the
             // reader past the element.
             reader.MoveToElement();

@@ -254,13 +254,13 @@ namespace Veldelor.RtuTerminal.Controls
 			serializer.Serialize(writer, mMRUMacros) ;
 		}
 
-		private static void WriteXmlColor(XmlWriter writer, string name, Color foreColor)
+		private static void WriteXmlColor(XmlWriter writer, string name, Color color)
 		{
 			writer.WriteStartElement(name) ;
-			writer.WriteAttributeString("a", foreColor.A.ToString()) ;
-			writer.WriteAttributeString("r", foreColor.R.ToString()) ;
-			writer.WriteAttributeString("g", foreColor.G.ToString()) ;
-			writer.WriteAttributeString("b", foreColor.B.ToString()) ;
+			writer.WriteAttributeString("a", color.A.ToString()) ;
+			writer.WriteAttributeString("r", color.R.ToString()) ;
+			writer.WriteAttributeString("g", color.G.ToString()) ;
+			writer.WriteAttributeString("b", color.B.ToString()) ;
 			writer.WriteEndElement() ;
 		}
 	}

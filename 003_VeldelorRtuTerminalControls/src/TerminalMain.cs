@@ -443,14 +443,14 @@ namespace Veldelor.RtuTerminal.Controls
         /// </summary>
         private void RefreshMRUMacrosMenu()
         {
-            var enumerable = this.mnuMacros.DropDownItems.OfType<ToolStripItem>();
+            var menuItems = this.mnuMacros.DropDownItems.OfType<ToolStripItem>();
             // Items are removed from the end until the MRU separator is last. This relies on
             // tssMRUFiles always being in the menu; if it were gone, the loop would empty the menu
             // and Last would throw. Recently used macro file items must therefore always be placed
             // after that separator.
-            while (enumerable.Last() != this.tssMRUFiles)
+            while (menuItems.Last() != this.tssMRUFiles)
             {
-                this.mnuMacros.DropDownItems.Remove(enumerable.Last());
+                this.mnuMacros.DropDownItems.Remove(menuItems.Last());
             }
 
             foreach (string fileName in this.Terminal.MRUMacroFiles)
@@ -822,8 +822,8 @@ namespace Veldelor.RtuTerminal.Controls
         /// </param>
         private void mnuAbout_Click(object sender, EventArgs e)
         {
-            var main = new AboutBoxMain();
-            main.Show();
+            var aboutBox = new AboutBoxMain();
+            aboutBox.Show();
         }
 
         /// <summary>
@@ -1016,8 +1016,8 @@ namespace Veldelor.RtuTerminal.Controls
         /// </param>
         private void mnuConnectionFilter_Click(object sender, EventArgs e)
         {
-            var item = (Filter)((ToolStripMenuItem)sender).Tag;
-            this.EditFilter(item);
+            var filter = (Filter)((ToolStripMenuItem)sender).Tag;
+            this.EditFilter(filter);
         }
 
         /// <summary>
@@ -3898,18 +3898,18 @@ namespace Veldelor.RtuTerminal.Controls
 
             // Enumeration problem, separate the queries and the call
             // to RemoveAll. Then return the initial query information.
-            var ret = new List<string>();
+            var removedPaths = new List<string>();
             // Matching ignores case and takes the path itself and everything beneath it. A
             // separator is appended so that "C:\LOG" does not match "C:\LOGS". The matches are
             // collected before RemoveAll because the list cannot be changed while it is being
             // enumerated.
-            ret.AddRange(fb.SavedCheckedPaths.Where(path => path.StartsWith(directoryName + separator, StringComparison.CurrentCultureIgnoreCase)
+            removedPaths.AddRange(fb.SavedCheckedPaths.Where(path => path.StartsWith(directoryName + separator, StringComparison.CurrentCultureIgnoreCase)
                 || path.Equals(directoryName, StringComparison.CurrentCultureIgnoreCase)));
             fb.SavedCheckedPaths.RemoveAll(
                 path => path.StartsWith(directoryName + separator, StringComparison.CurrentCultureIgnoreCase)
                     || path.Equals(directoryName, StringComparison.CurrentCultureIgnoreCase));
 
-            return ret;
+            return removedPaths;
         }
 
         /// <summary>
@@ -4190,20 +4190,21 @@ namespace Veldelor.RtuTerminal.Controls
 
                 foreach (FileInfo childFile in currentDir.GetFiles().OrderBy(childFile => childFile.Name))
                 {
+                    string partialName;
                     // The extension is stripped from the name for display. For example, "log.txt"
                     // is stored as "log" with the extension "txt".
                     if (childFile.Name.EndsWith(childFile.Extension))
                     {
-                        path = childFile.Name.Substring(0, childFile.Name.Length - childFile.Extension.Length);
+                        partialName = childFile.Name.Substring(0, childFile.Name.Length - childFile.Extension.Length);
                     }
                     else
                     {
-                        path = childFile.Name;
+                        partialName = childFile.Name;
                     }
 
                     this.mPCCurrentFileSystem.AddFile(
                         new FileObject(
-                            path,
+                            partialName,
                             childFile.Extension.TrimStart('.'),
                             childFile.Length,
                             childFile.LastWriteTime,

@@ -60,18 +60,18 @@ namespace Veldelor.RtuTerminal.Controls.Browsing
         {
             get 
             {
-                string tmp = "";
+                string fullName = "";
                 // Adds a backslash only when Parent ends in no separator, so "C:\" plus "x.log"
                 // gives "C:\x.log" and not "C:\\x.log", and a PC folder's own separator (under
                 // Mono "/tmp/") is kept; a null Parent yields just Name.
                 if (Parent != null)
                 {
-                    tmp = Parent;
-                    if (!tmp.EndsWith(@"\") && !tmp.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                        tmp += @"\";
+                    fullName = Parent;
+                    if (!fullName.EndsWith(@"\") && !fullName.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                        fullName += @"\";
                 }
-                tmp += Name;
-                return tmp;
+                fullName += Name;
+                return fullName;
             }
         }
     }
