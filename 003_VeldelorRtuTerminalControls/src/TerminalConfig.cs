@@ -18,7 +18,7 @@ namespace Veldelor.RtuTerminal.Controls
 	/// </summary>
 	public class TerminalConfig : IXmlSerializable
 	{
-		public const int LRU_MACROS_SIZE = 5 ;
+		public const int MRU_MACROS_SIZE = 5 ;
 		List<string> mMRUMacros ;
 
 		public TerminalConfig()
@@ -122,11 +122,11 @@ namespace Veldelor.RtuTerminal.Controls
 			RemoveMacroFile(fileName) ;
 
 			mMRUMacros.Insert(0, fileName) ;
-			// Keeps at most LRU_MACROS_SIZE entries. A sixth distinct file drops the oldest one at
+			// Keeps at most MRU_MACROS_SIZE entries. A sixth distinct file drops the oldest one at
 			// index 5.
-			if (mMRUMacros.Count > LRU_MACROS_SIZE)
+			if (mMRUMacros.Count > MRU_MACROS_SIZE)
 			{
-				mMRUMacros.RemoveRange(LRU_MACROS_SIZE, mMRUMacros.Count - LRU_MACROS_SIZE) ;
+				mMRUMacros.RemoveRange(MRU_MACROS_SIZE, mMRUMacros.Count - MRU_MACROS_SIZE) ;
 			}
 		}
 
