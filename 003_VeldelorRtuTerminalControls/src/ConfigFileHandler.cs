@@ -106,10 +106,9 @@ namespace Veldelor.RtuTerminal.Controls
             try
             {
                 XmlSerializer ser = new XmlSerializer(typeof(T));
-                T obj = (T)ser.Deserialize(reader);
-                return obj;
+                return (T)ser.Deserialize(reader);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // Swallows every failure and returns default(T), so a missing or malformed section
                 // leaves the property null.

@@ -35,7 +35,7 @@ namespace Veldelor.RtuTerminal.Controls
             Shortcut = (Keys)Enum.Parse(typeof(Keys), reader.GetAttribute("shortcut"));
             bool useCommandHandler;
             // A missing or unparseable useCmdHandler attribute leaves UseCommandHandler false.
-            bool.TryParse(reader.GetAttribute("useCmdHandler") != null ? reader.GetAttribute("useCmdHandler") : bool.FalseString, out useCommandHandler);
+            bool.TryParse(reader.GetAttribute("useCmdHandler") ?? bool.FalseString, out useCommandHandler);
             UseCommandHandler = useCommandHandler;
             // Attributes must be read before this point, because reading the content moves the
             // reader past the element.

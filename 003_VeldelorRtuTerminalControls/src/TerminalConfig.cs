@@ -191,8 +191,7 @@ namespace Veldelor.RtuTerminal.Controls
 			string familyName = subreader.GetAttribute("familyName") ;
 			string fontSize = subreader.GetAttribute("size") ;
 			// The size is written and parsed with the current culture's number format.
-			Font font = new Font(familyName, float.Parse(fontSize)) ;
-			TerminalFont = font ;
+			TerminalFont = new Font(familyName, float.Parse(fontSize)) ;
 
 			// Each colour is found by moving to the next sibling, so ForeColor and BackColor must
 			// follow Font in that order.
@@ -224,8 +223,7 @@ namespace Veldelor.RtuTerminal.Controls
 
 			// Each channel must be 0 to 255, or FromArgb throws. A missing attribute makes
 			// int.Parse throw.
-			Color retval = Color.FromArgb(int.Parse(a), int.Parse(r), int.Parse(g), int.Parse(b)) ;
-			return retval ;
+			return Color.FromArgb(int.Parse(a), int.Parse(r), int.Parse(g), int.Parse(b)) ;
 		}
 
 		/// <summary>

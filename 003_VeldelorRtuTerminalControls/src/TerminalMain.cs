@@ -1311,8 +1311,7 @@ namespace Veldelor.RtuTerminal.Controls
             // case, the rename and select actions are left as they were.
             if (this.tcModes.SelectedTab == this.tbFiles)
             {
-                Keys key = e.KeyData;
-                switch (key)
+                switch (e.KeyData)
                 {
                     case Keys.F5:
                         this.mActionCopy();
@@ -2169,7 +2168,7 @@ namespace Veldelor.RtuTerminal.Controls
                 // The first test cannot succeed here, because blank names were taken by the outer
                 // branch. In practice this handles "..", which closes only the innermost command
                 // file and so returns to the file that called it.
-                if (string.IsNullOrEmpty(string.Format("{0}", name).Trim()) || name.Equals(".."))
+                if (string.IsNullOrEmpty(name.Trim()) || name.Equals(".."))
                 {
                     if (this.mRedirectReaders.Count > 0)
                     {
@@ -3559,7 +3558,7 @@ namespace Veldelor.RtuTerminal.Controls
             {
                 dirName = fb.CurrentDirectory.FullName;
             }
-            else if ((rtu ? PathConversion.IsDosPathRooted(fb.CustomPathText) : Path.IsPathRooted(fb.CustomPathText)) && useCustomDirText != false)
+            else if ((rtu ? PathConversion.IsDosPathRooted(fb.CustomPathText) : Path.IsPathRooted(fb.CustomPathText)) && useCustomDirText)
             {
                 dirName = fb.CustomPathText;
             }
@@ -3571,8 +3570,7 @@ namespace Veldelor.RtuTerminal.Controls
             // Exactly one separator is left at the end, so callers can append a bare name. For
             // example, "C:\DATA\" and "C:\DATA" both become "C:\DATA\".
             char separator = rtu ? '\\' : Path.DirectorySeparatorChar;
-            dirName = dirName.TrimEnd(separator) + separator;
-            return dirName;
+            return dirName.TrimEnd(separator) + separator;
         }
 
         /// <summary>
@@ -3657,9 +3655,7 @@ namespace Veldelor.RtuTerminal.Controls
         /// </param>
         private void RefreshPCFiles(DirectoryInfo rootDirectory)
         {
-            DirectoryInfo dInfo = rootDirectory;
-            var newCurrentDirectory = new DirectoryObject(dInfo.Name, dInfo.FullName, dInfo.LastWriteTime, null);
-            this.fbPC.CurrentDirectory = newCurrentDirectory;
+            this.fbPC.CurrentDirectory = new DirectoryObject(rootDirectory.Name, rootDirectory.FullName, rootDirectory.LastWriteTime, null);
         }
 
         /// <summary>
@@ -4182,10 +4178,7 @@ namespace Veldelor.RtuTerminal.Controls
             {
                 foreach (DirectoryInfo childDir in currentDir.GetDirectories().OrderBy(childDir => childDir.Name))
                 {
-                    string cName = childDir.Name;
-                    string cPath = childDir.FullName;
-                    var newChild = new DirectoryObject(cName, cPath, DateTime.Now, dirObj.FullName);
-                    this.mPCCurrentFileSystem.AddDirectory(newChild);
+                    this.mPCCurrentFileSystem.AddDirectory(new DirectoryObject(childDir.Name, childDir.FullName, DateTime.Now, dirObj.FullName));
                 }
 
                 foreach (FileInfo childFile in currentDir.GetFiles().OrderBy(childFile => childFile.Name))
@@ -4300,7 +4293,7 @@ namespace Veldelor.RtuTerminal.Controls
                     this.fbPC.UpdateRowColor(fileSender.LocalFile, Color.Green);
                     // A completed send clears the file's check mark, so running Copy again does
                     // not send it a second time.
-                    this.fbPC.CheckPath(((FileHandler)sender).LocalFile, false);
+                    this.fbPC.CheckPath(fileSender.LocalFile, false);
                 }));
         }
 
