@@ -18,7 +18,7 @@ namespace Veldelor.RtuTerminal.Controls
 	/// </summary>
 	public class TerminalConfig : IXmlSerializable
 	{
-		public const int LRU_MACROS_SIZE = 5 ;
+		public const int MRU_MACROS_SIZE = 5 ;
 		List<string> mMRUMacros ;
 
 		public TerminalConfig()
@@ -122,11 +122,11 @@ namespace Veldelor.RtuTerminal.Controls
 			RemoveMacroFile(fileName) ;
 
 			mMRUMacros.Insert(0, fileName) ;
-			// Keeps at most LRU_MACROS_SIZE entries. A sixth distinct file drops the oldest one at
+			// Keeps at most MRU_MACROS_SIZE entries. A sixth distinct file drops the oldest one at
 			// index 5.
-			if (mMRUMacros.Count > LRU_MACROS_SIZE)
+			if (mMRUMacros.Count > MRU_MACROS_SIZE)
 			{
-				mMRUMacros.RemoveRange(LRU_MACROS_SIZE, mMRUMacros.Count - LRU_MACROS_SIZE) ;
+				mMRUMacros.RemoveRange(MRU_MACROS_SIZE, mMRUMacros.Count - MRU_MACROS_SIZE) ;
 			}
 		}
 
@@ -191,8 +191,7 @@ namespace Veldelor.RtuTerminal.Controls
 			string familyName = subreader.GetAttribute("familyName") ;
 			string fontSize = subreader.GetAttribute("size") ;
 			// The size is written and parsed with the current culture's number format.
-			Font font = new Font(familyName, float.Parse(fontSize)) ;
-			TerminalFont = font ;
+			TerminalFont = new Font(familyName, float.Parse(fontSize)) ;
 
 			// Each colour is found by moving to the next sibling, so ForeColor and BackColor must
 			// follow Font in that order.
@@ -224,8 +223,7 @@ namespace Veldelor.RtuTerminal.Controls
 
 			// Each channel must be 0 to 255, or FromArgb throws. A missing attribute makes
 			// int.Parse throw.
-			Color retval = Color.FromArgb(int.Parse(a), int.Parse(r), int.Parse(g), int.Parse(b)) ;
-			return retval ;
+			return Color.FromArgb(int.Parse(a), int.Parse(r), int.Parse(g), int.Parse(b)) ;
 		}
 
 		/// <summary>
@@ -254,13 +252,13 @@ namespace Veldelor.RtuTerminal.Controls
 			serializer.Serialize(writer, mMRUMacros) ;
 		}
 
-		private static void WriteXmlColor(XmlWriter writer, string name, Color foreColor)
+		private static void WriteXmlColor(XmlWriter writer, string name, Color color)
 		{
 			writer.WriteStartElement(name) ;
-			writer.WriteAttributeString("a", foreColor.A.ToString()) ;
-			writer.WriteAttributeString("r", foreColor.R.ToString()) ;
-			writer.WriteAttributeString("g", foreColor.G.ToString()) ;
-			writer.WriteAttributeString("b", foreColor.B.ToString()) ;
+			writer.WriteAttributeString("a", color.A.ToString()) ;
+			writer.WriteAttributeString("r", color.R.ToString()) ;
+			writer.WriteAttributeString("g", color.G.ToString()) ;
+			writer.WriteAttributeString("b", color.B.ToString()) ;
 			writer.WriteEndElement() ;
 		}
 	}

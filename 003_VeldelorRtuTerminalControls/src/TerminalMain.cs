@@ -173,7 +173,7 @@ namespace Veldelor.RtuTerminal.Controls
         /// <summary>
         /// The thread that runs redirection.
         /// </summary>
-        private Thread mRedirectReader;
+        private Thread mRedirectThread;
 
         #endregion
 
@@ -201,7 +201,7 @@ namespace Veldelor.RtuTerminal.Controls
         private System.Windows.Forms.ToolStripTextBox tstRtuDirectoryName;
         private System.Windows.Forms.ToolStripMenuItem tsmRtuCreateDirectory;
         private System.Windows.Forms.ToolStripButton tsbOperations;
-        private System.Windows.Forms.ToolStripMenuItem mnuPrefences;
+        private System.Windows.Forms.ToolStripMenuItem mnuPreferences;
         private System.Windows.Forms.ToolStripMenuItem mnuSaveConfig;
         private System.Windows.Forms.ToolStripMenuItem mnuOpenConfig;
         private System.Windows.Forms.ToolStripMenuItem mnuDefaults;
@@ -229,7 +229,7 @@ namespace Veldelor.RtuTerminal.Controls
         private System.Windows.Forms.SplitContainer scGUI;
         private System.Windows.Forms.FlowLayoutPanel pnlHardware;
         private System.Windows.Forms.ToolStripButton btnTrace;
-        private System.Windows.Forms.ToolStripMenuItem mnu;
+        private System.Windows.Forms.ToolStripMenuItem mnuMacros;
         private System.Windows.Forms.ToolStripMenuItem mnuMacrosEdit;
         private System.Windows.Forms.ToolStripSeparator tssMacrosTop;
         private System.Windows.Forms.ToolStripSeparator tssMacrosBottom;
@@ -443,14 +443,14 @@ namespace Veldelor.RtuTerminal.Controls
         /// </summary>
         private void RefreshMRUMacrosMenu()
         {
-            var enumerable = this.mnu.DropDownItems.OfType<ToolStripItem>();
+            var menuItems = this.mnuMacros.DropDownItems.OfType<ToolStripItem>();
             // Items are removed from the end until the MRU separator is last. This relies on
             // tssMRUFiles always being in the menu; if it were gone, the loop would empty the menu
             // and Last would throw. Recently used macro file items must therefore always be placed
             // after that separator.
-            while (enumerable.Last() != this.tssMRUFiles)
+            while (menuItems.Last() != this.tssMRUFiles)
             {
-                this.mnu.DropDownItems.Remove(enumerable.Last());
+                this.mnuMacros.DropDownItems.Remove(menuItems.Last());
             }
 
             foreach (string fileName in this.Terminal.MRUMacroFiles)
@@ -458,7 +458,7 @@ namespace Veldelor.RtuTerminal.Controls
                 var menuItem = new ToolStripMenuItem(Path.GetFileName(fileName));
                 menuItem.Tag = fileName;
                 menuItem.Click += this.MacrosFile_Click;
-                this.mnu.DropDownItems.Add(menuItem);
+                this.mnuMacros.DropDownItems.Add(menuItem);
             }
         }
 
@@ -490,12 +490,12 @@ namespace Veldelor.RtuTerminal.Controls
             // removes bottom minus top minus one items from just below the top separator. For
             // example, with top at 1 and bottom at 5, three items are removed, each time at index
             // 2.
-            int topIndex = this.mnu.DropDownItems.IndexOf(this.tssMacrosTop);
-            int bottomIndex = this.mnu.DropDownItems.IndexOf(this.tssMacrosBottom);
+            int topIndex = this.mnuMacros.DropDownItems.IndexOf(this.tssMacrosTop);
+            int bottomIndex = this.mnuMacros.DropDownItems.IndexOf(this.tssMacrosBottom);
             int removeCount = bottomIndex - topIndex - 1;
             for (int i = 0; i < removeCount; i++)
             {
-                this.mnu.DropDownItems.RemoveAt(topIndex + 1);
+                this.mnuMacros.DropDownItems.RemoveAt(topIndex + 1);
             }
 
             foreach (Macro macro in this.Macros)
@@ -509,7 +509,7 @@ namespace Veldelor.RtuTerminal.Controls
                 menuItem.Click += this.mnuMacro_Click;
                 // Each macro is inserted just below the top separator, so the menu lists macros in
                 // reverse list order.
-                this.mnu.DropDownItems.Insert(topIndex + 1, menuItem);
+                this.mnuMacros.DropDownItems.Insert(topIndex + 1, menuItem);
             }
 
             this.RefreshMRUMacrosMenu();
@@ -822,8 +822,8 @@ namespace Veldelor.RtuTerminal.Controls
         /// </param>
         private void mnuAbout_Click(object sender, EventArgs e)
         {
-            var main = new AboutBoxMain();
-            main.Show();
+            var aboutBox = new AboutBoxMain();
+            aboutBox.Show();
         }
 
         /// <summary>
@@ -986,13 +986,13 @@ namespace Veldelor.RtuTerminal.Controls
         /// </param>
         private void mnuPreferences_DropDownOpening(object sender, EventArgs e)
         {
-            int hwSeparatorIndex = this.mnuPrefences.DropDownItems.IndexOf(this.tssPreferences);
+            int hwSeparatorIndex = this.mnuPreferences.DropDownItems.IndexOf(this.tssPreferences);
             // Items between the two separators are removed first. Then one item is added per
             // connection filter, each inserted just above the hardware separator, so the list
             // keeps the handler's order.
-            while (this.mnuPrefences.DropDownItems[hwSeparatorIndex + 1] != this.tssHardware)
+            while (this.mnuPreferences.DropDownItems[hwSeparatorIndex + 1] != this.tssHardware)
             {
-                this.mnuPrefences.DropDownItems.RemoveAt(hwSeparatorIndex + 1);
+                this.mnuPreferences.DropDownItems.RemoveAt(hwSeparatorIndex + 1);
             }
 
             foreach (ConnectionFilter connection in this.CommHandler.Filters.OfType<ConnectionFilter>())
@@ -1001,7 +1001,7 @@ namespace Veldelor.RtuTerminal.Controls
                 item.Tag = connection;
                 item.Click += this.mnuConnectionFilter_Click;
                 item.Image = this.mnuHardwareTemplate.Image;
-                this.mnuPrefences.DropDownItems.Insert(this.mnuPrefences.DropDownItems.IndexOf(this.tssHardware), item);
+                this.mnuPreferences.DropDownItems.Insert(this.mnuPreferences.DropDownItems.IndexOf(this.tssHardware), item);
             }
         }
 
@@ -1016,8 +1016,8 @@ namespace Veldelor.RtuTerminal.Controls
         /// </param>
         private void mnuConnectionFilter_Click(object sender, EventArgs e)
         {
-            var item = (Filter)((ToolStripMenuItem)sender).Tag;
-            this.EditFilter(item);
+            var filter = (Filter)((ToolStripMenuItem)sender).Tag;
+            this.EditFilter(filter);
         }
 
         /// <summary>
@@ -1311,8 +1311,7 @@ namespace Veldelor.RtuTerminal.Controls
             // case, the rename and select actions are left as they were.
             if (this.tcModes.SelectedTab == this.tbFiles)
             {
-                Keys key = e.KeyData;
-                switch (key)
+                switch (e.KeyData)
                 {
                     case Keys.F5:
                         this.mActionCopy();
@@ -1640,8 +1639,8 @@ namespace Veldelor.RtuTerminal.Controls
             // The redirect thread is started here and runs until Dispose aborts it. It is not a
             // background thread, so the abort in Dispose is what lets the process end once the
             // form is gone.
-            this.mRedirectReader = new Thread(new ThreadStart(this.SendCommandCharacters));
-            this.mRedirectReader.Start();
+            this.mRedirectThread = new Thread(new ThreadStart(this.SendCommandCharacters));
+            this.mRedirectThread.Start();
         }
 
         /// <summary>
@@ -2169,7 +2168,7 @@ namespace Veldelor.RtuTerminal.Controls
                 // The first test cannot succeed here, because blank names were taken by the outer
                 // branch. In practice this handles "..", which closes only the innermost command
                 // file and so returns to the file that called it.
-                if (string.IsNullOrEmpty(string.Format("{0}", name).Trim()) || name.Equals(".."))
+                if (string.IsNullOrEmpty(name.Trim()) || name.Equals(".."))
                 {
                     if (this.mRedirectReaders.Count > 0)
                     {
@@ -2496,7 +2495,7 @@ namespace Veldelor.RtuTerminal.Controls
             {
                 // Abort stops the redirect thread, which would otherwise loop for the life of the
                 // process. A failure is ignored because the form is already being disposed.
-                this.mRedirectReader.Abort();
+                this.mRedirectThread.Abort();
             }
             catch (Exception)
             {
@@ -2525,7 +2524,7 @@ namespace Veldelor.RtuTerminal.Controls
             this.mnuEdit = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuCopy = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuPaste = new System.Windows.Forms.ToolStripMenuItem();
-            this.mnuPrefences = new System.Windows.Forms.ToolStripMenuItem();
+            this.mnuPreferences = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuAppearance = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuExtraInfoConfig = new System.Windows.Forms.ToolStripMenuItem();
             this.tssPreferences = new System.Windows.Forms.ToolStripSeparator();
@@ -2538,7 +2537,7 @@ namespace Veldelor.RtuTerminal.Controls
             this.toolStripSeparator2 = new System.Windows.Forms.ToolStripSeparator();
             this.mnuDefaultAll = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuHardwareTemplate = new System.Windows.Forms.ToolStripMenuItem();
-            this.mnu = new System.Windows.Forms.ToolStripMenuItem();
+            this.mnuMacros = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuMacrosEdit = new System.Windows.Forms.ToolStripMenuItem();
             this.tssMacrosTop = new System.Windows.Forms.ToolStripSeparator();
             this.tssMacrosBottom = new System.Windows.Forms.ToolStripSeparator();
@@ -2604,8 +2603,8 @@ namespace Veldelor.RtuTerminal.Controls
             this.mnsMain.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.mnuFile,
             this.mnuEdit,
-            this.mnuPrefences,
-            this.mnu,
+            this.mnuPreferences,
+            this.mnuMacros,
             this.mnuOperations,
             this.mnuTools,
             this.mnuHelp});
@@ -2674,19 +2673,19 @@ namespace Veldelor.RtuTerminal.Controls
             this.mnuPaste.Text = "Paste";
             this.mnuPaste.Click += new System.EventHandler(this.mnuPaste_Click);
             // 
-            // mnuPrefences
+            // mnuPreferences
             // 
-            this.mnuPrefences.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.mnuPreferences.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.mnuAppearance,
             this.mnuExtraInfoConfig,
             this.tssPreferences,
             this.tssHardware,
             this.mnuDefaults,
             this.mnuHardwareTemplate});
-            this.mnuPrefences.Name = "mnuPrefences";
-            this.mnuPrefences.Size = new System.Drawing.Size(80, 20);
-            this.mnuPrefences.Text = "Preferences";
-            this.mnuPrefences.DropDownOpening += new System.EventHandler(this.mnuPreferences_DropDownOpening);
+            this.mnuPreferences.Name = "mnuPreferences";
+            this.mnuPreferences.Size = new System.Drawing.Size(80, 20);
+            this.mnuPreferences.Text = "Preferences";
+            this.mnuPreferences.DropDownOpening += new System.EventHandler(this.mnuPreferences_DropDownOpening);
             // 
             // mnuAppearance
             // 
@@ -2774,18 +2773,18 @@ namespace Veldelor.RtuTerminal.Controls
             this.mnuHardwareTemplate.Text = "Hardware template";
             this.mnuHardwareTemplate.Visible = false;
             // 
-            // mnu
+            // mnuMacros
             // 
-            this.mnu.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.mnuMacros.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.mnuMacrosEdit,
             this.tssMacrosTop,
             this.tssMacrosBottom,
             this.mnuMacrosExport,
             this.mnuMacrosImport,
             this.tssMRUFiles});
-            this.mnu.Name = "mnu";
-            this.mnu.Size = new System.Drawing.Size(58, 20);
-            this.mnu.Text = "Macros";
+            this.mnuMacros.Name = "mnuMacros";
+            this.mnuMacros.Size = new System.Drawing.Size(58, 20);
+            this.mnuMacros.Text = "Macros";
             // 
             // mnuMacrosEdit
             // 
@@ -3330,11 +3329,11 @@ namespace Veldelor.RtuTerminal.Controls
                 // Queue directories.
                 foreach (DirectoryObject dirObj in this.fbRTU.SelectedDirectories)
                 {
-                    var cHandler = new DosDirectoryReceive(
+                    var dirReceiver = new DosDirectoryReceive(
                         dirObj.FullName, dirObj.FullName, dirPath, this.Terminal.TFTPHost, this.Terminal.TFTPPort);
-                    cHandler.ProgressChanged += this.DirReceive_ProgressChanged;
-                    cHandler.Completed += this.DirReceive_Completed;
-                    this.CommHandler.EnqueueOperation(cHandler);
+                    dirReceiver.ProgressChanged += this.DirReceive_ProgressChanged;
+                    dirReceiver.Completed += this.DirReceive_Completed;
+                    this.CommHandler.EnqueueOperation(dirReceiver);
                 }
 
                 this.CommHandler.DoOperations();
@@ -3365,8 +3364,8 @@ namespace Veldelor.RtuTerminal.Controls
             {
                 // The local destination is the target folder plus the RTU file's name. For
                 // example, "C:\IN\" and "CFG.DAT" give "C:\IN\CFG.DAT".
-                FileHandler cHandler = this.CreateFileReceiver(fileObj.FullName, basePath + fileObj.Name, fileObj.Size);
-                this.CommHandler.EnqueueOperation(cHandler);
+                FileHandler fileReceiver = this.CreateFileReceiver(fileObj.FullName, basePath + fileObj.Name, fileObj.Size);
+                this.CommHandler.EnqueueOperation(fileReceiver);
             }
         }
 
@@ -3383,16 +3382,16 @@ namespace Veldelor.RtuTerminal.Controls
                     // The RTU side therefore receives names that fit that format.
                     string appendDirName = this.GetAppendDirectoryName(this.fbRTU, true);
                     string srcShort = Veldelor.RtuTerminal.Comm.Dos.PathConversion.GetPathShortName(file.FullName);
-                    FileHandler cHandler = this.CreateFileSender(file, appendDirName + Path.GetFileName(srcShort));
-                    this.CommHandler.EnqueueOperation(cHandler);
+                    FileHandler fileSender = this.CreateFileSender(file, appendDirName + Path.GetFileName(srcShort));
+                    this.CommHandler.EnqueueOperation(fileSender);
                 }
 
                 foreach (DirectoryObject dir in this.fbPC.SelectedDirectories)
                 {
                     // Selected directories go to the RTU pane's CurrentPath, not to the folder
                     // built for the files above.
-                    DosDirectorySender cHandler = this.CreateCopyDirectory(dir.FullName, this.fbRTU.CurrentPath);
-                    this.CommHandler.EnqueueOperation(cHandler);
+                    DosDirectorySender dirSender = this.CreateCopyDirectory(dir.FullName, this.fbRTU.CurrentPath);
+                    this.CommHandler.EnqueueOperation(dirSender);
                 }
             }
             catch (InvalidOperationException)
@@ -3425,11 +3424,11 @@ namespace Veldelor.RtuTerminal.Controls
         /// </returns>
         private DosDirectorySender CreateCopyDirectory(string sourcePath, string targetPath)
         {
-            var cHandler = new DosDirectorySender(
+            var dirSender = new DosDirectorySender(
                 sourcePath, sourcePath, targetPath, this.Terminal.TFTPHost, this.Terminal.TFTPPort);
-            cHandler.Initialized += new EventHandler(this.DirSender_Initialized);
-            cHandler.ProgressChanged += new ProgressChangedEventHandler(this.DirSender_Progress);
-            return cHandler;
+            dirSender.Initialized += new EventHandler(this.DirSender_Initialized);
+            dirSender.ProgressChanged += new ProgressChangedEventHandler(this.DirSender_Progress);
+            return dirSender;
         }
 
         /// <summary>
@@ -3480,17 +3479,17 @@ namespace Veldelor.RtuTerminal.Controls
             if (File.Exists(sourceName))
             {
                 long fileSize = new FileInfo(sourceName).Length;
-                var cHandler = new FileHandler(
+                var fileSender = new FileHandler(
                     sourceName, fileSize, targetName, true, this.Terminal.TFTPHost, this.Terminal.TFTPPort);
 
                 // Add event for progress report form updating.
-                cHandler.Initialized += new EventHandler(FileSender_Initialized);
-                cHandler.ProgressChanged += new ProgressChangedEventHandler(FileSender_Progress);
-                cHandler.Completed += new EventHandler(FileSender_Complete);
+                fileSender.Initialized += new EventHandler(FileSender_Initialized);
+                fileSender.ProgressChanged += new ProgressChangedEventHandler(FileSender_Progress);
+                fileSender.Completed += new EventHandler(FileSender_Complete);
 
                 // Record the local file
                 this.fbPC.UpdateRowColor(sourceName, Color.Gray);
-                return cHandler;
+                return fileSender;
             }
 
             throw new FileNotFoundException(
@@ -3521,17 +3520,17 @@ namespace Veldelor.RtuTerminal.Controls
             }
 
             // For receive the source is what we're targeting, and vice versa...
-            var cHandler = new FileHandler(
+            var fileReceiver = new FileHandler(
                 destinationName, expectedSourceSize, sourceName, false, this.Terminal.TFTPHost, this.Terminal.TFTPPort);
 
             // Add event for progress report form updating.
-            cHandler.Initialized += new EventHandler(this.FileReceiver_Initialized);
-            cHandler.ProgressChanged += new ProgressChangedEventHandler(this.FileReceiver_Progress);
-            cHandler.Completed += new EventHandler(this.FileReceiver_Completed);
+            fileReceiver.Initialized += new EventHandler(this.FileReceiver_Initialized);
+            fileReceiver.ProgressChanged += new ProgressChangedEventHandler(this.FileReceiver_Progress);
+            fileReceiver.Completed += new EventHandler(this.FileReceiver_Completed);
 
             // Record the RTU File
             this.fbRTU.UpdateRowColor(sourceName, Color.Gray);            
-            return cHandler;
+            return fileReceiver;
         }
 
         /// <summary>
@@ -3559,7 +3558,7 @@ namespace Veldelor.RtuTerminal.Controls
             {
                 dirName = fb.CurrentDirectory.FullName;
             }
-            else if ((rtu ? PathConversion.IsDosPathRooted(fb.CustomPathText) : Path.IsPathRooted(fb.CustomPathText)) && useCustomDirText != false)
+            else if ((rtu ? PathConversion.IsDosPathRooted(fb.CustomPathText) : Path.IsPathRooted(fb.CustomPathText)) && useCustomDirText)
             {
                 dirName = fb.CustomPathText;
             }
@@ -3571,8 +3570,7 @@ namespace Veldelor.RtuTerminal.Controls
             // Exactly one separator is left at the end, so callers can append a bare name. For
             // example, "C:\DATA\" and "C:\DATA" both become "C:\DATA\".
             char separator = rtu ? '\\' : Path.DirectorySeparatorChar;
-            dirName = dirName.TrimEnd(separator) + separator;
-            return dirName;
+            return dirName.TrimEnd(separator) + separator;
         }
 
         /// <summary>
@@ -3613,7 +3611,7 @@ namespace Veldelor.RtuTerminal.Controls
         /// <param name="matchPath">
         /// The match path.
         /// </param>
-        private void RefreshRTUFieSystem(RtuDirectory rootDir, string matchPath)
+        private void RefreshRTUFileSystem(RtuDirectory rootDir, string matchPath)
         {
             this.mRTUFileSystem = new FileSystem();
 
@@ -3657,9 +3655,7 @@ namespace Veldelor.RtuTerminal.Controls
         /// </param>
         private void RefreshPCFiles(DirectoryInfo rootDirectory)
         {
-            DirectoryInfo dInfo = rootDirectory;
-            var newCurrentDirectory = new DirectoryObject(dInfo.Name, dInfo.FullName, dInfo.LastWriteTime, null);
-            this.fbPC.CurrentDirectory = newCurrentDirectory;
+            this.fbPC.CurrentDirectory = new DirectoryObject(rootDirectory.Name, rootDirectory.FullName, rootDirectory.LastWriteTime, null);
         }
 
         /// <summary>
@@ -3667,18 +3663,18 @@ namespace Veldelor.RtuTerminal.Controls
         /// </summary>
         private void UpdateVisiblePCItems()
         {
-            foreach (FileHandler cHandler in
+            foreach (FileHandler fileSender in
                 this.CommHandler.Operations.OfType<FileHandler>().Where(fh => fh.SendToRTU))
             {
                 // Queued sends are shown in gray again after the listing is rebuilt, because
                 // re-listing drops row colours.
-                this.fbPC.UpdateRowColor(cHandler.LocalFile, Color.Gray);
+                this.fbPC.UpdateRowColor(fileSender.LocalFile, Color.Gray);
             }
 
-            foreach (DosDirectorySender cHandler in
+            foreach (DosDirectorySender dirSender in
                 this.CommHandler.Operations.OfType<DosDirectorySender>())
             {
-                this.fbPC.UpdateRowColor(cHandler.SourcePath, Color.Gray);
+                this.fbPC.UpdateRowColor(dirSender.SourcePath, Color.Gray);
             }
         }
 
@@ -3687,10 +3683,10 @@ namespace Veldelor.RtuTerminal.Controls
         /// </summary>
         private void UpdateVisibleRTUItems()
         {
-            foreach (DosFileReceiver cHandler in
+            foreach (DosFileReceiver fileReceiver in
                 this.CommHandler.Operations.OfType<DosFileReceiver>())
             {
-                this.fbRTU.UpdateRowColor(cHandler.Identifier, Color.Gray);
+                this.fbRTU.UpdateRowColor(fileReceiver.Identifier, Color.Gray);
             }
         }
 
@@ -3898,18 +3894,18 @@ namespace Veldelor.RtuTerminal.Controls
 
             // Enumeration problem, separate the queries and the call
             // to RemoveAll. Then return the initial query information.
-            var ret = new List<string>();
+            var removedPaths = new List<string>();
             // Matching ignores case and takes the path itself and everything beneath it. A
             // separator is appended so that "C:\LOG" does not match "C:\LOGS". The matches are
             // collected before RemoveAll because the list cannot be changed while it is being
             // enumerated.
-            ret.AddRange(fb.SavedCheckedPaths.Where(path => path.StartsWith(directoryName + separator, StringComparison.CurrentCultureIgnoreCase)
+            removedPaths.AddRange(fb.SavedCheckedPaths.Where(path => path.StartsWith(directoryName + separator, StringComparison.CurrentCultureIgnoreCase)
                 || path.Equals(directoryName, StringComparison.CurrentCultureIgnoreCase)));
             fb.SavedCheckedPaths.RemoveAll(
                 path => path.StartsWith(directoryName + separator, StringComparison.CurrentCultureIgnoreCase)
                     || path.Equals(directoryName, StringComparison.CurrentCultureIgnoreCase));
 
-            return ret;
+            return removedPaths;
         }
 
         /// <summary>
@@ -3975,16 +3971,16 @@ namespace Veldelor.RtuTerminal.Controls
             {
                 // Removals are queued before the saved marks are dropped. The marks go even if the
                 // RTU later reports a failure.
-                var cHandler = new DosDirectoryRemove(dirObj.Name, dirObj.FullName, true);
+                var dirRemove = new DosDirectoryRemove(dirObj.Name, dirObj.FullName, true);
                 RemoveSavedCheckedPath(dirObj.FullName, this.fbRTU);
-                this.CommHandler.EnqueueOperation(cHandler);
+                this.CommHandler.EnqueueOperation(dirRemove);
             }
 
             foreach (FileObject fObj in this.fbRTU.SelectedFiles)
             {
-                var cHandler = new DosPatternDelete(null, fObj.FullName);
+                var patternDelete = new DosPatternDelete(null, fObj.FullName);
                 RemoveSavedCheckedPath(fObj.FullName, this.fbRTU);
-                this.CommHandler.EnqueueOperation(cHandler);
+                this.CommHandler.EnqueueOperation(patternDelete);
             }
 
             // make sure file browser remains intact
@@ -4026,9 +4022,9 @@ namespace Veldelor.RtuTerminal.Controls
             TextBoxDialog dialog = CreateNewFolderDialog();
             if (dialog.ShowDialog() == DialogResult.OK)
             {
-                var cHandler = new DosDirectoryCreateStructure(
+                var createDirectory = new DosDirectoryCreateStructure(
                     null, this.GetAppendDirectoryName(this.fbRTU, false) + dialog.Value);
-                this.CommHandler.EnqueueOperation(cHandler);
+                this.CommHandler.EnqueueOperation(createDirectory);
                 this.EnqueueFolderBrowser();
 
                 // start copying
@@ -4182,28 +4178,26 @@ namespace Veldelor.RtuTerminal.Controls
             {
                 foreach (DirectoryInfo childDir in currentDir.GetDirectories().OrderBy(childDir => childDir.Name))
                 {
-                    string cName = childDir.Name;
-                    string cPath = childDir.FullName;
-                    var newChild = new DirectoryObject(cName, cPath, DateTime.Now, dirObj.FullName);
-                    this.mPCCurrentFileSystem.AddDirectory(newChild);
+                    this.mPCCurrentFileSystem.AddDirectory(new DirectoryObject(childDir.Name, childDir.FullName, DateTime.Now, dirObj.FullName));
                 }
 
                 foreach (FileInfo childFile in currentDir.GetFiles().OrderBy(childFile => childFile.Name))
                 {
+                    string partialName;
                     // The extension is stripped from the name for display. For example, "log.txt"
                     // is stored as "log" with the extension "txt".
                     if (childFile.Name.EndsWith(childFile.Extension))
                     {
-                        path = childFile.Name.Substring(0, childFile.Name.Length - childFile.Extension.Length);
+                        partialName = childFile.Name.Substring(0, childFile.Name.Length - childFile.Extension.Length);
                     }
                     else
                     {
-                        path = childFile.Name;
+                        partialName = childFile.Name;
                     }
 
                     this.mPCCurrentFileSystem.AddFile(
                         new FileObject(
-                            path,
+                            partialName,
                             childFile.Extension.TrimStart('.'),
                             childFile.Length,
                             childFile.LastWriteTime,
@@ -4299,7 +4293,7 @@ namespace Veldelor.RtuTerminal.Controls
                     this.fbPC.UpdateRowColor(fileSender.LocalFile, Color.Green);
                     // A completed send clears the file's check mark, so running Copy again does
                     // not send it a second time.
-                    this.fbPC.CheckPath(((FileHandler)sender).LocalFile, false);
+                    this.fbPC.CheckPath(fileSender.LocalFile, false);
                 }));
         }
 
@@ -4589,7 +4583,7 @@ namespace Veldelor.RtuTerminal.Controls
             // The next operation therefore sees the new listing.
             this.EndInvoke(this.BeginInvoke((Action)(() =>
                 {
-                    this.RefreshRTUFieSystem(folderBrowser.RootDirectory, folderBrowser.Identifier);
+                    this.RefreshRTUFileSystem(folderBrowser.RootDirectory, folderBrowser.Identifier);
                 })));
         }
 
