@@ -1877,19 +1877,33 @@ namespace Veldelor.RtuTerminal.Controls
             this.CommHandler = new CommunicationsHandler();
             this.SetCommHandlerEvents();
             this.CommHandler.DefaultUpwardsFilter = previousLowerFilter;
-            // The fallback handler is joined to the window as a loaded one is: it echoes commands,
-            // and \READ and \QUIT reach the window.
-            var cHandler = new CommandHandler(this.CommHandler, Encoding.ASCII);
-            cHandler.EchoCommands = true;
-            cHandler.SwitchStreamRequested += this.CommandHandler_SwitchStreamRequested;
-            cHandler.ExitRequested += this.CommandHandler_ExitRequested;
-            this.mTerminal.Handler = cHandler;
+            // The fallback handler is joined to the window as a loaded one is.
+            this.mTerminal.Handler = this.CreateCommandHandler(this.CommHandler);
 
             // Each reset ends with an unconfigured serial connection as the only hardware filter.
             this.ReplaceDefaultFilterConfiguration(new SerialComm(new SerialPort()));
             this.Terminal.BackColor = Color.White;
             this.Terminal.ForeColor = Color.Black;
             this.Terminal.TerminalFont = new Font("Courier New", 10f, FontStyle.Regular);
+        }
+
+        /// <summary>
+        /// Creates the terminal's command handler: it echoes commands, and \READ and \QUIT reach
+        /// the window.
+        /// </summary>
+        /// <param name="comm">
+        /// The communications handler the commands act on.
+        /// </param>
+        /// <returns>
+        /// The command handler.
+        /// </returns>
+        private CommandHandler CreateCommandHandler(CommunicationsHandler comm)
+        {
+            var cHandler = new CommandHandler(comm, Encoding.ASCII);
+            cHandler.EchoCommands = true;
+            cHandler.SwitchStreamRequested += this.CommandHandler_SwitchStreamRequested;
+            cHandler.ExitRequested += this.CommandHandler_ExitRequested;
+            return cHandler;
         }
 
         /// <summary>
@@ -1998,10 +2012,7 @@ namespace Veldelor.RtuTerminal.Controls
 
                 CommunicationsHandler comm = fHandler.Comm;
 
-                var cHandler = new CommandHandler(comm, Encoding.ASCII);
-                cHandler.EchoCommands = true;
-                cHandler.SwitchStreamRequested += this.CommandHandler_SwitchStreamRequested;
-                cHandler.ExitRequested += this.CommandHandler_ExitRequested;
+                var cHandler = this.CreateCommandHandler(comm);
 
                 // Saved check marks are replaced, not merged, so marks from an earlier
                 // configuration do not carry over.
